@@ -31,7 +31,7 @@ namespace Arsenal
             m.Glow(new Vector3(0f, 0.13f, 0.12f), new Vector3(0.1f, 0.03f, 0.16f),
                 new Color(0.6f, 0.9f, 1f), 1.6f, 0f, false);
 
-            WeaponDefinition d = new WeaponDefinition("arsenal.aircannon", "AIR CANNON", VanillaWeapon.SHOTGUN);
+            WeaponDefinition d = new WeaponDefinition("arsenal.aircannon", "AIR CANNON", VanillaWeapon.Shotgun);
             d.Category = "shotguns";
             d.Description = "No damage. Blasts everyone in front of you away.";
             d.Stats.Add("DAMAGE", "NONE, BIG PUSH");

@@ -50,7 +50,7 @@ namespace Arsenal
             AudioClip draw = Private.Sound("blades_deploy", null);
 
             WeaponDefinition d = new WeaponDefinition("arsenal.armblades",
-                Private.Name("armblades", "ARM BLADES"), VanillaWeapon.SWORD);
+                Private.Name("armblades", "ARM BLADES"), VanillaWeapon.Sword);
             d.Category = "melee";
             d.Description = Private.Name("armblades.desc",
                 "Fast slashes. Attack in the air or hold attack to leap at them.");
@@ -133,7 +133,7 @@ namespace Arsenal
             if (Time.time >= trailUntil || !IsHeld) { hasTip = false; return; }
             Vector3 tip = Fx.Front(TipMark() != null ? TipMark().position
                 : transform.TransformPoint(new Vector3(0f, 0f, 1.15f)));
-            if (Bench.On && !hasTip) Plugin.Log.LogInfo("Blade trail from " + tip
+            if (PortalBullets.Bench && !hasTip) Plugin.Log.LogInfo("Blade trail from " + tip
                 + (TipMark() != null ? " (tip part)" : " (weapon)"));
             // Skips segments under 2 cm (0.0004 is 0.02 squared), so a still blade draws no trail.
             if (hasTip && (tip - lastTip).sqrMagnitude > 0.0004f)
@@ -220,7 +220,7 @@ namespace Arsenal
                 Sounds.Play(Owner, Private.Sound("blades_slash", Snd.Slam), 1f);
                 Fx.Shake(leapDir * 0.6f);
                 // Player numbers shown from 1.
-                if (Bench.On) Plugin.Log.LogInfo("Blade leap cut P" + (hit.Victim.playerID + 1) + ".");
+                if (PortalBullets.Bench) Plugin.Log.LogInfo("Blade leap cut P" + (hit.Victim.playerID + 1) + ".");
             }
         }
     }

@@ -40,7 +40,7 @@ namespace Arsenal {
       def.ShootSounds = new[] { Snd.HeavyWhoosh };
       def.Configure = w => {
         w.swingForceMultiplier = 6.5f;
-        Hold.Light(w);
+        Hold.Lighter(w);
         w.movementMultiplier = 0.9f;
         PunchForce pf = w.GetComponent<PunchForce>();
         if (pf != null) {

@@ -37,7 +37,7 @@ namespace Arsenal
             m.Glow(new Vector3(0f, -0.03f, 0.30f), new Vector3(0.08f, 0.02f, 0.03f), Teal, 2f, 0f);
 
             WeaponDefinition d = new WeaponDefinition("arsenal.lockpistol",
-                Private.Name("lockpistol", "LOCK-ON PISTOL"), VanillaWeapon.PISTOL);
+                Private.Name("lockpistol", "LOCK-ON PISTOL"), VanillaWeapon.Pistol);
             d.Category = "pistols";
             d.Description = Private.Name("lockpistol.desc", "Locks on to the nearest enemy in front; shots curve to them.");
             d.Stats.Add("DAMAGE", "17, HOMING");

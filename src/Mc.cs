@@ -41,7 +41,7 @@ namespace Arsenal
         // A picture in the world: a 3D shape with the picture, kept turned
         // with the thing it shows.
         public static FlatSprite Flat(Transform parent, Texture2D tex, float size, float angle,
-                                      Vector2 grip, Vector3 anchorLocal, bool followForward)
+                                      Vector2 grip, Vector3 anchorLocal = default(Vector3), bool spin = true)
         {
             // The mesh is made turned by -angle, matching the turn FlatSprite.Show gives a new
             // picture.
@@ -52,7 +52,7 @@ namespace Arsenal
             f.Size = size;
             f.Angle = angle;
             f.Grip = grip;
-            f.FollowForward = followForward;
+            f.FollowForward = spin;
             // FlatSprite.Awake has already run during AddComponent, so this reads its own copy,
             // not the shared material.
             f.Material = go.GetComponent<MeshRenderer>().sharedMaterial;
@@ -483,7 +483,7 @@ namespace Arsenal
         private void Update()
         {
             // Built on first use, since Bow may still be loading when the sprite is added.
-            if (frames == null && Mc.Bow != null) frames = Mc.Frames(Mc.Bow, Glint);
+            if (this.frames == null && Mc.Bow != null) this.frames = Mc.Frames(Mc.Bow, Glint);
             var frames = this.frames;
             if (Flat == null || frames == null) return;
             // The shown pull rises smoothly and drops at once on release.

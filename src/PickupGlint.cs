@@ -49,7 +49,7 @@ namespace Arsenal
             Fx.Line("Arsenal Glint", p - Vector3.up * a, p + Vector3.up * a, col, 0.05f, 0.4f, 3f, false);
             Fx.Line("Arsenal Glint", p - Vector3.forward * a * 0.7f, p + Vector3.forward * a * 0.7f, col, 0.045f, 0.4f, 3f, false);
             Fx.Flash(p, Color.white, 0.4f, 0.25f);
-            if (Bench.On) Plugin.Log.LogInfo("Glint on " + name + " at " + p);
+            if (PortalBullets.Bench) Plugin.Log.LogInfo("Glint on " + name + " at " + p);
         }
     }
 }

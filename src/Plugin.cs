@@ -93,6 +93,7 @@ namespace Arsenal
             Add(MeteorStaff.Define);
             Add(MagmaGrenade.Define);
             Add(SnakeNest.Define);
+            Add(Crossbow.Define);
             // These four are added only when Available is true, so their absence leaves no error
             // in the log.
             if (McSword.Available) Add(McSword.Define);

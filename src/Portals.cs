@@ -215,6 +215,37 @@ namespace Arsenal
             return portal;
         }
 
+        // Fits a mouth where the shot hit, opens it for the owner and closes the owner's older
+        // portal of that colour; false when no mouth fits there.
+        public static bool Place(Controller owner, bool orange, RaycastHit hit)
+        {
+            Vector3 centre, n, t;
+            float half;
+            List<Collider> surfaces = new List<Collider>();
+            Rigidbody host = hit.collider != null ? hit.collider.attachedRigidbody : null;
+            bool fits = host != null ? TryFitHost(hit, out centre, out n, out t, out half, surfaces)
+                : TryFit(hit, out centre, out n, out t, out half, surfaces);
+            if (!fits) return false;
+            Portal old = Get(owner, orange);
+            if (old != null) { Forget(old); UnityEngine.Object.Destroy(old.gameObject); }
+            Portal p = Create(orange ? "Arsenal portal orange" : "Arsenal portal blue", centre, n, t, half, surfaces, host,
+                orange ? PortalGun.Orange : PortalGun.Blue);
+            p.Owner = owner;
+            p.Orange = orange;
+            Portal[] pair;
+            if (!pairs.TryGetValue(owner, out pair)) pairs[owner] = pair = new Portal[2];
+            pair[orange ? 1 : 0] = p;
+            return true;
+        }
+
+        public static Portal Get(Controller owner, bool orange)
+        {
+            Portal[] pair;
+            if (owner == null || !pairs.TryGetValue(owner, out pair)) return null;
+            Portal p = pair[orange ? 1 : 0];
+            return p != null ? p : null;
+        }
+
         public static bool TryFit(RaycastHit hit, out Vector3 centre, out Vector3 n, out Vector3 t, out float half, List<Collider> surfaces)
         {
             centre = n = t = Vector3.zero;

@@ -21,7 +21,7 @@ namespace Arsenal
             m.Box(new Vector3(0f, 0.09f, 0.75f), new Vector3(0.06f, 0.04f, 1.1f), 0f, null, true);
             m.Box(new Vector3(0f, 0.01f, 0.75f), new Vector3(0.06f, 0.04f, 1.1f), 0f, null, true);
             for (int i = 0; i < 4; i++)
-                m.Glow(new Vector3(0f, 0.05f, 0.42f + i * 0.22f), new Vector3(0.08f, 0.13f, 0.06f), Beam, bright: 2f, shadows: true);
+                m.Glow(new Vector3(0f, 0.05f, 0.42f + i * 0.22f), new Vector3(0.08f, 0.13f, 0.06f), Beam, bright: 2f, shadow: true);
             m.Box(new Vector3(0f, 0.15f, -0.05f), new Vector3(0.06f, 0.06f, 0.3f), 0f, null, true).Paint("gray");
             m.Box(new Vector3(0f, 0.101f, -0.05f), new Vector3(0.04f, 0.067f, 0.07f), 0f, null, true);
 

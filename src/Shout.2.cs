@@ -166,7 +166,7 @@ namespace Arsenal
             // Recoil pushes the shouter's torso back against the shout.
             Moves.PushTorso(Owner, -dir * 4f * power);
 
-            if (Bench.On) Plugin.Log.LogInfo("Shout: stage " + stage + ", " + pushed + " thrown.");
+            if (PortalBullets.Bench) Plugin.Log.LogInfo("Shout: stage " + stage + ", " + pushed + " thrown.");
             return true;
         }
     }

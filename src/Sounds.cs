@@ -49,7 +49,7 @@ namespace Arsenal
             return t;
         }
 
-        public static AudioClip Sound(string name, AudioClip fallback)
+        public static AudioClip Sound(string name, AudioClip fallback = null)
         {
             AudioClip c;
             // A cached null stands for no file, and the fallback is returned without touching the
@@ -67,7 +67,7 @@ namespace Arsenal
         }
 
         private static System.Collections.Generic.Dictionary<string, string> names;
-        public static string Name(string key, string fallback)
+        public static string Name(string key, string fallback = null)
         {
             // names.txt is read once, and a failed read leaves the dictionary empty, so it is
             // never retried.
