@@ -154,12 +154,12 @@ namespace Arsenal
             g.SetKeys(new[] { new GradientColorKey(Color.white, 0), new GradientColorKey(Color.white, 1) },
                 new[] { new GradientAlphaKey(0, 0), new GradientAlphaKey(0.7f, 0.3f), new GradientAlphaKey(0, 1) });
             co.color = g;
-            var r = lh.GetComponent<ParticleSystemRenderer>();
-            r.renderMode = ParticleSystemRenderMode.Stretch;
-            r.velocityScale = 0.06f;
-            r.lengthScale = 2f;
-            r.sharedMaterial = lineMat;
-            r.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
+            var pr = lh.GetComponent<ParticleSystemRenderer>();
+            pr.renderMode = ParticleSystemRenderMode.Stretch;
+            pr.velocityScale = 0.06f;
+            pr.lengthScale = 2f;
+            pr.sharedMaterial = lineMat;
+            pr.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
             ps.Play();
             f.Lines = ps;
             return f;
