@@ -65,7 +65,7 @@ public class Weapons : MonoBehaviour
         Warhead(Thrown(20, "Grenade", 0.8f, 3, 12f, 0.12f), 3f, 70f, 16f, 2f, false);
         Warhead(Thrown(21, "TimeBomb", 1f, 1, 8f, 0.2f), 4f, 90f, 20f, 4f, false);
         Warhead(Thrown(22, "Bomb", 1f, 2, 10f, 0.2f), 3.5f, 80f, 18f, 2.5f, false);
-        Warhead(Gun(23, "Madsplode", 1.2f, 3, 0f, 1, 0f, 35f, 0f), 2.5f, 50f, 14f, 0f, true);
+        Melee(23, "Madsplode", 0.5f, 1.5f, 1.5f, 0.9f);
         Melee(24, "Redbull", 0.4f, 0.5f, 1f, 0.6f);
         Gun(25, "SmallShotgun", 0.5f, 6, 12f, 3, 7f, 55f, 2f);
         Gun(26, "AssaultRifle", 0.1f, 30, 12f, 1, 2.5f, 65f, 2f);

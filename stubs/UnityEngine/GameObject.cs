@@ -100,6 +100,9 @@ namespace UnityEngine
             if (destroyed) throw new InvalidOperationException("AddComponent on a destroyed GameObject");
             if (componentType == typeof(Transform)) return tf;
             Component c = AddComponentRaw(componentType);
+            foreach (RequireComponent r in componentType.GetCustomAttributes(typeof(RequireComponent), true))
+                foreach (Type t in new[] { r.m_Type0, r.m_Type1, r.m_Type2 })
+                    if (t != null && GetComponent(t) == null) AddComponent(t);
             if (IsLive) Activation.ActivateComponent(c);
             return c;
         }

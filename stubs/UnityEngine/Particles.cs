@@ -27,6 +27,7 @@ namespace UnityEngine
         }
     }
 
+    [RequireComponent(typeof(ParticleSystemRenderer))]
     public class ParticleSystem : Component
     {
         public struct MinMaxCurve

@@ -298,7 +298,7 @@ namespace WeaponFramework
             Controller c = f.GetComponent<Controller>();
             PlayerActions input = c != null ? c.PlayerActions : null;
             CharacterInformation info = c != null ? c.GetComponent<CharacterInformation>() : null;
-            bool dead = info != null && info.isDead;
+            bool dead = info != null && info.isDead || Status.IsStunned(c);
             bool attack = !dead && input != null && input.Attack != null && input.Attack.IsPressed;
             bool alt = !dead && input != null && input.Block != null && input.Block.IsPressed;
             WeaponDefinition d = Definition;
