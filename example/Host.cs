@@ -52,9 +52,7 @@ namespace Example
             WeaponRegistry.Ready += () => ready = true;
             Chainloader.Load(typeof(RoundModifiers.Plugin));
             Chainloader.Load(typeof(MenuOverhaul.Plugin));
-#if !NO_ARSENAL
             Chainloader.Load(typeof(Arsenal.Plugin));
-#endif
             for (int i = 0; i < 100 && !ready; i++) Frames.Step();
             if (!ready) Console.WriteLine("error: the weapon registry never became ready");
             return host;
@@ -69,7 +67,7 @@ namespace Example
             return lines;
         }
 
-        // A fresh level: the old scene is unloaded, then a camera, a floor, a wall, a crate and two players.
+        // A fresh level: the old scene is unloaded, then a camera, a floor, a wall, a ledge, a crate and two players.
         public void NewLevel()
         {
             SceneManager.LoadScene("Level");
@@ -80,11 +78,13 @@ namespace Example
             Camera cam = camGo.AddComponent<Camera>();
             cam.orthographic = true;
             cam.orthographicSize = 8f;
-            camGo.transform.position = new Vector3(-10f, 4f, 0f);
+            camGo.transform.position = new Vector3(-10f, 5f, 0f);
             camGo.transform.rotation = Quaternion.LookRotation(Vector3.right, Vector3.up);
 
             Block("Floor", new Vector3(0f, -0.5f, 0f), new Vector3(2f, 1f, 30f));
-            Block("Wall", new Vector3(0f, 4f, 12.5f), new Vector3(2f, 8f, 1f));
+            Block("Wall", new Vector3(0f, 7f, 12.5f), new Vector3(2f, 14f, 1f));
+            // A ledge up and to the left, out of the players' line: more surfaces for portals (PORTAL STORM wants 8 spots).
+            Block("Ledge", new Vector3(0f, 5f, -9f), new Vector3(2f, 0.5f, 4f));
 
             GameObject cratePrefab = GameCrate();
             if (cratePrefab != null)
