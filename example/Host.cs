@@ -80,6 +80,8 @@ namespace Example
             cam.orthographicSize = 8f;
             camGo.transform.position = new Vector3(-10f, 5f, 0f);
             camGo.transform.rotation = Quaternion.LookRotation(Vector3.right, Vector3.up);
+            // The game's pause menu, part of every level.
+            new GameObject("PauseManager").AddComponent<PauseManager>();
 
             Block("Floor", new Vector3(0f, -0.5f, 0f), new Vector3(2f, 1f, 30f));
             Block("Wall", new Vector3(0f, 7f, 12.5f), new Vector3(2f, 14f, 1f));
@@ -150,9 +152,9 @@ namespace Example
                     case "wait": Need(a, 2); return Wait(Num(a[1]));
                     case "round":
                         Need(a, 2);
-                        if (a[1] == "start") { Need(a, 3); return RoundStart(a[2]); }
+                        if (a[1] == "start") return a.Length > 2 ? RoundStart(a[2]) : RoundStart();
                         if (a[1] == "end") return RoundEnd();
-                        throw new HostError("round start <modifierId> or round end");
+                        throw new HostError("round start [modifierId] or round end");
                     case "preview": Need(a, 2); return Preview(Weapon(a[1]));
                     case "unload": return Unload();
                     case "level": NewLevel(); return "level built";
@@ -330,6 +332,15 @@ namespace Example
             Frames.Step();
             bool on = RoundModifiers.Plugin.Active.Any(m => m.Id == modifierId);
             return "round started, " + modifierId + (on ? " on" : " not usable");
+        }
+
+        // A round with no modifier named: those set to Always are on (and maybe one set to Random).
+        public string RoundStart()
+        {
+            RoundModifiers.Plugin.StartRound();
+            Frames.Step();
+            List<string> on = RoundModifiers.Plugin.Active.Select(m => m.Id).ToList();
+            return "round started, " + (on.Count > 0 ? string.Join(", ", on) + " on" : "no modifier on");
         }
 
         public string RoundEnd()

@@ -20,6 +20,7 @@
 //   pickup <weapon> <y> <z>     put the weapon's pickup in the level at (0, y, z)
 //   wait <seconds>              run the engine for that long
 //   round start <modifierId>    start a round with that round modifier on (RoundModifiers), e.g. PortalStorm
+//   round start                 start a round: only the modifiers set to Always (or drawn as Random) are on
 //   round end                   end the round: the modifiers are reverted
 //   preview <weapon>            show the weapon in the menu plug-in's preview pane
 //   unload                      unload the level (SceneManager.LoadScene)

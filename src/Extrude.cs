@@ -3,8 +3,9 @@ using UnityEngine;
 
 namespace Arsenal
 {
-    // Pixel art as a thin slab, like an item held in the hand: every opaque pixel is a small
-    // block one unit across the picture, so FlatSprite's Size scales it to the world.
+    // Pixel art as a thin slab, like an item held in the hand: the picture spans one unit each way
+    // (like a quad), every opaque pixel a small block, so FlatSprite's Size and Billboard's scale
+    // size it in the world.
     internal static class Extrude
     {
         /// <summary>Thickness of the slab, in picture widths.</summary>
@@ -28,7 +29,7 @@ namespace Arsenal
 
             int w = tex.width, h = tex.height;
             Color[] px = tex.GetPixels();
-            float cell = 1f / Mathf.Max(w, h);
+            float cx = 1f / w, cy = 1f / h;
             Quaternion rot = Quaternion.AngleAxis(turn, Vector3.forward);
             var verts = new List<Vector3>();
             var uvs = new List<Vector2>();
@@ -38,15 +39,15 @@ namespace Arsenal
                 for (int x = 0; x < w; x++)
                 {
                     if (!solid(x, y)) continue;
-                    float x0 = (x - w * 0.5f) * cell, y0 = (y - h * 0.5f) * cell;
+                    float x0 = (x - w * 0.5f) * cx, y0 = (y - h * 0.5f) * cy;
                     Vector2 uv = new Vector2((x + 0.5f) / w, (y + 0.5f) / h);
                     // Front (toward -z) and back faces, then a side wherever the neighbour is clear.
-                    Quad(verts, uvs, tris, rot, uv, new Vector3(x0, y0, -Depth / 2), new Vector3(cell, 0, 0), new Vector3(0, cell, 0));
-                    Quad(verts, uvs, tris, rot, uv, new Vector3(x0 + cell, y0, Depth / 2), new Vector3(-cell, 0, 0), new Vector3(0, cell, 0));
-                    if (!solid(x - 1, y)) Quad(verts, uvs, tris, rot, uv, new Vector3(x0, y0, Depth / 2), new Vector3(0, 0, -Depth), new Vector3(0, cell, 0));
-                    if (!solid(x + 1, y)) Quad(verts, uvs, tris, rot, uv, new Vector3(x0 + cell, y0, -Depth / 2), new Vector3(0, 0, Depth), new Vector3(0, cell, 0));
-                    if (!solid(x, y - 1)) Quad(verts, uvs, tris, rot, uv, new Vector3(x0, y0, Depth / 2), new Vector3(cell, 0, 0), new Vector3(0, 0, -Depth));
-                    if (!solid(x, y + 1)) Quad(verts, uvs, tris, rot, uv, new Vector3(x0, y0 + cell, -Depth / 2), new Vector3(cell, 0, 0), new Vector3(0, 0, Depth));
+                    Quad(verts, uvs, tris, rot, uv, new Vector3(x0, y0, -Depth / 2), new Vector3(cx, 0, 0), new Vector3(0, cy, 0));
+                    Quad(verts, uvs, tris, rot, uv, new Vector3(x0 + cx, y0, Depth / 2), new Vector3(-cx, 0, 0), new Vector3(0, cy, 0));
+                    if (!solid(x - 1, y)) Quad(verts, uvs, tris, rot, uv, new Vector3(x0, y0, Depth / 2), new Vector3(0, 0, -Depth), new Vector3(0, cy, 0));
+                    if (!solid(x + 1, y)) Quad(verts, uvs, tris, rot, uv, new Vector3(x0 + cx, y0, -Depth / 2), new Vector3(0, 0, Depth), new Vector3(0, cy, 0));
+                    if (!solid(x, y - 1)) Quad(verts, uvs, tris, rot, uv, new Vector3(x0, y0, Depth / 2), new Vector3(cx, 0, 0), new Vector3(0, 0, -Depth));
+                    if (!solid(x, y + 1)) Quad(verts, uvs, tris, rot, uv, new Vector3(x0, y0 + cy, -Depth / 2), new Vector3(cx, 0, 0), new Vector3(0, 0, Depth));
                 }
             mesh = new Mesh { name = "Arsenal slab " + tex.name };
             mesh.SetVertices(verts);

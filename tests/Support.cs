@@ -29,7 +29,9 @@ namespace Arsenal.Tests
             foreach (string s in new[] { "sword_tier0", "sword_tier1", "sword_tier2", "sword_tier3", "sword_tier4", "sword_tier5",
                 "bow", "bow_pulling_0", "bow_pulling_1", "bow_pulling_2", "arrow", "shield", "apple", "cookie", "warp_pearl" })
                 File.WriteAllBytes(Path.Combine(mine, "Sprites", s + ".png"), Files.Png(16, 16));
-            foreach (string s in new[] { "shout", "blades_slash", "lockpistol_shot", "bat_hit" })
+            // A picture twice as wide as it is high: a billboard keeps its shape.
+            File.WriteAllBytes(Path.Combine(mine, "Sprites", "chicken.png"), Files.Png(32, 16));
+            foreach (string s in new[] { "shout", "blades_slash", "lockpistol_shot", "bat_hit", "mc_pop", "shield_block" })
                 File.WriteAllBytes(Path.Combine(mine, "Sounds", s + ".wav"), Files.Wav(16, 800));
             // Not 16-bit PCM: refused with a warning, the synthesized clip stays.
             File.WriteAllBytes(Path.Combine(mine, "Sounds", "beep.wav"), Files.Wav(8, 800));

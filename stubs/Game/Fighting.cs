@@ -18,6 +18,8 @@ public class Fighting : MonoBehaviour
 
     internal int weaponIndex = -1;
     private float swingTime;
+    private int burst, fired;
+    private float reloadedAt;
     private Controller controller;
     private Transform weaponsRoot;
 
@@ -54,6 +56,7 @@ public class Fighting : MonoBehaviour
     {
         counter += Time.deltaTime;
         PoseWeapon();
+        if (burst > 0 && weapon != null && bulletsLeft > 0 && counter >= weapon.cd) { burst--; counter = 0f; FireOne(); }
         Controller c = Ctrl;
         if (Dead || c == null || c.PlayerActions == null) return;
         PlayerActions input = c.PlayerActions;
@@ -89,18 +92,11 @@ public class Fighting : MonoBehaviour
         if (weapon.projectile != null)
         {
             if (bulletsLeft <= 0) { ThrowWeapon(false); return; }
+            if (burst > 0 || Time.time < reloadedAt) return;
             counter = 0f;
-            if (weapon.shootAllBullets)
-            {
-                int n = bulletsLeft;
-                for (int k = 0; k < n && weapon != null; k++) weapon.Shoot(null, true, default(Vector3), default(Vector3), ushort.MaxValue);
-                bulletsLeft = 0;
-            }
-            else
-            {
-                weapon.Shoot(null, true, default(Vector3), default(Vector3), ushort.MaxValue);
-                bulletsLeft--;
-            }
+            // A burst weapon fires its whole magazine on one pull, the rounds cd apart (see Update).
+            if (weapon.shootAllBullets) burst = Mathf.Min(bulletsLeft, weapon.shotsBeforeReload) - 1;
+            FireOne();
         }
         else
         {
@@ -110,6 +106,19 @@ public class Fighting : MonoBehaviour
             weapon.PlaySound(Mathf.Clamp(weapon.currentCharge, 0f, 1f));
             PunchForce pf = weapon.GetComponent<PunchForce>();
             if (pf != null) pf.BeginSwing(Ctrl);
+        }
+    }
+
+    // One round; after a magazine of shotsBeforeReload rounds the next waits reloadTime.
+    private void FireOne()
+    {
+        weapon.Shoot(null, true, default(Vector3), default(Vector3), ushort.MaxValue);
+        bulletsLeft--;
+        if (weapon != null && ++fired >= weapon.shotsBeforeReload && bulletsLeft > 0)
+        {
+            fired = 0;
+            burst = 0;
+            reloadedAt = Time.time + weapon.reloadTime;
         }
     }
 
@@ -210,6 +219,8 @@ public class Fighting : MonoBehaviour
             w.currentCharge = 0f;
             bulletsLeft = w.shotsBeforeReload;
         }
+        burst = fired = 0;
+        reloadedAt = 0f;
         counter = w != null ? w.cd : 0f;
         isSwingingAtAll = false; windingUp = false;
         PoseWeapon();

@@ -261,12 +261,22 @@ public class Controller : MonoBehaviour
         float dt = Time.fixedDeltaTime;
         bool dead = IsDeadNow;
 
-        // Ground under the torso, ignoring players (layers 8-11) and triggers.
+        // Ground under the torso, ignoring players (layers 8-11), triggers, the player's own things (a ball on a
+        // chain under the root) and weapons lying about: a dropped weapon falling past the torso is no floor.
+        // Nor is a surface whose collision with a leg is switched off (Physics.IgnoreCollision): it holds no one up.
         int mask = ~(0xF << 8);
-        RaycastHit hit;
-        bool groundBelow = Physics.Raycast(torso.position, Vector3.down, out hit, StandHeight + 0.35f, mask, QueryTriggerInteraction.Ignore);
+        RaycastHit hit = default(RaycastHit);
+        bool groundBelow = false;
+        foreach (RaycastHit h in Physics.RaycastAll(torso.position, Vector3.down, StandHeight + 0.35f, mask, QueryTriggerInteraction.Ignore))
+        {
+            if (h.collider.transform.root == transform || h.collider.GetComponentInParent<WeaponPickUp>() != null || !StandsOn(h.collider)) continue;
+            if (!groundBelow || h.distance < hit.distance) { hit = h; groundBelow = true; }
+        }
         Vector3 v = BodyVelocity;
-        bool grounded = groundBelow && v.y < 2.5f && (info == null || info.sinceJumped > 0.15f);
+        // A player already airborne (sinceGrounded 0.3 s or more, also as set by thrust) and still rising is not
+        // caught by the ground spring.
+        bool grounded = groundBelow && v.y < 2.5f && (info == null || info.sinceJumped > 0.15f)
+                        && (info == null || info.sinceGrounded < 0.3f || v.y <= 0f);
         if (info != null)
         {
             info.isGrounded = grounded;
@@ -303,6 +313,14 @@ public class Controller : MonoBehaviour
             v.y = Mathf.Clamp((hit.point.y + StandHeight - torso.position.y) * 10f, -8f, 8f);
 
         Vector3 t = torso.position;
+        // A held (kinematic) limb holds the player: the body is drawn to its place beside it, not walked off.
+        foreach (BodyPart p in parts)
+        {
+            if (p == null || p.rig == null || !p.rig.isKinematic) continue;
+            Vector3 po = p.restOffset; po.z *= facing;
+            v = (p.rig.position - po - t) * 10f;
+            break;
+        }
         Quaternion face = Quaternion.LookRotation(new Vector3(0f, 0f, facing), Vector3.up);
         foreach (BodyPart p in parts)
         {
@@ -315,6 +333,15 @@ public class Controller : MonoBehaviour
             p.rig.angularVelocity = Vector3.zero;
             p.rig.rotation = face;
         }
+    }
+
+    private bool StandsOn(Collider c)
+    {
+        foreach (BodyPart p in parts)
+            if (p != null && p.name.StartsWith("Leg"))
+                foreach (Collider own in p.GetComponents<Collider>())
+                    if (Physics.GetIgnoreCollision(own, c)) return false;
+        return true;
     }
 
     private void LateUpdate()

@@ -108,21 +108,23 @@ public class ProjectileCollision : MonoBehaviour
             PlayParticles();
         }
 
+        // force is in the game's units (thousands for a round); a thousand of it is one unit of push
+        float push = force * 0.001f;
         if (shield != null && shield.blocksShots)
         {
             // The shield stops the shot.
             Controller holder = shield.transform.root.GetComponent<Controller>();
-            if (holder != null) holder.Push(dir * force * 0.05f);
+            if (holder != null) holder.Push(dir * push * 0.05f);
         }
         else if (victim != null && !part.isGun)
         {
             HealthHandler h = victim.GetComponent<HealthHandler>();
             if (h != null) h.TakeDamage(damage, owner, dir);
-            victim.Push(dir * force * 0.3f);
+            victim.Push(dir * push * 0.3f);
         }
         else if (hit.rigidbody != null && !hit.rigidbody.isKinematic)
         {
-            hit.rigidbody.AddForceAtPosition(dir * force, hit.point, ForceMode.Impulse);
+            hit.rigidbody.AddForceAtPosition(dir * push, hit.point, ForceMode.Impulse);
         }
 
         Explosion boom = GetComponent<Explosion>();

@@ -91,7 +91,8 @@ public class Weapon : MonoBehaviour
         }
         PlaySound(1f);
         Controller c = holder != null ? holder.GetComponent<Controller>() : null;
-        if (c != null && torsoRecoil != 0f) c.Push(-dir * torsoRecoil);
+        // torsoRecoil is a force (the game's units), applied over one physics step.
+        if (c != null && torsoRecoil != 0f) c.Push(-dir * torsoRecoil * Time.fixedDeltaTime);
     }
 
     internal void PlaySound(float volume)

@@ -68,7 +68,8 @@ public class Weapons : MonoBehaviour
         Melee(23, "Madsplode", 0.5f, 1.5f, 1.5f, 0.9f);
         Melee(24, "Redbull", 0.4f, 0.5f, 1f, 0.6f);
         Gun(25, "SmallShotgun", 0.5f, 6, 12f, 3, 7f, 55f, 2f);
-        Gun(26, "AssaultRifle", 0.1f, 30, 12f, 1, 2.5f, 65f, 2f);
+        // Its rounds stick where they hit, like arrows (Arsenal's enchanted bow is built on it).
+        Gun(26, "AssaultRifle", 0.1f, 30, 12f, 1, 2.5f, 65f, 2f).GetComponent<Weapon>().projectile.AddComponent<StickyObject>();
 
         GameObject crate = new GameObject("Crate");
         Resources.MakeAsset(crate);
@@ -106,6 +107,8 @@ public class Weapons : MonoBehaviour
         GameObject go = new GameObject("One shot audio");
         go.transform.position = at;
         AudioSource src = go.AddComponent<AudioSource>();
+        // Like AudioSource.PlayClipAtPoint, the source carries the clip it plays.
+        src.clip = clip;
         src.PlayOneShot(clip, volume);
         Object.Destroy(go, clip.length + 0.1f);
     }
@@ -164,14 +167,14 @@ public class Weapons : MonoBehaviour
         w.shotsBeforeReload = ammo;
         w.bulletsPerShot = pellets;
         w.spread = spread;
-        w.torsoRecoil = force * 0.1f;
+        w.torsoRecoil = force * 5f;
         w.recoil = force * 0.5f;
 
         GameObject b = Asset(name + "Bullet");
         b.AddComponent<RayCastForward>().speed = speed;
         ProjectileCollision pc = b.AddComponent<ProjectileCollision>();
         pc.damage = damage;
-        pc.force = force;
+        pc.force = force * 1000f;   // the game's units: a round's force runs in the thousands
         w.projectile = b;
         return go;
     }

@@ -780,6 +780,7 @@ namespace UnityEngine
             Vector3 dir = move / len;
             float allowed = len;
             bool any = false;
+            Vector3 hitN = Vector3.zero;
             if (!own.TryGetValue(rb, out var mine)) return move;
             foreach (var c in mine)
             {
@@ -797,14 +798,18 @@ namespace UnityEngine
                     if (orb != null && o.transform.root == c.transform.root) continue;
                     if (GetIgnoreLayerCollision(c.go.layer, o.go.layer) || ignorePairs.Contains(PairKey(c, o))) continue;
                     Shape os = o.GetShape();
-                    if (RayShape(ref os, s.c, dir, allowed, radius, out float t, out _))
+                    if (RayShape(ref os, s.c, dir, allowed, radius, out float t, out Vector3 hn))
                     {
                         allowed = Math.Max(0f, t - 0.001f);
+                        hitN = hn;
                         any = true;
                     }
                 }
             }
-            return any ? dir * allowed : move;
+            if (!any) return move;
+            // The rest of the move slides along the surface met, as a body pushed along a wall does.
+            Vector3 rest = move - dir * allowed;
+            return dir * allowed + rest - hitN * Math.Min(0f, Vector3.Dot(rest, hitN));
         }
 
         static void ApplySprings(float dt)

@@ -406,6 +406,9 @@ namespace WeaponFramework
         private static void SetWeaponPost(Fighting __instance)
         {
             Weapon w = __instance.weapon;
+            // The definition's Ammo is the ammo the weapon comes with; shotsBeforeReload stays its magazine.
+            WeaponInfo info = w != null ? WeaponRegistry.Of(w) : null;
+            if (info != null && info.Definition.Ammo > 0) WeaponBehaviour.BulletsLeft(__instance) = info.Definition.Ammo;
             WeaponBehaviour b = w != null ? w.GetComponent<WeaponBehaviour>() : null;
             WeaponBehaviour.Equip(__instance, b);
         }

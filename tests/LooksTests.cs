@@ -1,0 +1,225 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using UnityEngine;
+using Xunit;
+
+namespace Arsenal.Tests
+{
+    public sealed class LooksTests : HostTest
+    {
+        private readonly HostFixture fixture;
+        public LooksTests(HostFixture f) : base(f) { fixture = f; }
+
+        private static object Static(string type, string member, params object[] args)
+        {
+            System.Type t = typeof(Plugin).Assembly.GetType("Arsenal." + type);
+            FieldInfo f = t.GetField(member, BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic);
+            return f != null ? f.GetValue(null) : t.GetMethod(member, BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic).Invoke(null, args);
+        }
+
+        private static bool Has(Component c, string type) => c.GetComponents<Component>().Any(x => x.GetType().Name == type);
+
+        private static Renderer Part(Component root, string name) =>
+            root.GetComponentsInChildren<Renderer>(true).FirstOrDefault(r => r.name == name && r.enabled);
+
+        private WeaponPickUp Pickup(string id) => All<WeaponPickUp>().First(p => Example.Host.IdOf(p.id) == id);
+
+        // Steps the engine frame by frame for that long and counts the sources that played the player's sound.
+        private int Heard(string sound, float seconds)
+        {
+            var seen = new HashSet<AudioSource>();
+            for (float t = 0f; t <= seconds; t += 0.02f)
+            {
+                seen.UnionWith(All<AudioSource>().Where(a => a.clip != null && a.clip.name == "arsenal " + sound));
+                Run("wait 0.02");
+            }
+            return seen.Count;
+        }
+
+        // P1: every Snd clip is built at start; the personal bat_hit.wav (800 samples) replaces BatHit and is logged.
+        [Fact]
+        public void SoundsAreBuiltAndAPersonalSoundReplacesItsClip()
+        {
+            var clips = typeof(Plugin).Assembly.GetType("Arsenal.Snd").GetFields(BindingFlags.Static | BindingFlags.Public)
+                .Where(f => f.FieldType == typeof(AudioClip)).ToDictionary(f => f.Name, f => (AudioClip)f.GetValue(null));
+            Assert.All(clips.Values, c => Assert.True(c != null && c.samples > 0));
+            Assert.Equal(800, clips["BatHit"].samples);
+            Assert.Contains(fixture.StartLog, l => l.Contains("Personal sound for BatHit."));
+            Assert.Equal(44100, clips["Whoosh"].frequency);
+        }
+
+        // P1: beep.wav is 8-bit, not a 16-bit PCM WAV: refused with a warning, the synthesized Beep stays.
+        [Fact]
+        public void ABadWavIsRefusedAndTheSynthesizedClipStays()
+        {
+            var beep = (AudioClip)Static("Snd", "Beep");
+            Assert.Equal("Arsenal beep", beep.name);
+            Assert.Contains(fixture.StartLog, l => l.Contains("Couldn't load the sound beep: expected a 16-bit PCM WAV"));
+            Assert.DoesNotContain(fixture.StartLog, l => l.Contains("Personal sound for Beep."));
+        }
+
+        // P2: the player's pictures replace the 3D looks of the apple and the warp pearl (only the picture is
+        // drawn); the burger, which has none, keeps its model.
+        [Fact]
+        public void PrivatePicturesReplaceTheDefaultLooks()
+        {
+            Run("pickup arsenal.apple 1 -1", "pickup arsenal.warppearl 1 1", "pickup arsenal.burger 1 5");
+            foreach (string id in new[] { "arsenal.apple", "arsenal.warppearl" })
+            {
+                var drawn = Pickup(id).GetComponentsInChildren<MeshRenderer>(true).Where(r => r.enabled).ToList();
+                Assert.Equal("Arsenal picture", Assert.Single(drawn).name);
+            }
+            var burger = Pickup("arsenal.burger").GetComponentsInChildren<MeshRenderer>(true);
+            Assert.DoesNotContain(burger, r => r.name == "Arsenal picture");
+            Assert.Contains(burger, r => r.enabled);
+        }
+
+        // P2 (Extrude): a picture keeps its shape: the 32x16 chicken at 0.55 high is twice as wide as high,
+        // the 16x16 apple (15 of 16 pixels drawn each way) at 0.55 * 1.3 is square.
+        [Fact]
+        public void PicturesKeepTheirShapeAndSize()
+        {
+            Run("pickup arsenal.chicken 2 -1", "pickup arsenal.apple 2 1");
+            Bounds chicken = Part(Pickup("arsenal.chicken"), "Arsenal picture").bounds;
+            Assert.Equal(0.55f, chicken.size.y, 2);
+            Assert.Equal(1.1f * 31f / 32f, chicken.size.z, 2);
+            Bounds apple = Part(Pickup("arsenal.apple"), "Arsenal picture").bounds;
+            Assert.Equal(0.715f * 15f / 16f, apple.size.y, 2);
+            Assert.Equal(0.715f * 15f / 16f, apple.size.z, 2);
+        }
+
+        // P2: a missing picture is cached as missing: a burger.png written after start is not read.
+        [Fact]
+        public void AMissingPictureIsCachedAsMissing()
+        {
+            string path = Path.Combine(HostFixture.Root, "config", "Arsenal", "Sprites", "burger.png");
+            File.WriteAllBytes(path, Files.Png(16, 16));
+            try
+            {
+                Run("pickup arsenal.burger 1 0");
+                Assert.Null(Part(Pickup("arsenal.burger"), "Arsenal picture"));
+            }
+            finally { File.Delete(path); }
+        }
+
+        // L1: the held bow is drawn flat and shows the pull frames while drawn; each shot is a pixel arrow (the
+        // bow's own projectile stays the stock one); the dropped bow is flat too.
+        [Fact]
+        public void PixelBow()
+        {
+            Run("give P1 Bow", "aim P1 0 1");
+            Renderer flat = Part(Held(P1), "Arsenal flat picture");
+            Assert.NotNull(flat);
+            Assert.Same(Static("Private", "Sprite", "bow"), flat.sharedMaterial.mainTexture);
+            P1.PlayerActions.Attack.IsPressed = true;
+            Run("wait 1.2");
+            Assert.Same(Static("Private", "Sprite", "bow_pulling_2"), flat.sharedMaterial.mainTexture);
+            P1.PlayerActions.Attack.IsPressed = false;
+            Run("wait 0.04");
+            Assert.NotNull(Part(All<ProjectileCollision>().Single(), "Arsenal flat picture"));
+            Assert.Null(Part(Held(P1).projectile.transform, "Arsenal flat picture"));
+            Run("drop P1");
+            Assert.NotNull(Part(Pickup("Bow"), "Arsenal flat picture"));
+        }
+
+        // L2: the held shield is the pixel slab; a pistol shot that hits it is blocked with the shield_block sound.
+        [Fact]
+        public void PixelShieldAndItsBlockSound()
+        {
+            Run("give P2 Shield", "give P1 Pistol", "aim P1 0 1");
+            Assert.NotNull(Part(Held(P2), "Arsenal pixel shield"));
+            P1.PlayerActions.Attack.IsPressed = true;
+            Run("wait 0.02");
+            P1.PlayerActions.Attack.IsPressed = false;
+            Assert.Equal(1, Heard("shield_block", 0.3f));
+            Assert.Equal(100f, Health(P2));
+        }
+
+        // L2: the shotgun's pellets hitting the shield at once are one block: one sound.
+        [Fact]
+        public void PelletsAtOnceAreOneBlockSound()
+        {
+            Run("give P2 Shield", "give P1 Shotgun", "aim P1 0 1");
+            P1.PlayerActions.Attack.IsPressed = true;
+            Run("wait 0.02");
+            P1.PlayerActions.Attack.IsPressed = false;
+            Assert.Equal(1, Heard("shield_block", 0.3f));
+        }
+
+        // L3: in the menu's preview pane pictured weapons stand still facing the camera (the bow, with its flat
+        // picture, and the shield slab) while others spin; the sniper's laser is hidden in the copy only.
+        [Fact]
+        public void PreviewPane()
+        {
+            Assert.Matches("spin y=0.0 .*Arsenal flat picture", Run("preview Bow"));
+            Assert.Contains("Arsenal pixel shield", Run("preview Shield"));
+            string sniper = Run("preview Sniper");
+            Assert.Contains("LaserSight(hidden)", sniper);
+            Assert.DoesNotContain("spin y=0.0", sniper);
+            Assert.True(Weapons.Held[5].transform.Find("LaserSight").gameObject.activeSelf);
+        }
+
+        // L4: picking up a pixel-look weapon pops (the bow), a plain one does not (the pistol).
+        [Fact]
+        public void PickupPop()
+        {
+            Run("give P1 Bow");
+            Assert.Equal(1, Heard("mc_pop", 0f));
+            Run("wait 0.3", "give P2 Pistol");
+            Assert.Equal(0, Heard("mc_pop", 0f));
+        }
+
+        // L4: McSteady settles pixel-look pickups near the ground: the bow pickup's fall is damped, the pistol's not.
+        [Fact]
+        public void PixelPickupsAreSettled()
+        {
+            Run("pickup Bow 1.2 -1", "pickup Pistol 1.2 1", "wait 0.2");
+            Assert.True(Pickup("Bow").transform.position.y > 1.1f);
+            Assert.True(Pickup("Pistol").transform.position.y < 1.05f);
+        }
+
+        // L4: PickupPhysics strips a bouncy material from an Arsenal pickup, not from a vanilla one.
+        [Fact]
+        public void ArsenalPickupsLoseBouncyMaterials()
+        {
+            var bouncy = new PhysicMaterial { bounciness = 0.8f };
+            var prefabs = new[] { WeaponFramework.WeaponRegistry.Get("arsenal.handcannon").PickupPrefab, Weapons.Pickups[9] };
+            try
+            {
+                foreach (GameObject p in prefabs) p.GetComponent<Collider>().sharedMaterial = bouncy;
+                Run("pickup arsenal.handcannon 1 -1", "pickup Revolver 1 1");
+                Assert.Null(Pickup("arsenal.handcannon").GetComponent<Collider>().sharedMaterial);
+                Assert.Same(bouncy, Pickup("Revolver").GetComponent<Collider>().sharedMaterial);
+            }
+            finally { foreach (GameObject p in prefabs) p.GetComponent<Collider>().sharedMaterial = null; }
+        }
+
+        // L5: a held Arsenal weapon gets Steady, a vanilla one not; loose in the hand, its spin is damped by 0.45
+        // a step (the stand-in's hand holds weapons kinematic, so the spin is set up here).
+        [Fact]
+        public void HeldArsenalWeaponSpinIsDamped()
+        {
+            Run("give P2 Pistol", "give P1 arsenal.railgun");
+            Assert.False(Has(Held(P2), "Steady"));
+            Rigidbody rb = Held(P1).GetComponent<Rigidbody>();
+            rb.isKinematic = false;
+            rb.angularVelocity = new Vector3(0f, 10f, 0f);
+            Run("wait 0.02");
+            Assert.Equal(5.5f, rb.angularVelocity.y, 1);
+        }
+
+        // L6: pickups of rarity 3 or lower glint (the railgun, 3), rarer-weighted ones do not (the marksman, 4).
+        [Fact]
+        public void RarePickupsGlint()
+        {
+            Run("pickup arsenal.railgun 1 -1");
+            bool glint = false;
+            for (int i = 0; i < 120 && !glint; i++) { Run("wait 0.02"); glint = All<LineRenderer>().Any(l => l.name == "Arsenal Glint"); }
+            Assert.True(glint);
+            Run("level", "pickup arsenal.marksman 1 -1", "wait 2.5");
+            Assert.False(Has(Pickup("arsenal.marksman"), "PickupGlint"));
+        }
+    }
+}
