@@ -54,6 +54,8 @@ namespace Arsenal.Tests
         protected HostTest(HostFixture f)
         {
             Host = f.Host;
+            // The same random draws in every test, whichever tests ran before it.
+            UnityEngine.Random.InitState(20261214);
             Host.NewLevel();
             Host.Log.Clear();
         }
