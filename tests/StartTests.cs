@@ -35,5 +35,17 @@ namespace Arsenal.Tests
             Assert.Contains(fixture.StartLog, l => l.Contains("Enchanted Bow is weapon #" + bow) && l.Contains("Portal Gun #" + pg + "."));
             Assert.DoesNotContain(fixture.StartLog, l => l.Contains("Couldn't add"));
         }
+
+        // S1 rule: a weapon whose Define throws is logged and skipped; Plugin.Add lets nothing escape.
+        [Fact]
+        public void AThrowingDefineIsLoggedAndSkipped()
+        {
+            int before = WeaponRegistry.All.Count();
+            System.Func<WeaponDefinition> broken = () => throw new System.InvalidOperationException("broken define");
+            typeof(Arsenal.Plugin).GetMethod("Add", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)
+                .Invoke(null, new object[] { broken });
+            Assert.Contains(Host.Log, l => l.Contains("Couldn't add a weapon") && l.Contains("broken define"));
+            Assert.Equal(before, WeaponRegistry.All.Count());
+        }
     }
 }
