@@ -45,6 +45,8 @@ namespace Example
                 script = new StreamReader(args[0]);
             }
             else if (args.Length > 0 || Console.IsInputRedirected) script = Console.In;
+            // Standard input with nothing on it is no script either.
+            if (script == Console.In && args.Length == 0 && Console.In.Peek() < 0) script = null;
 
             if (script == null)
             {
