@@ -49,18 +49,21 @@ namespace Arsenal
             go.AddComponent<BounceBench>();
         }
 
-        private readonly Dictionary<WeaponPickUp, float> lastY = new Dictionary<WeaponPickUp, float>();
+        private Dictionary<WeaponPickUp, float> lastY = new Dictionary<WeaponPickUp, float>();
 
         private void FixedUpdate()
         {
+            // Rebuilt each step, so pickups that are gone are forgotten.
+            var was = lastY;
+            lastY = new Dictionary<WeaponPickUp, float>();
             foreach (WeaponPickUp p in Object.FindObjectsOfType<WeaponPickUp>())
             {
                 WeaponInfo info = WeaponRegistry.GetByIndex(p.id);
                 Rigidbody rb = p.GetComponent<Rigidbody>();
                 if (info == null || rb == null || !info.Id.StartsWith("arsenal.", System.StringComparison.Ordinal)) continue;
-                float was;
+                float y;
                 // Falling last step and rising now is a bounce.
-                if (lastY.TryGetValue(p, out was) && was < -0.5f && rb.velocity.y > 0.5f)
+                if (was.TryGetValue(p, out y) && y < -0.5f && rb.velocity.y > 0.5f)
                     Plugin.Log.LogInfo("Bounce: " + info.Id + " at " + p.transform.position + " up " + rb.velocity.y.ToString("0.00")
                         + (p.GetComponent<McSteady>() != null ? " steadied" : ""));
                 lastY[p] = rb.velocity.y;
