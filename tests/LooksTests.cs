@@ -196,18 +196,31 @@ namespace Arsenal.Tests
             finally { foreach (GameObject p in prefabs) p.GetComponent<Collider>().sharedMaterial = null; }
         }
 
-        // L5: a held Arsenal weapon gets Steady, a vanilla one not; loose in the hand, its spin is damped by 0.45
-        // a step (the stand-in's hand holds weapons kinematic, so the spin is set up here).
+        // L5: a held Arsenal weapon gets Steady, a vanilla one not; the hand holds weapons as free bodies sprung to
+        // the aim, so after the same knock the railgun's wobble dies out much faster than the vanilla sniper's.
         [Fact]
         public void HeldArsenalWeaponSpinIsDamped()
         {
-            Run("give P2 Pistol", "give P1 arsenal.railgun");
+            Run("give P2 Pistol");
             Assert.False(Has(Held(P2), "Steady"));
-            Rigidbody rb = Held(P1).GetComponent<Rigidbody>();
-            rb.isKinematic = false;
-            rb.angularVelocity = new Vector3(0f, 10f, 0f);
-            Run("wait 0.02");
-            Assert.Equal(5.5f, rb.angularVelocity.y, 1);
+            Run("give P2 Sniper", "give P1 arsenal.railgun", "wait 0.3");
+            Assert.False(Has(Held(P2), "Steady"));
+            Rigidbody arsenal = Held(P1).GetComponent<Rigidbody>(), vanilla = Held(P2).GetComponent<Rigidbody>();
+            Assert.False(arsenal.isKinematic);   // the game holds weapons as free bodies
+            // The same knock on both: a pitch spin in the play plane.
+            arsenal.angularVelocity = vanilla.angularVelocity = new Vector3(6f, 0f, 0f);
+            float a = 0f, v = 0f;
+            for (int i = 0; i < 15; i++)
+            {
+                Run("wait 0.02");
+                if (i >= 3) { a = Mathf.Max(a, arsenal.angularVelocity.magnitude); v = Mathf.Max(v, vanilla.angularVelocity.magnitude); }
+            }
+            Assert.True(v > 1f, "the vanilla weapon still wobbles: " + v);
+            Assert.True(a < v * 0.4f, "arsenal " + a + " vs vanilla " + v);
+            // The wobble settles back onto the aim.
+            Run("wait 1");
+            Assert.True(Vector3.Angle(Held(P1).transform.forward, new Vector3(0f, 0f, 1f)) < 2f);
+            Assert.True(Vector3.Angle(Held(P2).transform.forward, new Vector3(0f, 0f, -1f)) < 2f);
         }
 
         // L6: pickups of rarity 3 or lower glint (the railgun, 3), rarer-weighted ones do not (the marksman, 4).

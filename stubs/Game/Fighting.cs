@@ -112,6 +112,7 @@ public class Fighting : MonoBehaviour
     // One round; after a magazine of shotsBeforeReload rounds the next waits reloadTime.
     private void FireOne()
     {
+        PoseWeapon(true);   // a shot leaves along the aim, whatever the wobble
         weapon.Shoot(null, true, default(Vector3), default(Vector3), ushort.MaxValue);
         bulletsLeft--;
         if (weapon != null && ++fired >= weapon.shotsBeforeReload && bulletsLeft > 0)
@@ -133,9 +134,44 @@ public class Fighting : MonoBehaviour
             {
                 isSwingingAtAll = false;
                 if (pf != null) pf.EndSwing();
+                // The arm brings the weapon back to the aim; the follow-through is left as a little spin.
+                PoseWeapon(true);
+                Rigidbody wr = weapon != null ? weapon.GetComponent<Rigidbody>() : null;
+                if (wr != null && !wr.isKinematic) wr.angularVelocity = Vector3.Cross(Vector3.up, Aim).normalized * FollowThrough;
             }
         }
         if (weapon == null && !Dead) TouchPickups();
+        SteerWeapon();
+    }
+
+    private Quaternion carried = Quaternion.identity;
+
+    /// <summary>The arm turns the weapon with the aim; only the wobble about it is left to the spring.</summary>
+    private void CarryWithAim()
+    {
+        Quaternion now = Quaternion.LookRotation(Aim, Vector3.up);
+        if (Mathf.Abs(Quaternion.Dot(now, carried)) < 0.9999999f)
+            weapon.transform.rotation = Quaternion.Normalize(now * Quaternion.Inverse(carried) * weapon.transform.rotation);
+        carried = now;
+    }
+
+    internal const float HoldStiffness = 900f, HoldDamping = 6f, FollowThrough = 2f;
+
+    /// <summary>The arm turns the held weapon back to the aim: a stiff spring on its spin (the engine turns it),
+    /// lightly damped, so a knock leaves a short wobble. A swing is posed outright.</summary>
+    private void SteerWeapon()
+    {
+        Rigidbody rb = weapon != null ? weapon.GetComponent<Rigidbody>() : null;
+        if (rb == null || rb.isKinematic) return;
+        if (isSwingingAtAll) { rb.angularVelocity = Vector3.zero; return; }
+        CarryWithAim();
+        float dt = Time.fixedDeltaTime;
+        Quaternion err = Quaternion.LookRotation(Aim, Vector3.up) * Quaternion.Inverse(weapon.transform.rotation);
+        float ang; Vector3 axis;
+        err.ToAngleAxis(out ang, out axis);
+        Vector3 w = rb.angularVelocity;
+        if (Mathf.Abs(ang) > 1e-3f) w += axis.normalized * (ang * Mathf.Deg2Rad * HoldStiffness * dt);
+        rb.angularVelocity = w * (1f - HoldDamping * dt);
     }
 
     /// <summary>The swing sweeps from 60° above the aim to 75° below it.</summary>
@@ -170,13 +206,23 @@ public class Fighting : MonoBehaviour
 
     private void LateUpdate() { PoseWeapon(); }
 
-    /// <summary>The held weapon sits at the hand and points along the aim (or the swing).</summary>
-    private void PoseWeapon()
+    /// <summary>The held weapon sits at the hand; it points along the swing, or (snap, or a kinematic body) the aim,
+    /// else SteerWeapon turns it there.</summary>
+    private void PoseWeapon(bool snap = false)
     {
         if (weapon == null) return;
         Vector3 d = SwingDirection();
         Transform w = weapon.transform;
-        w.rotation = Quaternion.LookRotation(d, Vector3.up);
+        Rigidbody rb = weapon.GetComponent<Rigidbody>();
+        bool free = rb != null && !rb.isKinematic;
+        if (free) rb.velocity = Vector3.zero;
+        if (snap || isSwingingAtAll || !free)
+        {
+            w.rotation = Quaternion.LookRotation(d, Vector3.up);
+            if (free && snap) rb.angularVelocity = Vector3.zero;
+            carried = Quaternion.LookRotation(Aim, Vector3.up);
+        }
+        else CarryWithAim();
         Transform grip = weapon.HandPosition;
         Vector3 gripOffset = grip != null ? grip.position - w.position : Vector3.zero;
         w.position = HandPosition - gripOffset;
@@ -223,9 +269,9 @@ public class Fighting : MonoBehaviour
         reloadedAt = 0f;
         counter = w != null ? w.cd : 0f;
         isSwingingAtAll = false; windingUp = false;
-        PoseWeapon();
+        PoseWeapon(true);
         held.SetActive(true);
-        PoseWeapon();
+        PoseWeapon(true);
     }
 
     /// <summary>Lets go of the weapon: thrown along the aim, or just dropped.</summary>

@@ -33,13 +33,26 @@ public class Weapon : MonoBehaviour
 
     internal Transform Muzzle { get { return transform.Find("Muzzle"); } }
 
+    internal const float HeldMass = 1e4f;
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void OnEnable()
     {
         currentCharge = 0f;
         holder = transform.root.GetComponent<Fighting>();
         Rigidbody rb = GetComponent<Rigidbody>();
-        if (rb != null && holder != null) rb.isKinematic = true;
+        // Held: a free body in rotation only, which the arm turns back to the aim (Fighting.SteerWeapon). The hand holds
+        // its place (no gravity, position frozen, re-posed by Fighting.PoseWeapon), and it is heavy against what it
+        // touches, so contacts and joints treat it as the fixed (kinematic) body it was: it is never pushed, and
+        // what it meets is moved exactly as before.
+        if (rb != null && holder != null)
+        {
+            rb.isKinematic = false;
+            rb.useGravity = false;
+            rb.constraints = RigidbodyConstraints.FreezePosition;
+            rb.mass = HeldMass;
+            rb.angularVelocity = Vector3.zero;
+        }
     }
 
     /// <summary>Fires one shot (all its pellets). position/direction override the muzzle and aim when not zero.</summary>
