@@ -75,7 +75,5 @@ namespace BepInEx.Configuration
             entries[def] = entry;
             return entry;
         }
-
-        public IEnumerable<ConfigEntryBase> Entries => entries.Values;
     }
 }

@@ -7,7 +7,6 @@ namespace BepInEx
     {
         public static string BepInExRootPath { get; private set; } = Path.GetFullPath("BepInEx");
         public static string ConfigPath => Path.Combine(BepInExRootPath, "config");
-        public static string PluginPath => Path.Combine(BepInExRootPath, "plugins");
 
         // Host call: points every path at bepInExFolder and makes sure the root and config folders exist.
         public static void SetRoot(string bepInExFolder)

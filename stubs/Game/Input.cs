@@ -24,8 +24,6 @@ public class PlayerAction
 
     public bool WasPressed { get { return IsPressed && !previous; } }
 
-    public bool WasReleased { get { return !IsPressed && previous; } }
-
     internal void Commit() { previous = IsPressed; }
 }
 

@@ -39,16 +39,6 @@ namespace UnityEngine
             Array.Copy(data, 0, m_Data, start, Math.Min(data.Length, m_Data.Length - start));
             return true;
         }
-
-        public bool GetData(float[] data, int offsetSamples)
-        {
-            if (data == null) throw new ArgumentNullException(nameof(data));
-            if (offsetSamples < 0 || offsetSamples >= m_Samples) return false;
-            int start = offsetSamples * m_Channels;
-            int n = Math.Min(data.Length, m_Data.Length - start);
-            Array.Copy(m_Data, start, data, 0, n);
-            return true;
-        }
     }
 
     public class AudioSource : Behaviour
@@ -62,7 +52,6 @@ namespace UnityEngine
 
         public bool loop { get; set; }
         public bool playOnAwake { get; set; } = true;
-        public bool mute { get; set; }
         public float spatialBlend { get; set; }
         public float volume { get => m_Volume; set => m_Volume = Mathf.Clamp01(value); }
 
@@ -143,13 +132,6 @@ namespace UnityEngine
             m_PausedTime = t;
         }
 
-        public void UnPause()
-        {
-            if (m_Playing || m_Clip == null) return;
-            Play();
-        }
-
-        public void PlayOneShot(AudioClip clip) => PlayOneShot(clip, 1f);
         public void PlayOneShot(AudioClip clip, float volumeScale)
         {
             if (clip == null) throw new ArgumentNullException(nameof(clip));

@@ -30,11 +30,8 @@ namespace UnityEngine
         public bool TryGetComponent<T>(out T component) => go.TryGetComponent(out component);
         public T[] GetComponents<T>() => go.GetComponents<T>();
         public void GetComponents<T>(List<T> results) => go.GetComponents(results);
-        public Component[] GetComponents(Type type) => go.GetComponents(type);
         public T GetComponentInChildren<T>() => go.GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => go.GetComponentInChildren<T>(includeInactive);
-        public Component GetComponentInChildren(Type type) => go.GetComponentInChildren(type, false);
-        public Component GetComponentInChildren(Type type, bool includeInactive) => go.GetComponentInChildren(type, includeInactive);
         public T[] GetComponentsInChildren<T>() => go.GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) => go.GetComponentsInChildren<T>(includeInactive);
         public void GetComponentsInChildren<T>(List<T> results) => go.GetComponentsInChildren(false, results);
@@ -45,9 +42,6 @@ namespace UnityEngine
         public Component GetComponentInParent(Type type) => go.GetComponentInParent(type, false);
         public T[] GetComponentsInParent<T>() => go.GetComponentsInParent<T>(false);
         public T[] GetComponentsInParent<T>(bool includeInactive) => go.GetComponentsInParent<T>(includeInactive);
-        public void SendMessage(string methodName) => go.SendMessage(methodName);
-        public void SendMessage(string methodName, object value) => go.SendMessage(methodName, value);
-        public void SendMessage(string methodName, object value, SendMessageOptions options) => go.SendMessage(methodName, value, options);
     }
 
     public class Behaviour : Component
@@ -66,8 +60,6 @@ namespace UnityEngine
         }
 
         internal virtual void OnEnabledChanged(bool value) { }
-
-        public bool isActiveAndEnabled => enabledRaw && !destroyed && go != null && go.activeInHierarchy;
     }
 
     public class MonoBehaviour : Behaviour
@@ -89,10 +81,6 @@ namespace UnityEngine
             }
         }
 
-        public bool useGUILayout { get; set; } = true;
-
-        public static void print(object message) => Console.WriteLine(message);
-
         public Coroutine StartCoroutine(IEnumerator routine)
         {
             if (routine == null) throw new NullReferenceException("routine is null");
@@ -104,24 +92,7 @@ namespace UnityEngine
             return Frames.StartCoroutine(this, routine);
         }
 
-        public Coroutine StartCoroutine(string methodName) => StartCoroutine(methodName, null);
-        public Coroutine StartCoroutine(string methodName, object value)
-        {
-            object r = Messages.CallByName(this, methodName, value);
-            return r is IEnumerator e ? StartCoroutine(e) : null;
-        }
-
-        public void StopCoroutine(Coroutine routine) { if (routine != null) Frames.StopCoroutine(this, routine, null); }
-        public void StopCoroutine(IEnumerator routine) { if (routine != null) Frames.StopCoroutine(this, null, routine); }
-        public void StopCoroutine(string methodName) => Frames.StopCoroutineByName(this, methodName);
-        public void StopAllCoroutines() => Frames.StopAll(this, false);
-
         public void Invoke(string methodName, float time) => Frames.AddInvoke(this, methodName, time, -1f);
-        public void InvokeRepeating(string methodName, float time, float repeatRate) => Frames.AddInvoke(this, methodName, time, repeatRate);
-        public void CancelInvoke() => Frames.CancelInvoke(this, null);
-        public void CancelInvoke(string methodName) => Frames.CancelInvoke(this, methodName);
-        public bool IsInvoking() => Frames.IsInvoking(this, null);
-        public bool IsInvoking(string methodName) => Frames.IsInvoking(this, methodName);
     }
 
     public class Transform : Component, IEnumerable
@@ -177,15 +148,6 @@ namespace UnityEngine
             }
             return 0;
         }
-        public void SetSiblingIndex(int index)
-        {
-            if (parentRaw == null) return;
-            var l = parentRaw.children;
-            l.Remove(this);
-            l.Insert(Math.Max(0, Math.Min(index, l.Count)), this);
-        }
-        public void SetAsFirstSibling() => SetSiblingIndex(0);
-        public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
 
         public IEnumerator GetEnumerator() => children.ToArray().GetEnumerator();
 
@@ -227,11 +189,6 @@ namespace UnityEngine
 
         static float Div(float a, float b) => Mathf.Abs(b) < 1e-12f ? 0f : a / b;
 
-        public void DetachChildren()
-        {
-            foreach (var c in children.ToArray()) c.SetParent(null, true);
-        }
-
         public Transform Find(string n)
         {
             if (n == null) return null;
@@ -246,8 +203,6 @@ namespace UnityEngine
             }
             return cur;
         }
-
-        public Transform FindChild(string n) => Find(n);
 
         public bool IsChildOf(Transform p)
         {
@@ -280,7 +235,6 @@ namespace UnityEngine
 
         public Vector3 lossyScale => parentRaw == null ? ls : Mul(parentRaw.lossyScale, ls);
 
-        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
         public Vector3 localEulerAngles { get => lr.eulerAngles; set => localRotation = Quaternion.Euler(value); }
 
         public Vector3 forward
@@ -299,9 +253,6 @@ namespace UnityEngine
             set => rotation = Quaternion.FromToRotation(Vector3.right, value);
         }
 
-        public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
-        public void SetLocalPositionAndRotation(Vector3 p, Quaternion r) { lp = p; localRotation = r; }
-
         public Vector3 TransformPoint(Vector3 p)
         {
             Vector3 v = LocalToParent(p);
@@ -314,14 +265,9 @@ namespace UnityEngine
             Vector3 v = parentRaw == null ? p : parentRaw.InverseTransformPoint(p);
             return ParentToLocal(v);
         }
-        public Vector3 InverseTransformPoint(float x, float y, float z) => InverseTransformPoint(new Vector3(x, y, z));
 
         public Vector3 TransformDirection(Vector3 d) => rotation * d;
-        public Vector3 TransformDirection(float x, float y, float z) => TransformDirection(new Vector3(x, y, z));
         public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
-        public Vector3 InverseTransformDirection(float x, float y, float z) => InverseTransformDirection(new Vector3(x, y, z));
-        public Vector3 TransformVector(Vector3 v) => TransformPoint(v) - TransformPoint(Vector3.zero);
-        public Vector3 InverseTransformVector(Vector3 v) => InverseTransformPoint(v) - InverseTransformPoint(Vector3.zero);
 
         public Matrix4x4 localToWorldMatrix
         {
@@ -331,50 +277,20 @@ namespace UnityEngine
                 return parentRaw == null ? m : parentRaw.localToWorldMatrix * m;
             }
         }
-        public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
 
-        public void Translate(Vector3 translation) => Translate(translation, Space.Self);
-        public void Translate(Vector3 translation, Space relativeTo)
-        {
-            position += relativeTo == Space.World ? translation : TransformDirection(translation);
-        }
-        public void Translate(float x, float y, float z) => Translate(new Vector3(x, y, z), Space.Self);
-        public void Translate(Vector3 translation, Transform relativeTo) =>
-            position += relativeTo != null ? relativeTo.TransformDirection(translation) : translation;
-
-        public void Rotate(Vector3 eulers) => Rotate(eulers, Space.Self);
         public void Rotate(Vector3 eulers, Space relativeTo)
         {
             Quaternion q = Quaternion.Euler(eulers);
             if (relativeTo == Space.Self) localRotation = lr * q;
             else rotation = q * rotation;
         }
-        public void Rotate(float x, float y, float z) => Rotate(new Vector3(x, y, z), Space.Self);
         public void Rotate(float x, float y, float z, Space relativeTo) => Rotate(new Vector3(x, y, z), relativeTo);
-        public void Rotate(Vector3 axis, float angle) => Rotate(axis, angle, Space.Self);
-        public void Rotate(Vector3 axis, float angle, Space relativeTo)
-        {
-            if (relativeTo == Space.Self) localRotation = lr * Quaternion.AngleAxis(angle, axis);
-            else rotation = Quaternion.AngleAxis(angle, axis) * rotation;
-        }
         public void RotateAround(Vector3 point, Vector3 axis, float angle)
         {
             Quaternion q = Quaternion.AngleAxis(angle, axis);
             position = point + q * (position - point);
             rotation = q * rotation;
         }
-
-        public void LookAt(Transform target) => LookAt(target.position, Vector3.up);
-        public void LookAt(Transform target, Vector3 worldUp) => LookAt(target.position, worldUp);
-        public void LookAt(Vector3 worldPosition) => LookAt(worldPosition, Vector3.up);
-        public void LookAt(Vector3 worldPosition, Vector3 worldUp)
-        {
-            Vector3 d = worldPosition - position;
-            if (d.sqrMagnitude < 1e-12f) return;
-            rotation = Quaternion.LookRotation(d, worldUp);
-        }
-
-        public bool hasChanged { get; set; }
     }
 
     public class UnityException : Exception

@@ -20,14 +20,6 @@ namespace UnityEngine.Events
             m_Calls.Add(call);
         }
 
-        public void RemoveListener(UnityAction call)
-        {
-            if (call == null) return;
-            m_Calls.RemoveAll(c => c == call);
-        }
-
-        public void RemoveAllListeners() => m_Calls.Clear();
-
         // Calls each listener in the order added; a listener added or removed during the call takes effect next time.
         public void Invoke()
         {

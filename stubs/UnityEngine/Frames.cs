@@ -13,13 +13,7 @@ namespace UnityEngine
         public static float unscaledTime { get; internal set; }
         public static float unscaledDeltaTime { get; internal set; }
         public static float realtimeSinceStartup { get; internal set; }
-        public static double realtimeSinceStartupAsDouble => realtimeSinceStartup;
         public static float fixedDeltaTime { get; set; } = Frames.FrameSeconds;
-        public static float fixedUnscaledDeltaTime => Frames.FrameSeconds;
-        public static float fixedTime => time;
-        public static float fixedUnscaledTime => unscaledTime;
-        public static float smoothDeltaTime => deltaTime;
-        public static float maximumDeltaTime { get; set; } = 0.3333333f;
         public static int frameCount { get; internal set; }
         public static float timeSinceLevelLoad => time - levelLoadTime;
         internal static float levelLoadTime;
@@ -154,18 +148,6 @@ namespace UnityEngine
             }
         }
 
-        internal static void StopCoroutine(MonoBehaviour owner, Coroutine handle, IEnumerator routine)
-        {
-            foreach (var c in coroutines)
-                if (!c.done && c.owner == (object)owner && (c.handle == handle || (routine != null && c.root == routine))) c.Finish();
-        }
-
-        internal static void StopCoroutineByName(MonoBehaviour owner, string name)
-        {
-            foreach (var c in coroutines)
-                if (!c.done && c.owner == (object)owner && c.root.GetType().Name.Contains("<" + name + ">")) c.Finish();
-        }
-
         internal static void StopAll(MonoBehaviour owner, bool alsoInvokes)
         {
             foreach (var c in coroutines) if (!c.done && ReferenceEquals(c.owner, owner)) c.Finish();
@@ -177,12 +159,6 @@ namespace UnityEngine
 
         internal static void AddInvoke(MonoBehaviour owner, string method, float time, float repeat) =>
             invokes.Add(new InvokeEntry { owner = owner, method = method, due = Time.time + time, repeat = repeat });
-
-        internal static void CancelInvoke(MonoBehaviour owner, string method) =>
-            invokes.RemoveAll(i => ReferenceEquals(i.owner, owner) && (method == null || i.method == method));
-
-        internal static bool IsInvoking(MonoBehaviour owner, string method) =>
-            invokes.Exists(i => ReferenceEquals(i.owner, owner) && (method == null || i.method == method));
 
         static void RunInvokes()
         {
@@ -276,7 +252,6 @@ namespace UnityEngine
     }
 
     public sealed class WaitForEndOfFrame : YieldInstruction { }
-    public sealed class WaitForFixedUpdate : YieldInstruction { }
 
     public abstract class CustomYieldInstruction : IEnumerator
     {
@@ -302,20 +277,6 @@ namespace UnityEngine
             }
         }
         public override void Reset() { until = -1f; }
-    }
-
-    public sealed class WaitUntil : CustomYieldInstruction
-    {
-        readonly Func<bool> predicate;
-        public WaitUntil(Func<bool> predicate) { this.predicate = predicate; }
-        public override bool keepWaiting => !predicate();
-    }
-
-    public sealed class WaitWhile : CustomYieldInstruction
-    {
-        readonly Func<bool> predicate;
-        public WaitWhile(Func<bool> predicate) { this.predicate = predicate; }
-        public override bool keepWaiting => predicate();
     }
 
     // Message lookup by reflection (private too, declared up the type chain), cached per type.

@@ -41,7 +41,6 @@ namespace UnityEngine
         public GameObject gameObject => this;
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
-        public bool isStatic { get; set; }
         public bool CompareTag(string t) => tag == t;
 
         public bool activeSelf => activeSelfRaw;
@@ -160,25 +159,11 @@ namespace UnityEngine
             foreach (var c in components) if (c is T t && !c.destroyed) results.Add(t);
         }
 
-        public Component[] GetComponents(Type type)
-        {
-            var l = new List<Component>();
-            foreach (var c in components) if (!c.destroyed && type.IsInstanceOfType(c)) l.Add(c);
-            return l.ToArray();
-        }
-
         public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive)
         {
             foreach (var c in Walk(includeInactive)) if (c is T t) return t;
             return default;
-        }
-
-        public Component GetComponentInChildren(Type type) => GetComponentInChildren(type, false);
-        public Component GetComponentInChildren(Type type, bool includeInactive)
-        {
-            foreach (var c in Walk(includeInactive)) if (type.IsInstanceOfType(c)) return c;
-            return null;
         }
 
         public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
@@ -252,14 +237,6 @@ namespace UnityEngine
             foreach (var child in g.tf.children) WalkInto(child.gameObject, includeInactive, result);
         }
 
-        public void SendMessage(string methodName) => SendMessage(methodName, null, SendMessageOptions.RequireReceiver);
-        public void SendMessage(string methodName, object value) => SendMessage(methodName, value, SendMessageOptions.RequireReceiver);
-        public void SendMessage(string methodName, object value, SendMessageOptions options)
-        {
-            foreach (var c in components.ToArray())
-                if (c is MonoBehaviour mb && !mb.destroyed) Messages.CallByName(mb, methodName, value);
-        }
-
         // ---------------- statics ----------------
         public static GameObject Find(string name)
         {
@@ -279,21 +256,6 @@ namespace UnityEngine
             foreach (var g in All)
                 if (!g.destroyed && !g.RootIsAsset && g.activeInHierarchy && g.goName == name) return g;
             return null;
-        }
-
-        public static GameObject FindWithTag(string tag) => FindGameObjectWithTag(tag);
-        public static GameObject FindGameObjectWithTag(string tag)
-        {
-            foreach (var g in All)
-                if (!g.destroyed && !g.RootIsAsset && g.activeInHierarchy && g.tag == tag) return g;
-            return null;
-        }
-        public static GameObject[] FindGameObjectsWithTag(string tag)
-        {
-            var l = new List<GameObject>();
-            foreach (var g in All)
-                if (!g.destroyed && !g.RootIsAsset && g.activeInHierarchy && g.tag == tag) l.Add(g);
-            return l.ToArray();
         }
 
         public static GameObject CreatePrimitive(PrimitiveType type)
@@ -321,6 +283,4 @@ namespace UnityEngine
             Activation.DestroyGameObject(this);
         }
     }
-
-    public enum SendMessageOptions { RequireReceiver = 0, DontRequireReceiver = 1 }
 }

@@ -36,7 +36,6 @@ namespace UnityEngine
             public float constantMin, constantMax;
             public MinMaxCurve(float constant) { mode = ParticleSystemCurveMode.Constant; constantMin = constant; constantMax = constant; }
             public MinMaxCurve(float min, float max) { mode = ParticleSystemCurveMode.TwoConstants; constantMin = min; constantMax = max; }
-            public float constant { get => constantMax; set { constantMax = value; constantMin = value; } }
             public static implicit operator MinMaxCurve(float constant) => new MinMaxCurve(constant);
             // A value for one particle: the constant, or a random pick between the two constants.
             public float Evaluate(float time, float lerpFactor)
@@ -53,7 +52,6 @@ namespace UnityEngine
             public MinMaxGradient(Gradient gradient) { mode = ParticleSystemGradientMode.Gradient; colorMin = Color.white; colorMax = Color.white; gradientMin = gradient; gradientMax = gradient; }
             public MinMaxGradient(Color min, Color max) { mode = ParticleSystemGradientMode.TwoColors; colorMin = min; colorMax = max; gradientMin = null; gradientMax = null; }
             public Color color { get => colorMax; set { colorMax = value; colorMin = value; } }
-            public Gradient gradient { get => gradientMax; set { gradientMax = value; gradientMin = value; } }
             public static implicit operator MinMaxGradient(Color color) => new MinMaxGradient(color);
             public static implicit operator MinMaxGradient(Gradient gradient) => new MinMaxGradient(gradient);
             public Color Evaluate(float time, float lerpFactor)
@@ -65,7 +63,6 @@ namespace UnityEngine
                     default: return colorMax;
                 }
             }
-            public Color Evaluate(float time) => Evaluate(time, 1f);
         }
 
         public struct EmitParams
@@ -226,7 +223,6 @@ namespace UnityEngine
             }
         }
         public bool isEmitting => m_Playing && m_Emitting && (mainState.loop || Now - m_PlayStart < mainState.duration);
-        public bool isStopped => !isPlaying;
 
         // Live particles: those emitted with Emit plus the ones the emission rate has made since Play.
         public int particleCount
@@ -271,7 +267,6 @@ namespace UnityEngine
             if (withChildren) foreach (var c in Children()) c.Play(false);
         }
 
-        public void Stop() => Stop(true, ParticleSystemStopBehavior.StopEmitting);
         public void Stop(bool withChildren) => Stop(withChildren, ParticleSystemStopBehavior.StopEmitting);
         public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior)
         {
@@ -291,7 +286,6 @@ namespace UnityEngine
             if (withChildren) foreach (var c in Children()) c.Stop(false, stopBehavior);
         }
 
-        public void Clear() => Clear(true);
         public void Clear(bool withChildren)
         {
             m_Particles = new Particle[0];
@@ -299,7 +293,6 @@ namespace UnityEngine
             if (withChildren) foreach (var c in Children()) c.Clear(false);
         }
 
-        public void Emit(int count) => AddParticles(count, default(EmitParams), true);
         public void Emit(EmitParams emitParams, int count) => AddParticles(count, emitParams, false);
 
         void AddParticles(int count, EmitParams ep, bool useShape)

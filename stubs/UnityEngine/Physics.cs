@@ -22,7 +22,6 @@ namespace UnityEngine
         public PhysicMaterial(string name) { this.name = name; }
         public float bounciness { get; set; }
         public float dynamicFriction { get; set; } = 0.6f;
-        public float staticFriction { get; set; } = 0.6f;
         public PhysicMaterialCombine bounceCombine { get; set; }
         public PhysicMaterialCombine frictionCombine { get; set; }
     }
@@ -46,9 +45,6 @@ namespace UnityEngine
                 return m_Collider != null ? m_Collider.transform : null;
             }
         }
-        public int triangleIndex => -1;
-        public Vector2 textureCoord => Vector2.zero;
-        public Vector3 barycentricCoordinate => Vector3.zero;
     }
 
     public struct ContactPoint
@@ -58,32 +54,20 @@ namespace UnityEngine
         internal float m_Separation;
         public Vector3 point => m_Point;
         public Vector3 normal => m_Normal;
-        public Collider thisCollider => m_This;
-        public Collider otherCollider => m_Other;
-        public float separation => m_Separation;
     }
 
     public class Collision
     {
         internal Collider m_Collider;
         internal Rigidbody m_Rigidbody;
-        internal Vector3 m_RelativeVelocity, m_Impulse;
+        internal Vector3 m_RelativeVelocity;
         internal ContactPoint[] m_Contacts = new ContactPoint[0];
         public Collider collider => m_Collider;
         public Rigidbody rigidbody => m_Rigidbody;
         public Transform transform => m_Rigidbody != null ? m_Rigidbody.transform : m_Collider?.transform;
         public GameObject gameObject => m_Rigidbody != null ? m_Rigidbody.gameObject : m_Collider?.gameObject;
         public Vector3 relativeVelocity => m_RelativeVelocity;
-        public Vector3 impulse => m_Impulse;
         public ContactPoint[] contacts => m_Contacts;
-        public int contactCount => m_Contacts.Length;
-        public ContactPoint GetContact(int index) => m_Contacts[index];
-        public int GetContacts(ContactPoint[] contacts)
-        {
-            int n = Math.Min(contacts.Length, m_Contacts.Length);
-            Array.Copy(m_Contacts, contacts, n);
-            return n;
-        }
     }
 
     // World-space shape of a collider: a sphere or an oriented box.
@@ -162,8 +146,6 @@ namespace UnityEngine
             }
             set => sharedMaterial = value;
         }
-        public float contactOffset { get; set; } = 0.01f;
-        public bool hasModifiableContacts { get; set; }
 
         public Rigidbody attachedRigidbody
         {
@@ -189,16 +171,6 @@ namespace UnityEngine
         }
 
         public Vector3 ClosestPoint(Vector3 position) => GetShape().ClosestPoint(position);
-        public Vector3 ClosestPointOnBounds(Vector3 position) => bounds.ClosestPoint(position);
-
-        public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
-        {
-            hitInfo = default;
-            Shape s = GetShape();
-            if (!Physics.RayShape(ref s, ray.origin, ray.direction, maxDistance, 0f, out float t, out Vector3 n)) return false;
-            hitInfo.m_Point = ray.origin + ray.direction * t; hitInfo.m_Normal = n; hitInfo.m_Distance = t; hitInfo.m_Collider = this;
-            return true;
-        }
 
         internal override void OnAddedInternal() => Physics.colliders.Add(this);
         internal override void OnRemovedInternal() => Physics.colliders.Remove(this);
@@ -247,18 +219,6 @@ namespace UnityEngine
     }
 
     // Treated as an oriented box of its mesh's bounds (unit box when no mesh).
-    public class MeshCollider : Collider
-    {
-        public Mesh sharedMesh { get; set; }
-        public bool convex { get; set; }
-        internal override Shape GetShape()
-        {
-            Transform t = transform;
-            Vector3 c = Vector3.zero, e = new Vector3(0.5f, 0.5f, 0.5f);
-            if (sharedMesh != null) { Bounds b = sharedMesh.bounds; c = b.center; e = b.extents; }
-            return Shape.Box(t.TransformPoint(c), t.rotation, Abs(Vector3.Scale(e, t.lossyScale)));
-        }
-    }
 
     public class Rigidbody : Component
     {
@@ -279,13 +239,7 @@ namespace UnityEngine
         public RigidbodyInterpolation interpolation { get; set; }
         public CollisionDetectionMode collisionDetectionMode { get; set; }
         public float maxAngularVelocity { get; set; } = 7f;
-        public float maxDepenetrationVelocity { get; set; } = 1e32f;
-        public float sleepThreshold { get; set; } = 0.005f;
-        public int solverIterations { get; set; } = 6;
-        public int solverVelocityIterations { get; set; } = 1;
         public Vector3 centerOfMass { get; set; } = Vector3.zero;
-        public Vector3 inertiaTensor { get; set; } = new Vector3(0.1f, 0.1f, 0.1f);
-        public Quaternion inertiaTensorRotation { get; set; } = Quaternion.identity;
 
         public bool freezeRotation
         {
@@ -297,15 +251,9 @@ namespace UnityEngine
         public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
         public Vector3 worldCenterOfMass => transform.TransformPoint(centerOfMass);
 
-        public void MovePosition(Vector3 p) => transform.position = p;
-        public void MoveRotation(Quaternion r) => transform.rotation = r;
-
         static float StepDt => Frames.FrameSeconds * Time.timeScale;
         float Inertia => mass * 0.1f;
 
-        public void AddForce(Vector3 force) => AddForce(force, ForceMode.Force);
-        public void AddForce(float x, float y, float z) => AddForce(new Vector3(x, y, z), ForceMode.Force);
-        public void AddForce(float x, float y, float z, ForceMode mode) => AddForce(new Vector3(x, y, z), mode);
         public void AddForce(Vector3 force, ForceMode mode)
         {
             if (isKinematic) return;
@@ -318,9 +266,7 @@ namespace UnityEngine
                 case ForceMode.VelocityChange: v += force; break;
             }
         }
-        public void AddRelativeForce(Vector3 force, ForceMode mode = ForceMode.Force) => AddForce(transform.TransformDirection(force), mode);
 
-        public void AddTorque(Vector3 torque) => AddTorque(torque, ForceMode.Force);
         public void AddTorque(Vector3 torque, ForceMode mode)
         {
             if (isKinematic) return;
@@ -333,34 +279,14 @@ namespace UnityEngine
                 case ForceMode.VelocityChange: w += torque; break;
             }
         }
-        public void AddRelativeTorque(Vector3 torque, ForceMode mode = ForceMode.Force) => AddTorque(transform.TransformDirection(torque), mode);
 
-        public void AddForceAtPosition(Vector3 force, Vector3 position) => AddForceAtPosition(force, position, ForceMode.Force);
         public void AddForceAtPosition(Vector3 force, Vector3 position, ForceMode mode)
         {
             AddForce(force, mode);
             AddTorque(Vector3.Cross(position - worldCenterOfMass, force), mode);
         }
 
-        public void AddExplosionForce(float explosionForce, Vector3 explosionPosition, float explosionRadius, float upwardsModifier = 0f, ForceMode mode = ForceMode.Force)
-        {
-            Vector3 d = worldCenterOfMass - explosionPosition;
-            float dist = d.magnitude;
-            if (explosionRadius > 0f && dist > explosionRadius) return;
-            float f = explosionRadius > 0f ? explosionForce * (1f - dist / explosionRadius) : explosionForce;
-            Vector3 dir = dist > 1e-6f ? d / dist : Vector3.up;
-            if (upwardsModifier != 0f) dir = (dir + Vector3.up * upwardsModifier).normalized;
-            AddForce(dir * f, mode);
-        }
-
-        public Vector3 GetPointVelocity(Vector3 worldPoint) => v + Vector3.Cross(w, worldPoint - worldCenterOfMass);
-        public Vector3 GetRelativePointVelocity(Vector3 relativePoint) => GetPointVelocity(transform.TransformPoint(relativePoint));
-
         public void WakeUp() => sleeping = false;
-        public void Sleep() { sleeping = true; v = Vector3.zero; w = Vector3.zero; }
-        public bool IsSleeping() => sleeping;
-        public void ResetCenterOfMass() => centerOfMass = Vector3.zero;
-        public void ResetInertiaTensor() { }
 
         internal bool Simulated => !destroyed && !isKinematic && go != null && go.IsLive;
         internal override void OnAddedInternal() => Physics.bodies.Add(this);
@@ -376,13 +302,8 @@ namespace UnityEngine
         public Vector3 axis { get; set; } = Vector3.right;
         public bool autoConfigureConnectedAnchor { get; set; } = true;
         public float breakForce { get; set; } = float.PositiveInfinity;
-        public float breakTorque { get; set; } = float.PositiveInfinity;
         public bool enableCollision { get; set; }
-        public bool enablePreprocessing { get; set; } = true;
-        public float massScale { get; set; } = 1f;
-        public float connectedMassScale { get; set; } = 1f;
         public Vector3 currentForce { get; internal set; }
-        public Vector3 currentTorque => Vector3.zero;
         internal bool anchorConfigured;
 
         internal override void OnAddedInternal() => Physics.joints.Add(this);
@@ -395,14 +316,10 @@ namespace UnityEngine
         public float damper { get; set; } = 0.2f;
         public float minDistance { get; set; }
         public float maxDistance { get; set; }
-        public float tolerance { get; set; } = 0.025f;
     }
-
-    public class FixedJoint : Joint { }
 
     public static class Physics
     {
-        public const int IgnoreRaycastLayer = 4;
         public const int DefaultRaycastLayers = -5;
         public const int AllLayers = -1;
 
@@ -416,14 +333,7 @@ namespace UnityEngine
 
         public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
         public static bool queriesHitTriggers { get; set; } = true;
-        public static bool queriesHitBackfaces { get; set; }
-        public static bool autoSimulation { get; set; } = true;
-        public static bool autoSyncTransforms { get; set; }
         public static float bounceThreshold { get; set; } = 2f;
-        public static float defaultContactOffset { get; set; } = 0.01f;
-        public static float sleepThreshold { get; set; } = 0.005f;
-        public static int defaultSolverIterations { get; set; } = 6;
-        public static void SyncTransforms() { }
 
         static long PairKey(Collider a, Collider b)
         {
@@ -432,7 +342,6 @@ namespace UnityEngine
             return ((long)x << 32) | (uint)y;
         }
 
-        public static void IgnoreCollision(Collider collider1, Collider collider2) => IgnoreCollision(collider1, collider2, true);
         public static void IgnoreCollision(Collider collider1, Collider collider2, bool ignore)
         {
             if (collider1 == null || collider2 == null) return;
@@ -442,13 +351,6 @@ namespace UnityEngine
         public static bool GetIgnoreCollision(Collider collider1, Collider collider2) =>
             collider1 != null && collider2 != null && ignorePairs.Contains(PairKey(collider1, collider2));
 
-        public static void IgnoreLayerCollision(int layer1, int layer2) => IgnoreLayerCollision(layer1, layer2, true);
-        public static void IgnoreLayerCollision(int layer1, int layer2, bool ignore)
-        {
-            if (layer1 < 0 || layer1 > 31 || layer2 < 0 || layer2 > 31) throw new ArgumentException("layer numbers must be between 0 and 31");
-            ignoreLayers[layer1 * 32 + layer2] = ignore;
-            ignoreLayers[layer2 * 32 + layer1] = ignore;
-        }
         public static bool GetIgnoreLayerCollision(int layer1, int layer2)
         {
             if (layer1 < 0 || layer1 > 31 || layer2 < 0 || layer2 > 31) return false;
@@ -554,40 +456,9 @@ namespace UnityEngine
             => CastFirst(origin, direction, 0f, maxDistance, layerMask, queryTriggerInteraction, out _);
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
             => CastFirst(origin, direction, 0f, maxDistance, layerMask, queryTriggerInteraction, out hitInfo);
-        public static bool Raycast(Ray ray, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => CastFirst(ray.origin, ray.direction, 0f, maxDistance, layerMask, queryTriggerInteraction, out _);
-        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => CastFirst(ray.origin, ray.direction, 0f, maxDistance, layerMask, queryTriggerInteraction, out hitInfo);
 
         public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layermask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
             => CastAll(origin, direction, 0f, maxDistance, layermask, queryTriggerInteraction, false).ToArray();
-        public static RaycastHit[] RaycastAll(Ray ray, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => CastAll(ray.origin, ray.direction, 0f, maxDistance, layerMask, queryTriggerInteraction, false).ToArray();
-        public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Fill(CastAll(origin, direction, 0f, maxDistance, layerMask, queryTriggerInteraction, false), results);
-
-        public static bool Linecast(Vector3 start, Vector3 end, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => CastFirst(start, end - start, 0f, (end - start).magnitude, layerMask, queryTriggerInteraction, out _);
-        public static bool Linecast(Vector3 start, Vector3 end, out RaycastHit hitInfo, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => CastFirst(start, end - start, 0f, (end - start).magnitude, layerMask, queryTriggerInteraction, out hitInfo);
-
-        public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => CastFirst(origin, direction, radius, maxDistance, layerMask, queryTriggerInteraction, out hitInfo);
-        public static bool SphereCast(Ray ray, float radius, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => CastFirst(ray.origin, ray.direction, radius, maxDistance, layerMask, queryTriggerInteraction, out _);
-        public static bool SphereCast(Ray ray, float radius, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => CastFirst(ray.origin, ray.direction, radius, maxDistance, layerMask, queryTriggerInteraction, out hitInfo);
-        public static RaycastHit[] SphereCastAll(Vector3 origin, float radius, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => CastAll(origin, direction, radius, maxDistance, layerMask, queryTriggerInteraction, true).ToArray();
-        public static RaycastHit[] SphereCastAll(Ray ray, float radius, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => CastAll(ray.origin, ray.direction, radius, maxDistance, layerMask, queryTriggerInteraction, true).ToArray();
-
-        static int Fill(List<RaycastHit> hits, RaycastHit[] results)
-        {
-            int n = Math.Min(hits.Count, results.Length);
-            for (int i = 0; i < n; i++) results[i] = hits[i];
-            return n;
-        }
 
         static List<Collider> OverlapShape(Shape probe, int mask, QueryTriggerInteraction q)
         {
@@ -604,19 +475,10 @@ namespace UnityEngine
 
         public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
             => OverlapShape(Shape.Sphere(position, radius), layerMask, queryTriggerInteraction).ToArray();
-        public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            var l = OverlapShape(Shape.Sphere(position, radius), layerMask, queryTriggerInteraction);
-            int n = Math.Min(l.Count, results.Length);
-            for (int i = 0; i < n; i++) results[i] = l[i];
-            return n;
-        }
         public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation = default, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
             => OverlapShape(Shape.Box(center, FixRot(orientation), Collider.Abs(halfExtents)), layerMask, queryTriggerInteraction).ToArray();
         public static bool CheckSphere(Vector3 position, float radius, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
             => OverlapShape(Shape.Sphere(position, radius), layerMask, queryTriggerInteraction).Count > 0;
-        public static bool CheckBox(Vector3 center, Vector3 halfExtents, Quaternion orientation = default, int layermask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => OverlapShape(Shape.Box(center, FixRot(orientation), Collider.Abs(halfExtents)), layermask, queryTriggerInteraction).Count > 0;
 
         static Quaternion FixRot(Quaternion q) => q.x == 0f && q.y == 0f && q.z == 0f && q.w == 0f ? Quaternion.identity : q;
 

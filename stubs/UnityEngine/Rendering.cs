@@ -21,7 +21,6 @@ namespace UnityEngine
         public bool receiveShadows { get; set; } = true;
         public int sortingLayerID { get; set; }
         public int sortingOrder { get; set; }
-        public bool isVisible => m_Enabled && gameObject != null && gameObject.activeInHierarchy;
 
         public Material sharedMaterial
         {
@@ -84,7 +83,6 @@ namespace UnityEngine
                 return new Matrix4x4(new Vector4(x.x, x.y, x.z, 0f), new Vector4(y.x, y.y, y.z, 0f), new Vector4(z.x, z.y, z.z, 0f), new Vector4(o.x, o.y, o.z, 1f));
             }
         }
-        public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
 
         // World-space box: the object's mesh bounds (MeshFilter) carried to the world, else a point at the transform.
         public virtual Bounds bounds
@@ -115,9 +113,6 @@ namespace UnityEngine
     public class SpriteRenderer : Renderer { }
     public class TrailRenderer : Renderer { }
 
-    public enum LineAlignment { View = 0, TransformZ = 1 }
-    public enum LineTextureMode { Stretch = 0, Tile = 1, DistributePerSegment = 2, RepeatPerSegment = 3 }
-
     public class LineRenderer : Renderer
     {
         // Never written in place (see Renderer).
@@ -130,8 +125,6 @@ namespace UnityEngine
         public float widthMultiplier { get; set; } = 1f;
         public int numCapVertices { get; set; }
         public int numCornerVertices { get; set; }
-        public LineAlignment alignment { get; set; }
-        public LineTextureMode textureMode { get; set; }
 
         public int positionCount
         {
@@ -273,8 +266,6 @@ namespace UnityEngine
             return m;
         }
 
-        public int vertexCount => m_Vertices.Length;
-
         // Stand-in addition for GameObject.CreatePrimitive: the built-in shapes at Unity's sizes
         // (cube and sphere 1 across, quad 1x1 in x/y facing -z, plane 10x10 in x/z, capsule and cylinder 1 wide and 2 tall).
         internal static Mesh Primitive(PrimitiveType type)
@@ -386,8 +377,6 @@ namespace UnityEngine
         public Bounds bounds { get => m_Bounds; set => m_Bounds = value; }
 
         public void SetVertices(List<Vector3> inVertices) => vertices = inVertices.ToArray();
-        public void SetNormals(List<Vector3> inNormals) => normals = inNormals.ToArray();
-        public void SetColors(List<Color> inColors) => colors = inColors.ToArray();
         public void SetUVs(int channel, List<Vector2> uvs)
         {
             if (channel != 0) return; // only the first channel is kept
@@ -403,7 +392,6 @@ namespace UnityEngine
             if (submesh >= m_SubMeshes.Count) throw new ArgumentException("Mesh.SetTriangles: submesh index out of bounds (set subMeshCount first).");
             m_SubMeshes[submesh] = CheckIndices((int[])tris.Clone());
         }
-        public int[] GetTriangles(int submesh) => (int[])m_SubMeshes[submesh].Clone();
 
         int[] CheckIndices(int[] idx)
         {
@@ -525,15 +513,8 @@ namespace UnityEngine
             }
         }
 
-        public void SetFloat(string propertyName, float value) => m_Props[propertyName] = value;
-        public float GetFloat(string propertyName) => m_Props.TryGetValue(propertyName, out var v) && v is float f ? f : 0f;
-
         public void SetTexture(string propertyName, Texture value) => m_Props[propertyName] = value;
         public Texture GetTexture(string propertyName) => m_Props.TryGetValue(propertyName, out var v) ? v as Texture : null;
-
-        public void EnableKeyword(string keyword) => m_Keywords.Add(keyword);
-        public void DisableKeyword(string keyword) => m_Keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => m_Keywords.Contains(keyword);
     }
 
     public enum TextureFormat { Alpha8 = 1, ARGB32 = 5, RGB24 = 3, RGBA32 = 4, RGBAHalf = 17, RGBAFloat = 20 }
@@ -566,7 +547,6 @@ namespace UnityEngine
         }
 
         public TextureFormat format => m_Format;
-        public int mipmapCount => m_Mips ? 1 + (int)Math.Floor(Math.Log(Math.Max(m_Width, m_Height), 2)) : 1;
 
         bool EightBit => m_Format == TextureFormat.RGBA32 || m_Format == TextureFormat.ARGB32 || m_Format == TextureFormat.RGB24 || m_Format == TextureFormat.Alpha8;
 
@@ -636,16 +616,8 @@ namespace UnityEngine
         }
 
         // Upload to the GPU: nothing to do here.
-        public void Apply() { }
         public void Apply(bool updateMipmaps) { }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
-
-        public bool Reinitialize(int width, int height)
-        {
-            if (width <= 0 || height <= 0) return false;
-            m_Width = width; m_Height = height; m_Pixels = new Color[width * height];
-            return true;
-        }
 
         // PNG/JPG (and the other formats stb_image reads) into RGBA32; flipped so row 0 is the bottom.
         internal bool Decode(byte[] data)
@@ -673,7 +645,6 @@ namespace UnityEngine
     public static class ImageConversion
     {
         public static bool LoadImage(this Texture2D tex, byte[] data) => tex.Decode(data);
-        public static bool LoadImage(this Texture2D tex, byte[] data, bool markNonReadable) => tex.Decode(data);
     }
 
     public static class Graphics
@@ -789,15 +760,6 @@ namespace UnityEngine
         public int length => m_Keys.Count;
         public Keyframe this[int index] => m_Keys[index];
 
-        public int AddKey(float time, float value) => AddKey(new Keyframe(time, value));
-        public int AddKey(Keyframe key)
-        {
-            foreach (var k in m_Keys) if (k.time == key.time) return -1;
-            m_Keys.Add(key);
-            Sort();
-            return m_Keys.IndexOf(key);
-        }
-
         // Hermite between keys; clamped to the end values outside them.
         public float Evaluate(float time)
         {
@@ -817,18 +779,11 @@ namespace UnityEngine
             return h00 * a.value + h10 * dt * a.outTangent + h01 * b.value + h11 * dt * b.inTangent;
         }
 
-        public static AnimationCurve Constant(float timeStart, float timeEnd, float value)
-            => new AnimationCurve(new Keyframe(timeStart, value), new Keyframe(timeEnd, value));
         public static AnimationCurve Linear(float timeStart, float valueStart, float timeEnd, float valueEnd)
         {
             if (timeStart == timeEnd) return new AnimationCurve(new Keyframe(timeStart, valueStart));
             float s = (valueEnd - valueStart) / (timeEnd - timeStart);
             return new AnimationCurve(new Keyframe(timeStart, valueStart, 0f, s), new Keyframe(timeEnd, valueEnd, s, 0f));
-        }
-        public static AnimationCurve EaseInOut(float timeStart, float valueStart, float timeEnd, float valueEnd)
-        {
-            if (timeStart == timeEnd) return new AnimationCurve(new Keyframe(timeStart, valueStart));
-            return new AnimationCurve(new Keyframe(timeStart, valueStart), new Keyframe(timeEnd, valueEnd));
         }
     }
 }

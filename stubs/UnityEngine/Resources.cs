@@ -22,8 +22,6 @@ namespace UnityEngine
             return l.ToArray();
         }
 
-        public static Object[] FindObjectsOfTypeAll(Type type) => new List<Object>(All(type)).ToArray();
-
         static IEnumerable<Object> All(Type type)
         {
             bool sceneType = type == typeof(GameObject) || typeof(Component).IsAssignableFrom(type);
@@ -41,9 +39,7 @@ namespace UnityEngine
         }
 
         public static T Load<T>(string path) where T : Object => null;
-        public static Object Load(string path) => null;
         public static Object Load(string path, Type type) => null;
         public static T[] LoadAll<T>(string path) where T : Object => new T[0];
-        public static void UnloadAsset(Object assetToUnload) { }
     }
 }

@@ -16,10 +16,7 @@ namespace UnityEngine.SceneManagement
         public int handle => handleRaw;
         public string name => nameRaw;
         public string path => nameRaw == null ? null : "Assets/Scenes/" + nameRaw + ".unity";
-        public int buildIndex => buildIndexRaw;
-        public bool isLoaded => handleRaw != 0;
         public bool IsValid() => handleRaw != 0;
-        public int rootCount => GetRootGameObjects().Length;
 
         public GameObject[] GetRootGameObjects()
         {
@@ -46,15 +43,10 @@ namespace UnityEngine.SceneManagement
         public static event UnityAction<Scene> sceneUnloaded;
         public static event UnityAction<Scene, Scene> activeSceneChanged;
 
-        public static int sceneCount => 1;
-        public static int sceneCountInBuildSettings => 1;
-
         public static Scene GetActiveScene() => active;
-        public static Scene GetSceneAt(int index) => active;
 
         // Host-facing: destroys every scene root not marked DontDestroyOnLoad, then raises sceneLoaded(scene, Single).
         public static void LoadScene(string sceneName) => LoadScene(sceneName, LoadSceneMode.Single);
-        public static void LoadScene(int sceneBuildIndex) => LoadScene("Scene" + sceneBuildIndex, LoadSceneMode.Single, sceneBuildIndex);
         public static void LoadScene(string sceneName, LoadSceneMode mode) => LoadScene(sceneName, mode, 0);
 
         static void LoadScene(string sceneName, LoadSceneMode mode, int buildIndex)

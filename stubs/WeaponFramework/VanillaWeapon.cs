@@ -70,14 +70,5 @@ namespace WeaponFramework
             if (sp > 0 && int.TryParse(name.Substring(0, sp), out _)) name = name.Substring(sp + 1);
             return name.Replace(" ", "");
         }
-
-        /// <summary>The index at the start of a held weapon's name, or -1.</summary>
-        internal static int IndexFromName(string name)
-        {
-            if (string.IsNullOrEmpty(name)) return -1;
-            int sp = name.IndexOf(' ');
-            string head = sp > 0 ? name.Substring(0, sp) : name;
-            return int.TryParse(head, out int i) ? i : -1;
-        }
     }
 }

@@ -30,8 +30,6 @@ namespace WeaponFramework
         protected int previewIndex = -1;
         protected bool open;
 
-        internal bool IsOpen { get { return open; } }
-
         /// <summary>Lists the categories: vanilla weapons first, then the registry's by order; empty ones left out
         /// unless added by a plug-in.</summary>
         protected void BuildCategories()

@@ -64,7 +64,6 @@ namespace WeaponFramework
         public GameObject PickupPrefab { get; internal set; }
         public GameObject HeldPrefab { get; internal set; }
         public WeaponDefinition Definition { get; private set; }
-        public string DisplayName { get { return Definition.DisplayName; } }
         public string Category { get { return Definition.Category; } }
     }
 
@@ -179,9 +178,6 @@ namespace WeaponFramework
             if (string.IsNullOrEmpty(id)) return null;
             return categories.Find(x => x.Id == id);
         }
-
-        /// <summary>Every entry, built or not, in Add order.</summary>
-        internal static List<WeaponInfo> Entries { get { return infos; } }
 
         /// <summary>Builds every definition added so far into a game weapon, then fires Ready (once).</summary>
         internal static void BuildAllAndFireReady()
