@@ -242,8 +242,7 @@ namespace Arsenal
         {
             Portal[] pair;
             if (owner == null || !pairs.TryGetValue(owner, out pair)) return null;
-            Portal p = pair[orange ? 1 : 0];
-            return p != null ? p : null;
+            return pair[orange ? 1 : 0];
         }
 
         public static bool TryFit(RaycastHit hit, out Vector3 centre, out Vector3 n, out Vector3 t, out float half, List<Collider> surfaces)
