@@ -28,7 +28,7 @@ namespace Arsenal.Tests
         [Fact]
         public void SpringPadFlingsWhoStepsOnIt()
         {
-            Run("give P1 arsenal.springpad", "attack P1", "move P2 -1 0.9");
+            Run("give P1 arsenal.springpad", "attack P1", "move P2 -1 1");
             Assert.True(Centre(P2).y > 6f, "P2 at " + Centre(P2));
         }
 

@@ -30,10 +30,10 @@ namespace Arsenal.Tests
         private int Heard(string sound, float seconds)
         {
             var seen = new HashSet<AudioSource>();
-            for (float t = 0f; t <= seconds; t += 0.02f)
+            for (float t = 0f; t <= seconds; t += UnityEngine.Frames.FrameSeconds)
             {
                 seen.UnionWith(All<AudioSource>().Where(a => a.clip != null && a.clip.name == "arsenal " + sound));
-                Run("wait 0.02");
+                UnityEngine.Frames.Step();
             }
             return seen.Count;
         }

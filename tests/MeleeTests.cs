@@ -79,13 +79,12 @@ namespace Arsenal.Tests
             Assert.Equal(100f, Health(P2));
         }
 
-        // arsenal.chainsaw: held, it cuts 6 at a time every 0.08 s.
+        // arsenal.chainsaw: held, it cuts 6 at a time about every 0.08 s (five 1/60 s ticks): six cuts in half a second.
         [Fact]
         public void ChainsawCutsWhileHeld()
         {
             Run("give P1 arsenal.chainsaw", "move P1 1 0.8", "attack P1 hold 0.5");
-            float lost = 100f - Health(P2);
-            Assert.True(lost >= 30f && lost % 6f == 0f, "lost " + lost);
+            Assert.Equal(36f, 100f - Health(P2), 3);
         }
 
         // arsenal.chainsaw rules: six seconds of revving empty it and it is dropped.

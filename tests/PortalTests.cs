@@ -144,7 +144,7 @@ namespace Arsenal.Tests
             Assert.True(PortalApi.PassedPortal(crate.gameObject));
             Assert.True(before.y < -7f, "fell at " + before);
             Near(before.y, crate.velocity.z, 0.05f);
-            Near(-9.81f * 0.02f, crate.velocity.y, 0.05f);
+            Near(-9.81f * Time.fixedDeltaTime, crate.velocity.y, 0.05f);
             Near(At(orange).z, crate.position.z, 0.6f);
             Near(At(orange).y, crate.position.y, 1.45f);
 
@@ -165,6 +165,13 @@ namespace Arsenal.Tests
             Run("give P1 arsenal.harpoon", "aim P1 -1 1", "attack P1", "wait 0.5");
             Assert.Equal(100f - 25f - 28f, Health(P2));
             Assert.True(PortalApi.PassedIds.Count >= 2);
+
+            // A Sniper round (120 a second) fired up into a mouth under the ledge from z -4.2, where a step longer than
+            // the patch's one-tick look-ahead carried it past the crossing into the ledge.
+            Run("level", "give P1 arsenal.portalgun", "aim P1 0.55 -1", "attack P1", "aim P1 0.3 1", "block P1", "wait 0.4");
+            int passed = PortalApi.PassedIds.Count;
+            Run("give P1 Sniper", "move P1 -1 0.2", "wait 0.5", "aim P1 3.28 -4.37", "attack P1", "wait 0.5");
+            Assert.Equal(passed + 1, PortalApi.PassedIds.Count);
             NoExceptions();
         }
 

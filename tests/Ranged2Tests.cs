@@ -139,7 +139,8 @@ namespace Arsenal.Tests
             Status.Burn(P2, null, 4f, 10f);
             Run("give P1 arsenal.watercannon", "aim P1 0 1", "wait 0.3");
             Assert.True(Status.IsBurning(P2));
-            Run("attack P1 hold 0.6");
+            // A drop every third 1/60 s tick (the 0.035 s rate rounded up): 20 drops in a second of spray.
+            Run("attack P1 hold 1");
             Assert.False(Status.IsBurning(P2));
             Assert.True(Z(P2) > 4f, "P2 at " + Z(P2));
         }
@@ -272,7 +273,7 @@ namespace Arsenal.Tests
             Run("wait 2");
             P1.PlayerActions.Attack.IsPressed = false;
             float rate = (100 - Ammo(P1)) / (2.5f - 0.55f);
-            Assert.InRange(rate, 11f, 16f);
+            Assert.InRange(rate, 14.5f, 15.5f);   // a shot every fourth 1/60 s tick (the 0.065 s rate rounded up)
         }
 
         // magnetgun: the 4 s battery drains while pulling; block costs 0.6 of it; empty, the gun is dropped.

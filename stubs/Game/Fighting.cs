@@ -127,9 +127,15 @@ public class Fighting : MonoBehaviour
     {
         if (isSwingingAtAll)
         {
-            swingTime += Time.fixedDeltaTime;
             PunchForce pf = weapon != null ? weapon.GetComponent<PunchForce>() : null;
-            if (pf != null) pf.SwingStep(Ctrl, HandPosition, SwingDirection(), swingTime / SwingDuration);
+            // The blade sweeps every angle between two ticks: a fast swing is checked every 10 degrees or less.
+            float start = swingTime, speed = Mathf.Max(0.2f, weapon != null ? weapon.swingForceMultiplier : 1f);
+            int steps = Mathf.Max(1, Mathf.CeilToInt(135f * speed * Time.fixedDeltaTime / SwingDuration / 10f));
+            for (int i = 1; i <= steps; i++)
+            {
+                swingTime = start + Time.fixedDeltaTime * i / steps;
+                if (pf != null) pf.SwingStep(Ctrl, HandPosition, SwingDirection(), swingTime / SwingDuration);
+            }
             if (swingTime >= SwingDuration || weapon == null)
             {
                 isSwingingAtAll = false;

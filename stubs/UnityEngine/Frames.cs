@@ -31,10 +31,10 @@ namespace UnityEngine
         }
     }
 
-    // Host-facing frame loop. One frame = one fixed step of 0.02 s (scaled by Time.timeScale).
+    // Host-facing frame loop. One frame = one fixed step of 1/60 s (scaled by Time.timeScale), the game's tick.
     public static class Frames
     {
-        public const float FrameSeconds = 0.02f;
+        public const float FrameSeconds = 1f / 60f;
 
         static readonly List<MonoBehaviour> behaviours = new List<MonoBehaviour>();
         static int deadBehaviours;
