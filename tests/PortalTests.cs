@@ -170,7 +170,7 @@ namespace Arsenal.Tests
             // the patch's one-tick look-ahead carried it past the crossing into the ledge.
             Run("level", "give P1 arsenal.portalgun", "aim P1 0.55 -1", "attack P1", "aim P1 0.3 1", "block P1", "wait 0.4");
             int passed = PortalApi.PassedIds.Count;
-            Run("give P1 Sniper", "move P1 -1 0.2", "wait 0.5", "aim P1 3.28 -4.37", "attack P1", "wait 0.5");
+            Run("give P1 Sniper", "move P1 -1 0.2", "wait 0.5", "aim P1 3.37 -4.37", "attack P1", "wait 0.5");
             Assert.Equal(passed + 1, PortalApi.PassedIds.Count);
             NoExceptions();
         }
@@ -182,7 +182,7 @@ namespace Arsenal.Tests
             UnityEngine.Object.Destroy(All<Rigidbody>().Single(r => r.name == "Crate").gameObject);
             Run("give P1 arsenal.portalgun", "aim P1 -1 1", "attack P1", "aim P1 0.14 1", "block P1", "wait 0.3");
             Run("move P2 1 2.2", "wait 0.5");
-            Near(1.45f, Centre(P2).y, 0.05f);
+            Near(1.36f, Centre(P2).y, 0.05f);
             CharacterInformation info = P2.GetComponent<CharacterInformation>();
             Run("jump P2", "wait 0.44");
             Assert.True(info.sinceGrounded > 0.1f);

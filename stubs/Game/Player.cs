@@ -152,7 +152,7 @@ public class Controller : MonoBehaviour
     private CharacterInformation info;
     private Fighting fighting;
 
-    internal const float StandHeight = 1.45f;   // torso centre above the ground
+    internal const float StandHeight = 1.36f;   // torso centre above the ground (the feet 0.01 over it)
     internal const float MoveSpeed = 6f;
 
     internal bool IsDeadNow { get { if (info == null) info = GetComponent<CharacterInformation>(); return info != null && info.isDead; } }
@@ -379,9 +379,9 @@ public class ControllerHandler : MonoBehaviour
             {
                 case "Torso": off = Vector3.zero; mass = 3f;
                     g.AddComponent<BoxCollider>().size = new Vector3(0.3f, 0.5f, 0.35f); break;
-                case "Hip": off = new Vector3(0f, -0.4f, 0f); mass = 2f;
+                case "Hip": off = new Vector3(0f, -0.35f, 0f); mass = 2f;
                     g.AddComponent<BoxCollider>().size = new Vector3(0.3f, 0.2f, 0.35f); break;
-                case "Head": off = new Vector3(0f, 0.5f, 0f); mass = 1f;
+                case "Head": off = new Vector3(0f, 0.45f, 0f); mass = 1f;
                     g.AddComponent<SphereCollider>().radius = 0.2f; break;
                 case "ArmLeft": off = new Vector3(0f, -0.05f, -0.3f); mass = 0.5f;
                     g.AddComponent<BoxCollider>().size = new Vector3(0.12f, 0.45f, 0.12f); break;
@@ -389,9 +389,9 @@ public class ControllerHandler : MonoBehaviour
                     g.AddComponent<BoxCollider>().size = new Vector3(0.12f, 0.12f, 0.2f); break;
                 case "HandRight": off = new Vector3(0f, 0.05f, 0.55f); mass = 0.3f;
                     g.AddComponent<BoxCollider>().size = new Vector3(0.12f, 0.12f, 0.12f); break;
-                case "LegLeft": off = new Vector3(0f, -0.99f, -0.1f); mass = 1f;
+                case "LegLeft": off = new Vector3(0f, -0.9f, -0.1f); mass = 1f;
                     g.AddComponent<BoxCollider>().size = new Vector3(0.15f, 0.9f, 0.12f); break;
-                default: off = new Vector3(0f, -0.99f, 0.1f); mass = 1f;
+                default: off = new Vector3(0f, -0.9f, 0.1f); mass = 1f;
                     g.AddComponent<BoxCollider>().size = new Vector3(0.15f, 0.9f, 0.12f); break;
             }
             Vector3 o = off; o.z *= f;
