@@ -12,14 +12,14 @@ namespace Arsenal.Tests
         // The live placed gadgets of one type (Sentry, Spring, Trap, Nest).
         private static Deployable[] Placed(string type) => All<Deployable>().Where(d => d.GetType().Name == type).ToArray();
 
-        // arsenal.turret: the sentry fires rifle shots (35) at P2, then goes after 7 s.
+        // arsenal.turret: the sentry fires rifle shots (14) at P2, then goes after 7 s.
         [Fact]
         public void TurretShootsTheEnemyForSevenSeconds()
         {
             Run("give P1 arsenal.turret", "attack P1", "wait 1.2");
             Assert.Single(Placed("Sentry"));
             float lost = 100f - Health(P2);
-            Assert.True(lost > 0f && lost % 35f == 0f, "lost " + lost);
+            Assert.True(lost > 0f && lost % 14f == 0f, "lost " + lost);
             Run("wait 6");
             Assert.Empty(Placed("Sentry"));
         }

@@ -180,20 +180,22 @@ namespace Arsenal.Tests
             Assert.True(Pickup("Pistol").transform.position.y < 1.05f);
         }
 
-        // L4: PickupPhysics strips a bouncy material from an Arsenal pickup, not from a vanilla one.
+        // L4: PickupPhysics strips the game's bouncy material from an Arsenal pickup: dropped, it lands without the
+        // bounce that a vanilla one has.
         [Fact]
-        public void ArsenalPickupsLoseBouncyMaterials()
+        public void ArsenalPickupsLandWithoutBouncing()
         {
-            var bouncy = new PhysicMaterial { bounciness = 0.8f };
-            var prefabs = new[] { WeaponFramework.WeaponRegistry.Get("arsenal.handcannon").PickupPrefab, Weapons.Pickups[9] };
-            try
+            Run("pickup arsenal.handcannon 2 -1", "pickup Revolver 2 1");
+            Rigidbody arsenal = Pickup("arsenal.handcannon").GetComponent<Rigidbody>(), vanilla = Pickup("Revolver").GetComponent<Rigidbody>();
+            float arsenalUp = 0f, vanillaUp = 0f;
+            for (int i = 0; i < 60; i++)
             {
-                foreach (GameObject p in prefabs) p.GetComponent<Collider>().sharedMaterial = bouncy;
-                Run("pickup arsenal.handcannon 1 -1", "pickup Revolver 1 1");
-                Assert.Null(Pickup("arsenal.handcannon").GetComponent<Collider>().sharedMaterial);
-                Assert.Same(bouncy, Pickup("Revolver").GetComponent<Collider>().sharedMaterial);
+                UnityEngine.Frames.Step();
+                arsenalUp = Mathf.Max(arsenalUp, arsenal.velocity.y);
+                vanillaUp = Mathf.Max(vanillaUp, vanilla.velocity.y);
             }
-            finally { foreach (GameObject p in prefabs) p.GetComponent<Collider>().sharedMaterial = null; }
+            Assert.True(vanillaUp > 1f, "the vanilla pickup bounced up at " + vanillaUp);
+            Assert.True(arsenalUp < 0.1f, "the Arsenal pickup bounced up at " + arsenalUp);
         }
 
         // L5: a held Arsenal weapon gets Steady, a vanilla one not; the hand holds weapons as free bodies sprung to

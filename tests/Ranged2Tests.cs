@@ -28,7 +28,8 @@ namespace Arsenal.Tests
             Assert.Equal(100f - 10f - 8 * 9f, Health(P2), 3);
         }
 
-        // nailgun: held trigger fires nails of 10 each; every nail spent hit P2 and stays stuck in it.
+        // nailgun: held trigger fires nails of 10 each; every nail spent hit P2 and stays stuck in it. Once the 40
+        // nails are spent, it is thrown as an empty gun is.
         [Fact]
         public void NailGunFiresStickingNails()
         {
@@ -39,6 +40,9 @@ namespace Arsenal.Tests
             List<Projectile> stuck = Shots("NailShot");
             Assert.Equal(nails, stuck.Count);
             Assert.All(stuck, n => Assert.True(n.Stuck && (n.transform.position - Centre(P2)).magnitude < 1.5f));
+            Run("attack P1 hold 4");
+            Assert.Null(Held(P1));
+            Assert.Contains(All<WeaponPickUp>(), p => p.id == WeaponRegistry.Get("arsenal.nailgun").Index);
         }
 
         // clustergrenade: the grenade splits into five bomblets, and each goes off as a game explosion of the thrower.

@@ -199,7 +199,7 @@ namespace Arsenal.Tests
             Assert.Empty(All<Projectile>());
         }
 
-        // arsenal.boomerang: when the thrower dies while it is out, it falls as a boomerang pickup.
+        // arsenal.boomerang: when the thrower dies while it is out, it falls as the one boomerang pickup.
         [Fact]
         public void BoomerangFallsAsPickupWhenLost()
         {
@@ -207,7 +207,7 @@ namespace Arsenal.Tests
             P1.GetComponent<HealthHandler>().TakeDamage(200f, P2, Vector3.back);
             Run("wait 0.2");
             int index = WeaponRegistry.Get("arsenal.boomerang").Index;
-            Assert.Contains(All<WeaponPickUp>(), p => p.id == index && p.transform.position.z > -2f);
+            Assert.True(All<WeaponPickUp>().Single(p => p.id == index).transform.position.z > -2f);
             Assert.Empty(All<Projectile>());
         }
 

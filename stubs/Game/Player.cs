@@ -124,11 +124,10 @@ public class HealthHandler : MonoBehaviour
         }
     }
 
+    /// <summary>The player goes limp; the dead keep their weapon in hand.</summary>
     private void Die()
     {
         if (info != null) { info.isDead = true; info.sinceFallen = 0f; }
-        Fighting f = GetComponent<Fighting>();
-        if (f != null && f.weapon != null) f.DropWeapon();
     }
 
     private void Update()

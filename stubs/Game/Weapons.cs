@@ -11,6 +11,8 @@ public class Weapons : MonoBehaviour
 
     private static bool built;
     internal static Material weaponMaterial;
+    // The pickups' physic material: a dropped weapon bounces off the floor.
+    private static readonly PhysicMaterial bouncy = new PhysicMaterial("Bouncy") { bounciness = 0.6f, bounceCombine = PhysicMaterialCombine.Maximum };
 
     private enum Kind { Gun, Melee, Thrown }
 
@@ -31,7 +33,7 @@ public class Weapons : MonoBehaviour
         Gun(0, "Pistol", 0.25f, 12, 25f, 1, 1f, 60f, 3f);
         Melee(1, "Sword", 0.4f, 1.75f, 1.2f, 1.2f);
         Gun(2, "Shotgun", 0.7f, 5, 12f, 5, 9f, 55f, 3f);
-        Gun(3, "Rifle", 0.45f, 10, 35f, 1, 0.5f, 70f, 4f);
+        Gun(3, "Rifle", 0.45f, 10, 14f, 1, 0.5f, 70f, 4f);
         Gun(4, "Uzi", 0.08f, 30, 12f, 1, 4f, 60f, 2f);
         GameObject sniper = Gun(5, "Sniper", 1.2f, 4, 80f, 1, 0f, 120f, 8f);
         Child(sniper, "LaserSight", new Vector3(0f, 0.05f, 0.9f));
@@ -152,6 +154,7 @@ public class Weapons : MonoBehaviour
         prb.mass = 1f;
         BoxCollider pbc = p.AddComponent<BoxCollider>();
         pbc.size = new Vector3(0.2f, 0.25f, Mathf.Max(0.3f, length));
+        pbc.sharedMaterial = bouncy;
         p.AddComponent<WeaponPickUp>().id = index;
         Child(p, name, Vector3.zero);
         Pickups[index] = p;

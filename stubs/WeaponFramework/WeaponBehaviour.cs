@@ -433,8 +433,13 @@ namespace WeaponFramework
             WeaponDefinition d = b.Definition;
             // A charge weapon attacks once, on release (the driver calls Attack then).
             if (d != null && d.ChargeTime > 0f && !WeaponBehaviour.Releasing) return false;
-            // An empty gun: the game's own handling (it is thrown).
-            if (w.projectile != null && WeaponBehaviour.BulletsLeft(__instance) <= 0) return true;
+            // An empty gun, or an empty weapon of another base that counts its attacks: the game's handling of an
+            // empty gun (it is thrown).
+            if ((w.projectile != null || w.shotsBeforeReload > 0) && WeaponBehaviour.BulletsLeft(__instance) <= 0)
+            {
+                if (w.projectile == null) __instance.ThrowWeapon(false);
+                return w.projectile != null;
+            }
 
             float counterBefore = __instance.counter;
             bool handled = false;
