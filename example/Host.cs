@@ -19,7 +19,10 @@ namespace Example
     {
         private static Host instance;
 
-        public Controller P1, P2;
+        public Controller P1, P2, P3, P4;
+
+        // The level's players, P1 first; those not in the level are null.
+        private Controller[] Players => new[] { P1, P2, P3, P4 };
 
         // Every plug-in log line since the last Log.Clear().
         public List<string> Log = new List<string>();
@@ -67,11 +70,13 @@ namespace Example
             return lines;
         }
 
-        // A fresh level: the old scene is unloaded, then a camera, a floor, a wall, a ledge, a crate and two players.
-        public void NewLevel()
+        // A fresh level: the old scene is unloaded, then a camera, a floor, a wall, a ledge, a breakable, a crate and
+        // 2 to 4 players.
+        public void NewLevel(int players = 2)
         {
+            if (players < 2 || players > 4) throw new HostError("a level holds 2 to 4 players");
             SceneManager.LoadScene("Level");
-            P1 = P2 = null;
+            P1 = P2 = P3 = P4 = null;
 
             GameObject camGo = new GameObject("Main Camera");
             camGo.tag = "MainCamera";
@@ -87,6 +92,8 @@ namespace Example
             Block("Wall", new Vector3(0f, 7f, 12.5f), new Vector3(2f, 14f, 1f));
             // A ledge up and to the left, out of the players' line: more surfaces for portals (PORTAL STORM wants 8 spots).
             Block("Ledge", new Vector3(0f, 5f, -9f), new Vector3(2f, 0.5f, 4f));
+            // The game's breakable scenery, on the floor past the ledge: off the line between P1 and P2.
+            Block("Breakable", new Vector3(0f, 1f, -12f), new Vector3(1f, 2f, 1f)).AddComponent<DestructibleObject>();
 
             GameObject cratePrefab = GameCrate();
             if (cratePrefab != null)
@@ -100,8 +107,11 @@ namespace Example
             if (handler == null) handler = new GameObject("ControllerHandler").AddComponent<ControllerHandler>();
             P1 = handler.SpawnPlayer(0, new Vector3(0f, 0f, -3f), true);
             P2 = handler.SpawnPlayer(1, new Vector3(0f, 0f, 3f), false);
-            foreach (Controller c in new[] { P1, P2 })
-                if (c.PlayerActions == null) c.PlayerActions = new PlayerActions();
+            // P3 behind P2, before the crate; P4 left of P1, before the breakable.
+            if (players > 2) P3 = handler.SpawnPlayer(2, new Vector3(0f, 0f, 6f), false);
+            if (players > 3) P4 = handler.SpawnPlayer(3, new Vector3(0f, 0f, -6.5f), true);
+            foreach (Controller c in Players)
+                if (c != null && c.PlayerActions == null) c.PlayerActions = new PlayerActions();
             GameManager.inFight = true;
             GameManager.stillInMenu = false;
             Frames.Step();
@@ -157,7 +167,7 @@ namespace Example
                         throw new HostError("round start [modifierId] or round end");
                     case "preview": Need(a, 2); return Preview(Weapon(a[1]));
                     case "unload": return Unload();
-                    case "level": NewLevel(); return "level built";
+                    case "level": NewLevel(a.Length > 1 ? (int)Num(a[1]) : 2); return "level built";
                     case "state": return State();
                     default: throw new HostError("unknown command " + a[0]);
                 }
@@ -180,18 +190,22 @@ namespace Example
             return f;
         }
 
-        // "attack P1 hold 1.5" -> 1.5; "attack P1" -> 0 (one frame).
+        // "attack P1 hold 1.5" -> 1.5; "attack P1" -> 0 (one frame); "attack P1 down" -> Down, "attack P1 up" -> Up.
+        private const float Down = -1f, Up = -2f;
         private static float Hold(string[] a)
         {
             if (a.Length == 2) return 0f;
+            if (a.Length == 3 && a[2] == "down") return Down;
+            if (a.Length == 3 && a[2] == "up") return Up;
             if (a.Length == 4 && a[2] == "hold") return Num(a[3]);
-            throw new HostError(a[0] + " P1 or " + a[0] + " P1 hold <seconds>");
+            throw new HostError(a[0] + " P1, " + a[0] + " P1 hold <seconds>, " + a[0] + " P1 down or " + a[0] + " P1 up");
         }
 
         public Controller Player(string name)
         {
-            Controller c = name.ToUpperInvariant() == "P1" ? P1 : name.ToUpperInvariant() == "P2" ? P2 : null;
-            if (name.ToUpperInvariant() != "P1" && name.ToUpperInvariant() != "P2") throw new HostError("unknown player " + name);
+            int n = Array.IndexOf(new[] { "P1", "P2", "P3", "P4" }, name.ToUpperInvariant());
+            if (n < 0) throw new HostError("unknown player " + name);
+            Controller c = Players[n];
             if (c == null) throw new HostError("no player " + name + " in the level");
             return c;
         }
@@ -277,12 +291,14 @@ namespace Example
             return "";
         }
 
-        // Presses a button for one frame (seconds 0) or holds it that long, then releases it for a frame.
+        // Presses a button for one frame (seconds 0) or holds it that long, then releases it for a frame; Down presses
+        // it and Up lets it go, a frame each, so other commands can run while it is held.
         public string Press(Controller c, string button, float seconds)
         {
             PlayerAction action = Button(c, button);
-            action.IsPressed = true;
+            action.IsPressed = seconds != Up;
             if (seconds > 0f) Frames.Run(seconds); else Frames.Step();
+            if (seconds < 0f) return "";
             action.IsPressed = false;
             Frames.Step();
             return "";
@@ -371,7 +387,7 @@ namespace Example
         public string Unload()
         {
             SceneManager.LoadScene("Empty");
-            P1 = P2 = null;
+            P1 = P2 = P3 = P4 = null;
             GameManager.inFight = false;
             Frames.Step();
             return "level unloaded";
@@ -380,7 +396,7 @@ namespace Example
         public string State()
         {
             StringBuilder sb = new StringBuilder();
-            foreach (Controller c in new[] { P1, P2 })
+            foreach (Controller c in Players)
             {
                 if (c == null) continue;
                 Fighting f = c.GetComponent<Fighting>();
@@ -405,7 +421,11 @@ namespace Example
             return SceneManager.GetActiveScene().GetRootGameObjects().Where(g => g != null).Select(g => g.name).ToList();
         }
 
-        private string Who(Controller c) => c == P1 ? "P1" : c == P2 ? "P2" : "Player" + (c.playerID + 1);
+        private string Who(Controller c)
+        {
+            int n = Array.IndexOf(Players, c);
+            return n >= 0 ? "P" + (n + 1) : "Player" + (c.playerID + 1);
+        }
 
         private static string WeaponLabel(Fighting f)
         {

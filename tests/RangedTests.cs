@@ -18,13 +18,6 @@ namespace Arsenal.Tests
         private static T Get<T>(object o, string field) =>
             (T)o.GetType().GetField(field, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).GetValue(o);
 
-        // Holds a button down across other commands (released with false).
-        private static void Press(Controller c, string button, bool on)
-        {
-            PlayerActions p = c.PlayerActions;
-            (button == "Block" ? p.Block : p.Attack).IsPressed = on;
-        }
-
         // arsenal.railgun: a full charge (1.1 s) hits P2 on the beam for the full 95.
         [Fact]
         public void RailgunFullChargeBeamHits()
@@ -34,17 +27,15 @@ namespace Arsenal.Tests
             Assert.Equal(100f, Health(P1));
         }
 
-        // arsenal.railgun: the beam breaks a breakable on its line (past P2, before the wall).
+        // arsenal.railgun: the beam at P2 spares the level's breakable, off its line; aimed through it, it breaks it.
         [Fact]
         public void RailgunBreaksBreakablesOnTheLine()
         {
-            GameObject box = GameObject.CreatePrimitive(PrimitiveType.Cube);
-            box.name = "Breakable";
-            box.transform.position = new Vector3(0f, 1.5f, 10f);
-            box.AddComponent<DestructibleObject>();
-            Run("give P1 arsenal.railgun", "attack P1", "wait 0.2");
-            Assert.True(box == null);
+            Run("give P1 arsenal.railgun", "attack P1", "wait 0.7");
             Assert.True(Health(P2) < 100f);
+            Assert.Contains("Breakable", Host.LevelObjects());
+            Run("aim P1 0 -1", "attack P1", "wait 0.2");
+            Assert.DoesNotContain("Breakable", Host.LevelObjects());
         }
 
         // Rule (railgun): damage = 30 + 65 x charge, a tap counting as 15%; a half charge lies between.
@@ -58,17 +49,16 @@ namespace Arsenal.Tests
             Assert.InRange(half, 30f + 65f * 0.45f, 30f + 65f * 0.55f);
         }
 
-        // arsenal.marksman: holding block slows the walk and shows the lasers; the settled aim shot deals 110 (kills).
+        // arsenal.marksman: holding block slows the walk (at 0.4, half a second covers under half of a plain walk's 2.7)
+        // and shows the lasers; the settled aim shot deals 110 (kills).
         [Fact]
         public void MarksmanAimedShotKills()
         {
-            Run("give P1 arsenal.marksman");
-            Press(P1, "Block", true);
-            Run("wait 1.3");
+            Run("give P1 arsenal.marksman", "block P1 down", "wait 1.3", "move P1 1 0.5");
+            Assert.InRange(Centre(P1).z + 3f, 0.8f, 1.3f);
             Assert.Equal(0.4f, P1.GetComponent<Fighting>().movementMultiplier, 3);
             Assert.Contains(Held(P1).GetComponentsInChildren<LineRenderer>(), l => l.enabled);
-            Run("attack P1", "wait 0.3");
-            Press(P1, "Block", false);
+            Run("attack P1", "wait 0.3", "block P1 up");
             Run("wait 0.1");
             Assert.True(Dead(P2));
             Assert.Equal(1f, P1.GetComponent<Fighting>().movementMultiplier, 3);
@@ -80,10 +70,7 @@ namespace Arsenal.Tests
         {
             Run("give P1 arsenal.marksman", "attack P1");
             Assert.Equal(45f, All<ProjectileCollision>().Single().damage, 2);
-            Run("wait 1");
-            Press(P1, "Block", true);
-            Run("wait 0.55", "attack P1");
-            Press(P1, "Block", false);
+            Run("wait 1", "block P1 down", "wait 0.55", "attack P1", "block P1 up");
             Assert.InRange(All<ProjectileCollision>().Single().damage, 45f + 65f * 0.45f, 45f + 65f * 0.55f);
         }
 
@@ -96,12 +83,13 @@ namespace Arsenal.Tests
             Assert.True(Centre(P2).z < 0f, "P2 at " + Centre(P2));
         }
 
-        // arsenal.tesla: the bolt hits P2 for 16 and stuns.
+        // arsenal.tesla: the bolt hits P2 for 16 and stuns, and chains on to P3 behind it.
         [Fact]
         public void TeslaHitsAndStuns()
         {
-            Run("give P1 arsenal.tesla", "attack P1", "wait 0.1");
+            Run("level 3", "give P1 arsenal.tesla", "attack P1", "wait 0.1");
             Assert.Equal(84f, Health(P2), 2);
+            Assert.Equal(84f, Health(Host.P3), 2);
             Assert.True(Status.IsStunned(P2));
         }
 
