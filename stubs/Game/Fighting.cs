@@ -129,8 +129,8 @@ public class Fighting : MonoBehaviour
         {
             PunchForce pf = weapon != null ? weapon.GetComponent<PunchForce>() : null;
             // The blade sweeps every angle between two ticks: a fast swing is checked every 10 degrees or less.
-            float start = swingTime, speed = Mathf.Max(0.2f, weapon != null ? weapon.swingForceMultiplier : 1f);
-            int steps = Mathf.Max(1, Mathf.CeilToInt(135f * speed * Time.fixedDeltaTime / SwingDuration / 10f));
+            float start = swingTime;
+            int steps = Mathf.Max(1, Mathf.CeilToInt((SwingTo - SwingFrom) * SwingSpeed * Time.fixedDeltaTime / SwingDuration / 10f));
             for (int i = 1; i <= steps; i++)
             {
                 swingTime = start + Time.fixedDeltaTime * i / steps;
@@ -180,14 +180,18 @@ public class Fighting : MonoBehaviour
         rb.angularVelocity = w * (1f - HoldDamping * dt);
     }
 
+    private const float SwingFrom = -60f, SwingTo = 75f;
+
+    // How many times faster than SwingDuration the weapon sweeps its arc.
+    private float SwingSpeed => weapon != null ? Mathf.Max(0.2f, weapon.swingForceMultiplier) : 1f;
+
     /// <summary>The swing sweeps from 60° above the aim to 75° below it.</summary>
     internal Vector3 SwingDirection()
     {
         Vector3 a = Aim;
         if (!isSwingingAtAll) return a;
-        float speed = weapon != null ? Mathf.Max(0.2f, weapon.swingForceMultiplier) : 1f;
-        float k = Mathf.Clamp01(swingTime / SwingDuration * speed);
-        float ang = Mathf.Lerp(-60f, 75f, k);
+        float k = Mathf.Clamp01(swingTime / SwingDuration * SwingSpeed);
+        float ang = Mathf.Lerp(SwingFrom, SwingTo, k);
         Vector3 right = Vector3.Cross(Vector3.up, a);
         if (right.sqrMagnitude < 1e-4f) right = Vector3.right;
         return (Quaternion.AngleAxis(ang, right.normalized) * a).normalized;
