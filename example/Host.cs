@@ -154,8 +154,8 @@ namespace Example
                     case "aim": Need(a, 4); return Aim(Player(a[1]), Num(a[2]), Num(a[3]));
                     case "move": Need(a, 4); return Move(Player(a[1]), Num(a[2]), Num(a[3]));
                     case "jump": Need(a, 2); return Press(Player(a[1]), "Jump", 0f);
-                    case "attack": Need(a, 2); return Press(Player(a[1]), "Attack", Hold(a));
-                    case "block": Need(a, 2); return Press(Player(a[1]), "Block", Hold(a));
+                    case "attack": Need(a, 2); return ButtonCommand(a, "Attack");
+                    case "block": Need(a, 2); return ButtonCommand(a, "Block");
                     case "throw": Need(a, 2); return Press(Player(a[1]), "Throw", 0f);
                     case "drop": Need(a, 2); return Drop(Player(a[1]));
                     case "pickup": Need(a, 4); return Pickup(Weapon(a[1]), Num(a[2]), Num(a[3]));
@@ -190,13 +190,20 @@ namespace Example
             return f;
         }
 
-        // "attack P1 hold 1.5" -> 1.5; "attack P1" -> 0 (one frame); "attack P1 down" -> Down, "attack P1 up" -> Up.
-        private const float Down = -1f, Up = -2f;
+        // "attack P1 down" / "attack P1 up" press the button or let it go, a frame each; otherwise Press for Hold's time.
+        private string ButtonCommand(string[] a, string button)
+        {
+            Controller c = Player(a[1]);
+            if (a.Length != 3 || (a[2] != "down" && a[2] != "up")) return Press(c, button, Hold(a));
+            Button(c, button).IsPressed = a[2] == "down";
+            Frames.Step();
+            return "";
+        }
+
+        // "attack P1 hold 1.5" -> 1.5; "attack P1" -> 0 (one frame).
         private static float Hold(string[] a)
         {
             if (a.Length == 2) return 0f;
-            if (a.Length == 3 && a[2] == "down") return Down;
-            if (a.Length == 3 && a[2] == "up") return Up;
             if (a.Length == 4 && a[2] == "hold") return Num(a[3]);
             throw new HostError(a[0] + " P1, " + a[0] + " P1 hold <seconds>, " + a[0] + " P1 down or " + a[0] + " P1 up");
         }
@@ -291,14 +298,12 @@ namespace Example
             return "";
         }
 
-        // Presses a button for one frame (seconds 0) or holds it that long, then releases it for a frame; Down presses
-        // it and Up lets it go, a frame each, so other commands can run while it is held.
+        // Presses a button for one frame (seconds 0) or holds it that long, then releases it for a frame.
         public string Press(Controller c, string button, float seconds)
         {
             PlayerAction action = Button(c, button);
-            action.IsPressed = seconds != Up;
+            action.IsPressed = true;
             if (seconds > 0f) Frames.Run(seconds); else Frames.Step();
-            if (seconds < 0f) return "";
             action.IsPressed = false;
             Frames.Step();
             return "";
