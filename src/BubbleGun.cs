@@ -115,6 +115,7 @@ namespace Arsenal
         private BubbleRing ring;
         private HealthHandler hh;
         private readonly List<Rigidbody> floated = new List<Rigidbody>();
+        private readonly Dictionary<Rigidbody, Vector2> drags = new Dictionary<Rigidbody, Vector2>();
         private float started;
 
         private void Start()
@@ -151,6 +152,8 @@ namespace Arsenal
                 // Only bodies that had gravity are recorded, so OnDestroy restores exactly those
                 // and leaves bodies that never had gravity alone.
                 if (b.useGravity) { b.useGravity = false; floated.Add(b); }
+                // Each body's own drag and angular drag are kept, so OnDestroy can give them back.
+                if (!drags.ContainsKey(b)) drags[b] = new Vector2(b.drag, b.angularDrag);
                 b.drag = 0f;
                 b.angularDrag = 0.5f;
                 // Pulls each body 60% of the way to the rise velocity each step instead of
@@ -167,10 +170,12 @@ namespace Arsenal
 
         private void OnDestroy()
         {
-            // Runs however the component goes, so gravity always comes back, even if the player
-            // object is destroyed mid-float.
+            // Runs however the component goes, so gravity and drag always come back, even if the
+            // player object is destroyed mid-float.
             foreach (var b in floated)
                 if (b != null) b.useGravity = true;
+            foreach (var d in drags)
+                if (d.Key != null) { d.Key.drag = d.Value.x; d.Key.angularDrag = d.Value.y; }
         }
 
         private void Pop()

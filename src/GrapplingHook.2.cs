@@ -33,7 +33,10 @@ namespace Arsenal
             // up on the torso.
             Detach();
             if (Flying != null)
+            {
+                if (Flying.Rope != null) Flying.Rope.Cut();
                 Flying.Die();
+            }
             Holding = true;
             var dir = Aim;
             // At 75 units per second with a life of about 0.347 seconds, the claw reaches roughly

@@ -20,7 +20,7 @@ namespace Arsenal {
       model.Box(new Vector3(0f, 0.15f, 0.48f), new Vector3(0.05f, 0.04f, 0.4f));
       model.Box(new Vector3(0f, 0.109f, -0.143f), new Vector3(0.05f, 0.087f, 0.06f), -30f);
 
-      WeaponDefinition def = new WeaponDefinition("arsenal.handcannon", "HAND CANNON", VanillaWeapon.RevolverProjectile);
+      WeaponDefinition def = new WeaponDefinition("arsenal.handcannon", "HAND CANNON", VanillaWeapon.Revolver);
       def.Category = "pistols";
       def.Description = "Huge kick: shoot the floor to fly.";
       def.Rarity = 8;

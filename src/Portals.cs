@@ -66,12 +66,12 @@ namespace Arsenal
             Quaternion rotation = Quaternion.LookRotation(tangent, exit.Normal);
             float mass = 0f;
 
-            // Hits on the exit's own surfaces are skipped. Any collider without a rigidbody, or
-            // any kinematic body, blocks outright. Everything else adds its mass once, however
-            // many of its colliders overlap.
+            // Hits on the exit's own surfaces and on decor are skipped. Any other collider without
+            // a rigidbody, or any kinematic body, blocks outright. Everything else adds its mass
+            // once, however many of its colliders overlap.
             foreach (Collider c in Physics.OverlapBox(centre, new Vector3(0.35f, depth * 0.47f, width * 0.45f), rotation, -1, QueryTriggerInteraction.Ignore))
             {
-                if (exit.Surfaces.Contains(c)) continue;
+                if (exit.Surfaces.Contains(c) || Decor(c)) continue;
                 Rigidbody body = c.attachedRigidbody;
                 if (body == null) return false;
                 if (body == self || Pushable(body)) continue;
@@ -111,9 +111,9 @@ namespace Arsenal
 
         public static bool Pushable(Rigidbody r)
         {
-            // Bodies under HeavyProp mass, players, and weapon-related bodies never count as
+            // Free bodies under HeavyProp mass, players, and weapon-related bodies never count as
             // blockers.
-            if (r.mass < HeavyProp) return true;
+            if (r.mass < HeavyProp && !r.isKinematic) return true;
             if (r.transform.root.GetComponent<Controller>() != null) return true;
             return r.GetComponent<WeaponPickUp>() != null
                 || r.GetComponent<Weapon>() != null
@@ -371,7 +371,7 @@ namespace Arsenal
             // The face is sampled every 0.25 across the mouth, with the last sample clamped to the
             // edge. Each sample needs clear space 0.3 out and the same surface 0.3 ± 0.06 below,
             // facing the same way.
-            for (float s = -half; s <= half + 0.001f; s += 0.25f)
+            for (float s = -half; s < half + 0.249f; s += 0.25f)
             {
                 RaycastHit hit;
                 Vector3 from = c + t * Mathf.Min(s, half) + n * 0.3f;

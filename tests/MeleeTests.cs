@@ -171,6 +171,12 @@ namespace Arsenal.Tests
             Run("level", "give P1 arsenal.grapplinghook", "aim P1 0.3 1", "attack P1", "wait 0.3");
             Assert.True(Centre(P1).z > -2f && Centre(P1).y > 1.8f, "P1 at " + Centre(P1));
             Assert.Equal(3f, Centre(P2).z, 1);
+
+            // A shot while the last claw still flies (kept flying here past the cooldown) takes its rope with it.
+            Run("level", "give P1 arsenal.grapplinghook", "aim P1 1 0", "attack P1");
+            GameObject.Find("WF HookShot").GetComponent<Projectile>().Life = 5f;
+            Run("wait 0.4", "attack P1");
+            Assert.Single(Host.LevelObjects(), o => o == "WF Rope");
         }
 
         // arsenal.tiersword: the file forces tier 3 (TIER 4: cooldown x0.55); dropped and taken up again it keeps it.

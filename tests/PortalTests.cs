@@ -83,6 +83,23 @@ namespace Arsenal.Tests
             NoExceptions();
         }
 
+        // arsenal.portalgun rule: a tuft of grass in front of the exit is decor, as in placement, and blocks no pass.
+        [Fact]
+        public void DecorBeforeTheExitLetsAPlayerThrough()
+        {
+            FloorAndWall();
+            Component orange = Mouth(P1, true);
+            GameObject grass = new GameObject("Grass");
+            grass.transform.SetParent(new GameObject("Scenery").transform, false);
+            grass.transform.position = At(orange) + Normal(orange) * 0.3f;
+            grass.AddComponent<BoxCollider>().size = new Vector3(0.2f, 0.2f, 0.2f);
+
+            Run("move P2 -0.5 1.5", "wait 1");
+            Assert.True(PortalApi.LastExit(P2) > 0f);
+            Assert.True(Centre(P2).z > 9f, "P2 at " + Centre(P2));
+            NoExceptions();
+        }
+
         // arsenal.portalgun rule: a shot where no mouth fits fizzles (the level's 1x1 crate is smaller than the
         // narrowest mouth on a body); a 2x2 crate carries the portal and moves it along.
         [Fact]

@@ -347,6 +347,7 @@ namespace Arsenal.Tests
         [Fact]
         public void BubbleGunFloatsVictimForThreeSeconds()
         {
+            float[] spin = Players.Bodies(P2).Select(b => b.angularDrag).ToArray();
             Run("give P1 arsenal.bubblegun", "attack P1", "wait 2.5");
             Assert.NotNull(Comp(P2.gameObject, "Bubbled"));
             Assert.True(Centre(P2).y > 3f, "P2 at " + Centre(P2));
@@ -355,6 +356,8 @@ namespace Arsenal.Tests
             Assert.NotNull(Comp(P2.gameObject, "Bubbled"));
             Run("wait 0.5");
             Assert.Null(Comp(P2.gameObject, "Bubbled"));
+            // The pop gives the bodies back their own angular drag.
+            Assert.Equal(spin, Players.Bodies(P2).Select(b => b.angularDrag));
             Run("wait 2");
             Assert.True(Centre(P2).y < 2f, "P2 at " + Centre(P2));
             Assert.Equal(100f, Health(P2));
