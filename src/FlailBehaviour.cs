@@ -32,6 +32,8 @@ namespace Arsenal
 
         public override void OnUnequip()
         {
+            Transform stowed = transform.Find("Chain and ball");
+            if (stowed != null) stowed.gameObject.SetActive(true);
             if (ball != null) ball.gameObject.SetActive(false);
             if (chain != null) chain.enabled = false;
         }

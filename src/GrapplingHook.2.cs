@@ -433,8 +433,10 @@ namespace Arsenal
             Release();
             if (rb == null) return;
             rb.velocity = Aim * GravityGun.LaunchSpeed;
-            // An existing Flung is reused, and its window is reset to 2 seconds.
+            // An existing Flung is reused: its window is reset to 2 seconds and its hit players are
+            // forgotten.
             var f = rb.GetComponent<Flung>() ?? rb.gameObject.AddComponent<Flung>();
+            f.hit.Clear();
             f.By = Owner;
             f.Until = Time.time + 2f;
             Fx.Flash(Muzzle, GravityGun.Field, 1.2f, 0.15f);
@@ -458,9 +460,9 @@ namespace Arsenal
         public Controller By;
         public float Until;
         /// <summary>
-        /// Each player is hurt at most once per Flung component.
+        /// Each player is hurt at most once per throw.
         /// </summary>
-        private readonly HashSet<Controller> hit = new HashSet<Controller>();
+        internal readonly HashSet<Controller> hit = new HashSet<Controller>();
 
         private void OnCollisionEnter(Collision c)
         {

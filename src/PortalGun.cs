@@ -79,7 +79,7 @@ namespace Arsenal
         protected override void OnHitObject(Rigidbody rb, RaycastHit h)
         {
             // A hit with no point has no surface to put a portal on.
-            if (h.point == Vector3.zero) { return; }
+            if (h.point == Vector3.zero) { Portals.Fizzle(transform.position, Orange, Owner); Die(); return; }
             // Only a bench log: it names the collider, its type, its size and its body, so a shot
             // that fizzles on a surface that looks flat can be traced.
             if (PortalBullets.Bench && !Portals.Host(h.collider) && h.collider != null)

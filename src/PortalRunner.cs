@@ -399,6 +399,13 @@ namespace Arsenal
                     Hover(l, Over(l, size));
                 }
             }
+            else if (lift.Count > 0)
+            {
+                // With passes stopped no pickup hovers over a mouth: each gets its own lift back.
+                foreach (KeyValuePair<WeaponPickUp, float> kv in lift)
+                    if (kv.Key != null) kv.Key.upForce = kv.Value;
+                lift.Clear();
+            }
             // The sets are swapped rather than reallocated: what was gathered this tick becomes
             // the current set and the old one is cleared at the start of the next.
             HashSet<long> t0 = engaged; engaged = engagedNext; engagedNext = t0;
@@ -737,7 +744,7 @@ namespace Arsenal
             // Floor-to-floor passes under speed 14 within 1.2 s of the previous pass count up; any
             // other pass resets the count to one for a floor-to-floor pass and to zero otherwise.
             if (floorToFloor && speed < 14f && now - t.LastPass < 1.2f) t.FloorLoops++;
-            else if (!floorToFloor || now - t.LastPass >= 1.2f) t.FloorLoops = floorToFloor ? 1 : 0;
+            else t.FloorLoops = floorToFloor ? 1 : 0;
             t.LastPass = now;
             // On the third quick slow floor-to-floor pass the body rests on the exit: it leaves at
             // 4.5 straight out with a sideways part of at most 1.5, and that exit is skipped until

@@ -45,5 +45,12 @@ namespace Arsenal
                 this.mats[i].color = Color.Lerp(this.baseColors[i], EnchantedBow.Shine, bright * 0.85f);
             }
         }
+
+        private void OnDestroy()
+        {
+            // The private copies are this component's own, so they go with it.
+            if (this.mats == null) return;
+            foreach (Material m in this.mats) if (m != null) Destroy(m);
+        }
     }
 }

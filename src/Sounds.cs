@@ -29,13 +29,21 @@ namespace Arsenal
                 if (System.IO.File.Exists(path))
                 {
                     t = new Texture2D(2, 2, TextureFormat.RGBA32, true);
-                    if (!t.LoadImage(System.IO.File.ReadAllBytes(path))) t = null;
+                    if (!t.LoadImage(System.IO.File.ReadAllBytes(path))) { UnityEngine.Object.Destroy(t); t = null; }
                     else
                     {
-                        t.wrapMode = TextureWrapMode.Clamp;
                         // Images up to 64 by 64 are treated as pixel art: point filtering and no
-                        // mipmaps. Larger ones get trilinear filtering and 4x anisotropy.
+                        // mipmaps, on a copy made without them. Larger ones get trilinear filtering
+                        // and 4x anisotropy.
                         bool pixel = t.width <= 64 && t.height <= 64;
+                        if (pixel)
+                        {
+                            Texture2D flat = new Texture2D(t.width, t.height, TextureFormat.RGBA32, false);
+                            flat.SetPixels(t.GetPixels());
+                            UnityEngine.Object.Destroy(t);
+                            t = flat;
+                        }
+                        t.wrapMode = TextureWrapMode.Clamp;
                         t.filterMode = pixel ? FilterMode.Point : FilterMode.Trilinear;
                         if (!pixel) t.anisoLevel = 4;
                         t.Apply(!pixel);

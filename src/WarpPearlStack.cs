@@ -66,8 +66,12 @@ namespace Arsenal
             Vector3 at = transform.position;
             Vector3 normal = Vector3.up;
             // The landing spot snaps to static ground within 3 units below; a hit on a rigidbody
-            // keeps the pearl's own position and an upward normal.
-            if (Physics.Raycast(at + Vector3.up * 0.2f, Vector3.down, out RaycastHit h, 3f, ~0, QueryTriggerInteraction.Ignore) && h.rigidbody == null)
+            // keeps the pearl's own position and an upward normal. The pearl's own colliders are
+            // passed over, as in Grounded.
+            RaycastHit h = default(RaycastHit);
+            foreach (RaycastHit g in Physics.RaycastAll(at + Vector3.up * 0.2f, Vector3.down, 3f, ~0, QueryTriggerInteraction.Ignore))
+                if (!g.collider.transform.IsChildOf(transform) && (h.collider == null || g.distance < h.distance)) h = g;
+            if (h.collider != null && h.rigidbody == null)
             {
                 at = h.point;
                 normal = h.normal;
