@@ -43,6 +43,15 @@ namespace Arsenal.Tests
             Run("give P1 arsenal.portalgun", "aim P1 -1 1", "attack P1", "aim P1 0 1", "block P1", "wait 0.3");
         }
 
+        // P2 walks onto the floor portal, falls in and comes out at the wall portal, with no exception.
+        private void P2WalksThroughToTheWall()
+        {
+            Run("move P2 -0.5 1.5", "wait 1");
+            Assert.True(PortalApi.LastExit(P2) > 0f);
+            Assert.True(Centre(P2).z > 9f, "P2 at " + Centre(P2));
+            NoExceptions();
+        }
+
         private static void Near(float expected, float actual, float tolerance) =>
             Assert.True(Math.Abs(expected - actual) <= tolerance, "expected " + expected + " +- " + tolerance + ", got " + actual);
 
@@ -77,10 +86,7 @@ namespace Arsenal.Tests
             Assert.Same(orange, Partner(blue));
             Assert.Same(blue, Partner(orange));
 
-            Run("move P2 -0.5 1.5", "wait 1");
-            Assert.True(PortalApi.LastExit(P2) > 0f);
-            Assert.True(Centre(P2).z > 9f, "P2 at " + Centre(P2));
-            NoExceptions();
+            P2WalksThroughToTheWall();
         }
 
         // arsenal.portalgun rule: a tuft of grass in front of the exit is decor, as in placement, and blocks no pass.
@@ -94,10 +100,7 @@ namespace Arsenal.Tests
             grass.transform.position = At(orange) + Normal(orange) * 0.3f;
             grass.AddComponent<BoxCollider>().size = new Vector3(0.2f, 0.2f, 0.2f);
 
-            Run("move P2 -0.5 1.5", "wait 1");
-            Assert.True(PortalApi.LastExit(P2) > 0f);
-            Assert.True(Centre(P2).z > 9f, "P2 at " + Centre(P2));
-            NoExceptions();
+            P2WalksThroughToTheWall();
         }
 
         // arsenal.portalgun rule: a shot where no mouth fits fizzles (the level's 1x1 crate is smaller than the
