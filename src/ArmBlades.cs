@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using BepInEx.Logging;
 using UnityEngine;
 using WeaponFramework;
 
@@ -101,7 +100,7 @@ namespace Arsenal
         public override float ModifyDamage(Controller victim, float damage)
         {
             // Slashes are 0.6x; the leap hit is full power.
-            return leapHit ? damage : damage * 0.6f;
+            return leapHit ? damage : damage * ArmBlades.SlashDamage;
         }
 
         public override bool OnAttack()

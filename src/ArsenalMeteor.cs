@@ -1,4 +1,3 @@
-using BepInEx.Configuration;
 using UnityEngine;
 using WeaponFramework;
 
@@ -43,13 +42,13 @@ namespace Arsenal
             // Only the sign of the aim depth matters, so meteors always land straight ahead, left
             // or right.
             float dir = Aim.z >= 0f ? 1f : -1f;
-            var target = Players.Center(Owner);
+            var origin = Players.Center(Owner);
 
             for (int i = 0; i < 3; i++)
             {
                 // The spots are 4, 7.5 and 11 units ahead. Each one is snapped to ground found
                 // within 12 units below a point 2 above it.
-                var spot = target + new Vector3(0f, 0f, dir * (4f + i * 3.5f));
+                var spot = origin + new Vector3(0f, 0f, dir * (4f + i * 3.5f));
                 if (Deployable.Ground(spot + Vector3.up * 2f, 12f, out var floor)) spot = floor.point;
 
                 // It falls from its own height: low when there's nowhere to go.

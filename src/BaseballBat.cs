@@ -1,4 +1,3 @@
-using System.Linq;
 using UnityEngine;
 using WeaponFramework;
 
@@ -65,7 +64,7 @@ namespace Arsenal
         public static float LastLaunchTime = -1000f;
     }
 
-    internal sealed class BaseballBatBehaviour : WeaponFramework.WeaponBehaviour
+    internal sealed class BaseballBatBehaviour : WeaponBehaviour
     {
         private float swungCharge;
         private bool dinged;

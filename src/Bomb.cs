@@ -24,47 +24,47 @@ namespace Arsenal
 
         protected override void Tick(float dt)
         {
-            this.spin += dt * 360f;
-            if (!this.FaceVelocity) // grenades spin, arrows don't
-                this.transform.rotation = Quaternion.Euler(this.spin, 0f, 0f);
-            if (this.WhistleWhenFalling && !this.whistled && this.Velocity.y < -2f)
+            spin += dt * 360f;
+            if (!FaceVelocity) // grenades spin, arrows don't
+                transform.rotation = Quaternion.Euler(spin, 0f, 0f);
+            if (WhistleWhenFalling && !whistled && Velocity.y < -2f)
             {
                 // Fires the first time it falls faster than 2, then never again.
-                this.whistled = true;      // whistles once as it comes down
-                Sounds.Play(this.Owner, Snd.Whistle, 0.8f);
+                whistled = true;      // whistles once as it comes down
+                Sounds.Play(Owner, Snd.Whistle, 0.8f);
             }
         }
 
         protected override void OnHitPlayer(PlayerHit h)
         {
             // Bombs with zero damage still reach the explosion or bounce below.
-            if (this.Damage > 0f) Hits.Damage(this.Owner, h, this.Damage, this.Velocity, this.Push);
+            if (Damage > 0f) Hits.Damage(Owner, h, Damage, Velocity, Push);
             // Contact and player bombs go off on a player; everything else bounces off
             // a player like a wall.
-            if (this.ExplodeOnContact || this.ExplodeOnPlayer) { this.Fuse(); return; }
+            if (ExplodeOnContact || ExplodeOnPlayer) { Fuse(); return; }
             // Bouncing off a player keeps only 35% of speed, whatever the bounciness.
-            this.Velocity = -this.Velocity * 0.35f;
+            Velocity = -Velocity * 0.35f;
         }
 
         protected override void OnHitWall(RaycastHit h)
         {
-            if (this.ExplodeOnContact) { this.Fuse(); return; }
-            Bounce(h, this.Bounciness);
-            if (this.BoingSound) Sounds.Play(this.Owner, Snd.Boing, 0.5f);
-            else Sounds.Play(this.Owner, Snd.Clink, 0.4f);
+            if (ExplodeOnContact) { Fuse(); return; }
+            Bounce(h, Bounciness);
+            if (BoingSound) Sounds.Play(Owner, Snd.Boing, 0.5f);
+            else Sounds.Play(Owner, Snd.Clink, 0.4f);
             // Counts the bounce after it happens, so a cap of 4 goes off on the fourth wall hit.
-            if (++this.bounces >= this.MaxBounces) this.Fuse();
+            if (++bounces >= MaxBounces) Fuse();
         }
 
         protected override void OnHitObject(Rigidbody rb, RaycastHit h)
         {
-            if (this.ExplodeOnContact) { this.Fuse(); return; }
-            rb.AddForceAtPosition(this.Velocity * 0.5f, h.point, ForceMode.Impulse);
+            if (ExplodeOnContact) { Fuse(); return; }
+            rb.AddForceAtPosition(Velocity * 0.5f, h.point, ForceMode.Impulse);
             // Objects reflect straight back, unlike walls, and do not count as bounces.
-            this.Velocity = -this.Velocity * this.Bounciness;
+            Velocity = -Velocity * Bounciness;
         }
 
-        protected override void OnExpire() { this.Fuse(); }
+        protected override void OnExpire() { Fuse(); }
 
         /// <summary>
         /// Safe to call from several hits in one frame: a dead bomb returns early and the callback
@@ -72,11 +72,11 @@ namespace Arsenal
         /// </summary>
         public void Fuse()
         {
-            if (this.Dead) return;
-            var go = this.OnFuse;
-            this.OnFuse = null;
-            if (go != null) go(this);
-            this.Die();
+            if (Dead) return;
+            var callback = OnFuse;
+            OnFuse = null;
+            if (callback != null) callback(this);
+            Die();
         }
     }
 }

@@ -1,5 +1,3 @@
-using System;
-using System.Linq;
 using UnityEngine;
 using WeaponFramework;
 
@@ -47,7 +45,7 @@ namespace Arsenal
         }
     }
 
-    internal sealed class BoomerangBehaviour : WeaponFramework.WeaponBehaviour
+    internal sealed class BoomerangBehaviour : WeaponBehaviour
     {
         internal BoomerangShot Out;
 
@@ -58,8 +56,7 @@ namespace Arsenal
             // While a throw is out, the attack is consumed but nothing fires, so only one
             // boomerang is ever in flight per weapon.
             if (Out != null) { return true; }
-            Vector3 dir = Aim;
-            BoomerangShot shot = Projectile.Fire<BoomerangShot>(Owner, Muzzle, dir * Boomerang.Speed,
+            BoomerangShot shot = Projectile.Fire<BoomerangShot>(Owner, Muzzle, Aim * Boomerang.Speed,
                 Boomerang.Shape(false), null, 0.12f, 0.15f);
             shot.Radius = 0.3f;
             shot.Damage = Boomerang.Damage;
@@ -104,7 +101,7 @@ namespace Arsenal
         }
     }
 
-    internal sealed class BoomerangShot : WeaponFramework.Projectile
+    internal sealed class BoomerangShot : Projectile
     {
         public BoomerangBehaviour Home;
         private bool returning;
@@ -192,7 +189,7 @@ namespace Arsenal
             Sounds.Play(Owner, Snd.Clank, 0.4f);
         }
 
-        protected override void OnHitObject(UnityEngine.Rigidbody rb, RaycastHit h)
+        protected override void OnHitObject(Rigidbody rb, RaycastHit h)
         {
             rb.AddForceAtPosition(Velocity * 2f, h.point, ForceMode.Impulse);
             Velocity *= -0.6f;

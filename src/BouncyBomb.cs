@@ -36,7 +36,7 @@ namespace Arsenal
         }
     }
 
-    internal sealed class BouncyBombBehaviour : WeaponFramework.WeaponBehaviour
+    internal sealed class BouncyBombBehaviour : WeaponBehaviour
     {
         public override bool OnAttack()
         {
@@ -45,7 +45,7 @@ namespace Arsenal
                 .Glow(new Vector3(-0.05f, 0.06f, 0.06f), new Vector3(0.06f, 0.06f, 0.06f), Color.white, 2f);
 
             // No upward lift, unlike the cluster grenade: it leaves straight along the aim at 21.
-            var b = Projectile.Fire<Bomb>(this.Owner, this.Muzzle, this.Aim * 21f, ball,
+            var b = Projectile.Fire<Bomb>(Owner, Muzzle, Aim * 21f, ball,
                 null, 0.12f, 0.15f);
             b.Gravity = 1f;
             b.Radius = 0.16f;
@@ -62,7 +62,7 @@ namespace Arsenal
                 Blast.Game(x.transform.position, x.Owner, 0.9f, 5f, 0.4f);
             };
 
-            Sounds.Play(this.Owner, Snd.Boing, 0.7f);
+            Sounds.Play(Owner, Snd.Boing, 0.7f);
             return true;
         }
     }

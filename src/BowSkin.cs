@@ -17,7 +17,7 @@ internal static class McBowSkin
 		Transform slot = __instance.transform.parent;
 		// Only the held copy under the Weapons slot is dressed; its sibling index must be 13, the
 		// bow's slot.
-		if (slot == null || slot.GetComponent<Weapons>() == null || __instance.transform.GetSiblingIndex() != 13)
+		if (slot == null || slot.GetComponent<Weapons>() == null || __instance.transform.GetSiblingIndex() != Mc.BowIndex)
 			return;
 
 		// A failed dressing is logged and the weapon keeps its stock look instead of breaking the
@@ -36,7 +36,7 @@ internal static class McBowSkin
 	private static void Pickup(WeaponPickUp __instance)
 	{
 		// Id 13 is the bow's index, matching the held-slot check above.
-		if (Mc.Bow == null || __instance.id != 13)
+		if (Mc.Bow == null || __instance.id != Mc.BowIndex)
 			return;
 
 		try
@@ -168,7 +168,7 @@ internal static class McBowPreview
 
 		var registered = WeaponFramework.WeaponRegistry.Of(weapon);
 		// An unregistered weapon with a BowHandler passes; a registered one must hold index 13.
-		if (registered != null && registered.Index != 13)
+		if (registered != null && registered.Index != Mc.BowIndex)
 			return;
 
 		try

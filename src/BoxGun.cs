@@ -1,4 +1,3 @@
-using System;
 using UnityEngine;
 using WeaponFramework;
 
@@ -47,26 +46,26 @@ namespace Arsenal
         // a small crate: dark body, edge planks and a diagonal brace on both sides
         public static WeaponModel MiniCrate(WeaponModel m, Vector3 c, float size, bool solid)
         {
-            float t = size * 0.5f;        // half-size
-            float b = size * 0.15f;       // plank depth
-            float edge = t - b / 2f;
+            float half = size * 0.5f;     // half-size
+            float plank = size * 0.15f;   // plank depth
+            float edge = half - plank / 2f;
 
-            // Body thickness on x is half the size, so the side planks at ±(t/2 + small offset)
+            // Body thickness on x is half the size, so the side planks at ±(half/2 + small offset)
             // sit just outside its faces.
-            m.Box(c, new Vector3(t, size, size), 0f, DarkWood, solid);
+            m.Box(c, new Vector3(half, size, size), 0f, DarkWood, solid);
             for (int sx = -1; sx <= 1; sx += 2)
             {
                 // The two offsets layer the brace slightly inside the planks so their faces do not
                 // overlap and flicker.
-                float fx = c.x + sx * (t / 2f + 0.006f);
-                float fx2 = c.x + sx * (t / 2f + 0.004f);
-                m.Box(new Vector3(fx, c.y + edge, c.z), new Vector3(0.012f, b, size), 0f, Wood, false);   // top and bottom planks
-                m.Box(new Vector3(fx, c.y - edge, c.z), new Vector3(0.012f, b, size), 0f, Wood, false);
-                m.Box(new Vector3(fx, c.y, c.z + edge), new Vector3(0.012f, size, b), 0f, Wood, false);   // end planks
-                m.Box(new Vector3(fx, c.y, c.z - edge), new Vector3(0.012f, size, b), 0f, Wood, false);
+                float fx = c.x + sx * (half / 2f + 0.006f);
+                float fx2 = c.x + sx * (half / 2f + 0.004f);
+                m.Box(new Vector3(fx, c.y + edge, c.z), new Vector3(0.012f, plank, size), 0f, Wood, false);   // top and bottom planks
+                m.Box(new Vector3(fx, c.y - edge, c.z), new Vector3(0.012f, plank, size), 0f, Wood, false);
+                m.Box(new Vector3(fx, c.y, c.z + edge), new Vector3(0.012f, size, plank), 0f, Wood, false);   // end planks
+                m.Box(new Vector3(fx, c.y, c.z - edge), new Vector3(0.012f, size, plank), 0f, Wood, false);
                 // Brace length is the inner span times √2 to reach corner to corner at 45°: for
                 // size 0.2, (0.2 - 0.06) × 1.414 ≈ 0.198.
-                m.Box(new Vector3(fx2, c.y, c.z), new Vector3(0.008f, (size - 2f * b) * 1.414f, b), 45f, Wood, false);
+                m.Box(new Vector3(fx2, c.y, c.z), new Vector3(0.008f, (size - 2f * plank) * 1.414f, plank), 45f, Wood, false);
             }
             return m;
         }
@@ -113,7 +112,7 @@ namespace Arsenal
 
             // These are half-extents for OverlapBox, so the free area checked is about 1.43 on a
             // side.
-            Vector3 worldSize = Vector3.one * 0.7152f;
+            Vector3 halfExtents = Vector3.one * 0.7152f;
             // If every trial is blocked, the crate still spawns at the first candidate, so Spawn
             // returns true whenever a prefab exists.
             Vector3 spot = at + away * 0.77f;
@@ -127,7 +126,7 @@ namespace Arsenal
                 foreach (float distance in distances)
                 {
                     Vector3 trial = at + move * distance;
-                    if (!Blocked(trial, worldSize)) { spot = trial; found = true; break; }
+                    if (!Blocked(trial, halfExtents)) { spot = trial; found = true; break; }
                 }
                 if (found) { break; }
             }
@@ -172,7 +171,7 @@ namespace Arsenal
         }
     }
 
-    internal sealed class BoxGunBehaviour : WeaponFramework.WeaponBehaviour
+    internal sealed class BoxGunBehaviour : WeaponBehaviour
     {
         private void Awake() { CountsAttackAsShot = false; }
 
@@ -198,7 +197,7 @@ namespace Arsenal
         }
     }
 
-    internal sealed class BoxShot : WeaponFramework.Projectile
+    internal sealed class BoxShot : Projectile
     {
         protected override void OnHitWall(RaycastHit h) { Land(h.point, h.normal); }
 

@@ -1,5 +1,3 @@
-using System;
-using System.Linq;
 using UnityEngine;
 using WeaponFramework;
 
@@ -42,7 +40,7 @@ namespace Arsenal
         }
     }
 
-    internal sealed class BoxingGloveBehaviour : WeaponFramework.WeaponBehaviour
+    internal sealed class BoxingGloveBehaviour : WeaponBehaviour
     {
         private Transform glove, cuff, rod;
         /// <summary>

@@ -1,4 +1,3 @@
-using System;
 using UnityEngine;
 using WeaponFramework;
 
@@ -51,14 +50,14 @@ namespace Arsenal
         }
     }
 
-    internal sealed class ClusterGrenadeBehaviour : WeaponFramework.WeaponBehaviour
+    internal sealed class ClusterGrenadeBehaviour : WeaponBehaviour
     {
         public override bool OnAttack()
         {
             // A small upward lift on the aim, then normalized so throw speed stays 19 whatever the
             // aim.
-            var dir = (this.Aim + Vector3.up * 0.15f).normalized;
-            var b = Projectile.Fire<Bomb>(this.Owner, this.Muzzle, dir * 19f,
+            var dir = (Aim + Vector3.up * 0.15f).normalized;
+            var b = Projectile.Fire<Bomb>(Owner, Muzzle, dir * 19f,
                 ClusterGrenade.Grenade(1f), null, 0.12f, 0.15f);
             b.Gravity = 1f;
             b.Radius = 0.15f;
@@ -72,7 +71,7 @@ namespace Arsenal
             // Runs once, on expiry or any other fuse, as Bomb clears the callback before calling
             // it.
             b.OnFuse = SplitApart;
-            Sounds.Play(this.Owner, Snd.StickyFire, 1f);
+            Sounds.Play(Owner, Snd.StickyFire, 1f);
             return true;
         }
 
@@ -83,17 +82,17 @@ namespace Arsenal
             for (int i = 0; i < 5; i++)
             {
                 var v = new Vector3(0f, UnityEngine.Random.Range(7f, 11f), UnityEngine.Random.Range(-7f, 7f));
-                var c = Projectile.Fire<Bomb>(b.Owner, at, v, ClusterGrenade.Grenade(0.6f), null, 0.12f, 0.15f);
-                c.Gravity = 1f;
-                c.Radius = 0.1f;
+                var bomblet = Projectile.Fire<Bomb>(b.Owner, at, v, ClusterGrenade.Grenade(0.6f), null, 0.12f, 0.15f);
+                bomblet.Gravity = 1f;
+                bomblet.Radius = 0.1f;
                 // Staggered fuses of 0.45 to 0.85 seconds so the five blasts ripple rather than
                 // land at once.
-                c.Life = UnityEngine.Random.Range(0.45f, 0.85f);
+                bomblet.Life = UnityEngine.Random.Range(0.45f, 0.85f);
                 // No contact damage; all damage comes from the blast.
-                c.Damage = 0f;
-                c.FaceVelocity = false;
-                c.Bounciness = 0.4f;
-                c.OnFuse = x =>
+                bomblet.Damage = 0f;
+                bomblet.FaceVelocity = false;
+                bomblet.Bounciness = 0.4f;
+                bomblet.OnFuse = x =>
                 {
                     Blast.Game(x.transform.position, x.Owner, 0.6f, 3f, 0.25f);
                 };
