@@ -1,4 +1,3 @@
-using System;
 using HarmonyLib;
 using UnityEngine;
 using WeaponFramework;
@@ -38,9 +37,9 @@ namespace Arsenal
             {
                 // Without the bow art the rifle's own sounds and projectile are kept.
                 if (Mc.Bow == null) return;
-                AudioClip[] draw = Mc.Sounds("bow_shoot");
+                AudioClip[] shoot = Mc.Sounds("bow_shoot");
                 // A missing sound set leaves the inherited clips rather than clearing them.
-                if (draw != null) w.clips = draw;
+                if (shoot != null) w.clips = shoot;
                 w.projectile = Mc.SkinnedArrow(w.projectile);
             };
             return d;
@@ -54,14 +53,14 @@ namespace Arsenal
         {
             if (Mc.Bow != null)
             {
-                Texture2D[][] f = Mc.Frames(Mc.Bow, true);
+                Texture2D[][] frames = Mc.Frames(Mc.Bow, true);
 
                 if (pickup)
                 {
                     Mc.DressPickupBow(go, true);
                     FlatSprite ps = go.GetComponentInChildren<FlatSprite>(true);
                     // First frame of the first animation is the resting pose.
-                    if (ps != null) ps.Show(f[0][0]);
+                    if (ps != null) ps.Show(frames[0][0]);
                     return;
                 }
 
@@ -75,7 +74,7 @@ namespace Arsenal
                 bow.Weapon = weapon;
                 bow.Flat = flat;
                 bow.Glint = true;
-                flat.Show(f[0][0]);
+                flat.Show(frames[0][0]);
                 bow.DrawSound = Private.Sound("bow_draw");
                 return;
             }
@@ -85,13 +84,13 @@ namespace Arsenal
         }
     }
 
-    internal sealed class EnchantedBowBehaviour : WeaponFramework.WeaponBehaviour
+    internal sealed class EnchantedBowBehaviour : WeaponBehaviour
     {
         public override void OnShot(GameObject projectile)
         {
             // Every shot gets its own flame, tagged with the shooter so the hit patch can skip
             // self-burns.
-            projectile.AddComponent<FireArrow>().Shooter = this.Owner;
+            projectile.AddComponent<FireArrow>().Shooter = Owner;
         }
     }
 
@@ -114,22 +113,22 @@ namespace Arsenal
 
         private void Start()
         {
-            this.sticky = this.GetComponent<StickyObject>();
-            fire = Mc.FireOn(this.transform, Vector3.zero, 0.7f, "fire_0");
+            sticky = GetComponent<StickyObject>();
+            fire = Mc.FireOn(transform, Vector3.zero, 0.7f, "fire_0");
         }
 
         private void LateUpdate()
         {
             // A point 0.35 behind the arrow's position along its facing, the back end where the
             // flame sits.
-            var tip = this.transform.position - this.transform.forward * 0.35f;
-            if (fire != null) fire.Offset = tip - this.transform.position + Vector3.up * 0.15f;
+            var tail = transform.position - transform.forward * 0.35f;
+            if (fire != null) fire.Offset = tail - transform.position + Vector3.up * 0.15f;
 
             // Stamps the time of the first frame the sticky part reports a target, only once.
-            if (this.stuckAt < 0f && this.sticky != null && this.sticky.stickObject != null)
-                this.stuckAt = Time.time;
+            if (stuckAt < 0f && sticky != null && sticky.stickObject != null)
+                stuckAt = Time.time;
 
-            if (this.stuckAt >= 0f && Time.time - this.stuckAt > 2.5f)
+            if (stuckAt >= 0f && Time.time - stuckAt > 2.5f)
             {
                 if (fire != null) UnityEngine.Object.Destroy(fire.gameObject);
                 // Removes just this component; the arrow itself stays stuck.
@@ -139,9 +138,9 @@ namespace Arsenal
 
             // Embers are the fallback only when no flame sprite exists, at most one per 0.03
             // seconds.
-            if (fire != null || Time.time < this.nextEmber) return;
-            this.nextEmber = Time.time + 0.03f;
-            var p = tip + UnityEngine.Random.insideUnitSphere * 0.12f;
+            if (fire != null || Time.time < nextEmber) return;
+            nextEmber = Time.time + 0.03f;
+            var p = tail + UnityEngine.Random.insideUnitSphere * 0.12f;
             var e = Fx.Front(p);
             Fx.Line("WF Fire", e, e + new Vector3(0f, UnityEngine.Random.Range(0.25f, 0.55f), UnityEngine.Random.Range(-0.1f, 0.1f)),
                 Color.Lerp(FlareGun.Flame, Color.yellow, UnityEngine.Random.value * 0.5f), 0.1f, 0.25f, 2.6f, false);
@@ -151,8 +150,8 @@ namespace Arsenal
     // An on-fire look until the burn runs out: two flipbook flames over the torso.
     internal sealed class BurningLook : MonoBehaviour
     {
-        private Controller c;
-        private Flipbook a, b;
+        private Controller player;
+        private Flipbook upper, lower;
         private float since;
 
         /// <summary>
@@ -167,25 +166,25 @@ namespace Arsenal
 
         private void Start()
         {
-            this.c = this.GetComponent<Controller>();
-            Rigidbody torso = Players.Torso(this.c);
-            Transform root = torso != null ? torso.transform : this.transform;
-            this.a = Mc.FireOn(root, new Vector3(-0.2f, 0.1f, 0f), 1.6f, "fire_0");
-            this.b = Mc.FireOn(root, new Vector3(-0.25f, -0.45f, 0.15f), 1.3f, "fire_1");
+            player = GetComponent<Controller>();
+            Rigidbody torso = Players.Torso(player);
+            Transform root = torso != null ? torso.transform : transform;
+            upper = Mc.FireOn(root, new Vector3(-0.2f, 0.1f, 0f), 1.6f, "fire_0");
+            lower = Mc.FireOn(root, new Vector3(-0.25f, -0.45f, 0.15f), 1.3f, "fire_1");
         }
 
         private void Update()
         {
-            this.since += Time.deltaTime;
+            since += Time.deltaTime;
             // Waits 0.3 seconds so the burn status has registered before it is checked, otherwise
             // the look would remove itself at once.
-            if (this.since <= 0.3f) return;                  // let the burn land first
+            if (since <= 0.3f) return;                  // let the burn land first
             // Ends on a lost controller, death or the burn running out, and takes both flames with
             // it.
-            if (this.c == null || Players.IsDead(this.c) || !Status.IsBurning(this.c))
+            if (player == null || Players.IsDead(player) || !Status.IsBurning(player))
             {
-                if (this.a != null) UnityEngine.Object.Destroy(this.a.gameObject);
-                if (this.b != null) UnityEngine.Object.Destroy(this.b.gameObject);
+                if (upper != null) UnityEngine.Object.Destroy(upper.gameObject);
+                if (lower != null) UnityEngine.Object.Destroy(lower.gameObject);
                 UnityEngine.Object.Destroy(this);
             }
         }

@@ -1,4 +1,3 @@
-using HarmonyLib;
 using UnityEngine;
 using WeaponFramework;
 
@@ -7,9 +6,6 @@ namespace Arsenal
     // A ball on a chain, built on the bat: a shaft with a chain and ball hanging off it.
     internal static class Flail
     {
-        /// <summary>
-        /// Not read by the code shown here.
-        /// </summary>
         public const float ChainLength = 1.25f;
         public const float BallMass = 1.6f;
         public const float MinSpeed = 7f;

@@ -22,7 +22,7 @@ namespace Arsenal
             Vector3 head = MuzzleTransform.position;
             // Start the ball hanging straight down at 80% of the chain length (1.25 * 0.8 = 1.0),
             // so the joint begins slack instead of yanking it.
-            ball.transform.position = head + Vector3.down * 1.25f * 0.8f;
+            ball.transform.position = head + Vector3.down * Flail.ChainLength * 0.8f;
             // Clear leftover speed from the last time it was held, or the first contact could hit
             // hard.
             ball.velocity = Vector3.zero;
@@ -56,7 +56,7 @@ namespace Arsenal
             // following the hand rigidly.
             go.transform.SetParent(transform.root, true);
             ball = go.AddComponent<Rigidbody>();
-            ball.mass = 1.6f;
+            ball.mass = Flail.BallMass;
             ball.drag = 0.2f;
             ball.angularDrag = 0.5f;
             // Freezing X keeps the ball in the play plane; the chain is drawn at a fixed x for the
@@ -99,7 +99,7 @@ namespace Arsenal
             joint.connectedAnchor = transform.InverseTransformPoint(MuzzleTransform.position);
             joint.minDistance = 0f;
             // maxDistance must match the 1.25 used for the start position and the chain slack.
-            joint.maxDistance = 1.25f;
+            joint.maxDistance = Flail.ChainLength;
             joint.spring = 4000f;
             joint.damper = 4f;
             // Off so the ball does not collide with the body that holds it.
@@ -125,7 +125,7 @@ namespace Arsenal
             Vector3 to = ball.position;
             // Slack is 1 with the ball at the handle and 0 at full length; at 0.5 apart it is 0.6,
             // for a mid-chain dip of 0.24.
-            float slack = Mathf.Clamp01(1f - Vector3.Distance(from, to) / 1.25f);
+            float slack = Mathf.Clamp01(1f - Vector3.Distance(from, to) / Flail.ChainLength);
             for (int i = 0; i < 6; i++)
             {
                 float t = i / 5f;
@@ -141,7 +141,7 @@ namespace Arsenal
         {
             // Linear from 12 at the 7 speed threshold, capped at 62: speed 17 gives 24 + 12 = 36,
             // and the cap is reached near speed 28.
-            float damage = Mathf.Min(62f, (speed - 7f) * 2.4f + 12f);
+            float damage = Mathf.Min(Flail.MaxDamage, (speed - Flail.MinSpeed) * Flail.DamagePerSpeed + 12f);
             var hit = new PlayerHit { Victim = victim, Part = part, Point = point };
             // Knockback is half the speed kept within 3..14; if the hit is refused, no sound or
             // effects play.
@@ -171,7 +171,7 @@ namespace Arsenal
             // same pass.
             if (Owner == null || !Owner.IsHeld || Time.time < nextHit) return;
             float speed = c.relativeVelocity.magnitude;
-            if (speed < 7f) return;          // just bumped around
+            if (speed < Flail.MinSpeed) return;          // just bumped around
             Rigidbody body = c.rigidbody;
             BodyPart part = body != null ? body.GetComponent<BodyPart>() : null;
             Controller victim = body != null ? body.transform.root.GetComponent<Controller>() : null;

@@ -1,4 +1,3 @@
-using System;
 using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
@@ -99,12 +98,12 @@ namespace Arsenal
 
             // The eat sounds are used only when the pixel artwork is present; otherwise the plain
             // eat sound plays.
-            var burps = IsPixelFood(id) ? Mc.Sounds("mc_eat") : null;
-            if (burps != null)
+            var bites = IsPixelFood(id) ? Mc.Sounds("mc_eat") : null;
+            if (bites != null)
             {
                 // Random.Range with ints excludes the upper bound, so any index from 0 to Length -
                 // 1 can be picked.
-                Sounds.Play(c, burps[UnityEngine.Random.Range(0, burps.Length)], 1f);
+                Sounds.Play(c, bites[UnityEngine.Random.Range(0, bites.Length)], 1f);
                 AudioClip burp = Private.Sound("mc_burp");
                 if (burp != null)
                 {
@@ -235,7 +234,7 @@ namespace Arsenal
     }
 
     /// <summary>Attack to eat the food; it heals the holder and is then gone from the hand.</summary>
-    internal sealed class FoodBehaviour : WeaponFramework.WeaponBehaviour
+    internal sealed class FoodBehaviour : WeaponBehaviour
     {
         private void Awake()
         {
@@ -272,7 +271,7 @@ namespace Arsenal
     }
 
     /// <summary>Food thrown along an arc heals whoever it lands on.</summary>
-    internal sealed class FoodPickup : UnityEngine.MonoBehaviour
+    internal sealed class FoodPickup : MonoBehaviour
     {
         public float Heal = 20f;
         public string Id;
@@ -352,11 +351,11 @@ namespace Arsenal
     }
 
     /// <summary>Spins gold stars round whoever just ate.</summary>
-    internal sealed class Sparkle : UnityEngine.MonoBehaviour
+    internal sealed class Sparkle : MonoBehaviour
     {
         private static Sparkle runner;
 
-        public static UnityEngine.MonoBehaviour Runner
+        public static MonoBehaviour Runner
         {
             get
             {

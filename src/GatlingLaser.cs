@@ -1,9 +1,8 @@
-using System;
 using UnityEngine;
 using WeaponFramework;
 
 // ----------------------------------------------------------------------
-//  18. GATLING LASER — spins up, then a hail of cheap hot lasers.
+//  GATLING LASER — spins up, then a hail of cheap hot lasers.
 // ----------------------------------------------------------------------
 namespace Arsenal {
   internal static class GatlingLaser {
@@ -93,12 +92,12 @@ namespace Arsenal {
       spin = Mathf.MoveTowards(spin, held ? 1f : 0f, Time.deltaTime / (held ? GatlingLaser.SpinUp : 0.8f));
       // Barrel rotation speed follows spin, up to 1400 degrees per second.
       angle += spin * 1400f * Time.deltaTime;
-      Transform[] bs = { barrelA, barrelB, barrelC };
+      Transform[] barrels = { barrelA, barrelB, barrelC };
       for (int i = 0; i < 3; i++) {
-        if (bs[i] == null) continue;
+        if (barrels[i] == null) continue;
         // The three barrels are spaced 120 degrees apart on an ellipse around the centre line.
         float r = angle * Mathf.Deg2Rad + i * Mathf.PI * 2f / 3f;
-        bs[i].localPosition = new Vector3(Mathf.Sin(r) * 0.06f, 0.04f + Mathf.Cos(r) * 0.08f, 0.58f);
+        barrels[i].localPosition = new Vector3(Mathf.Sin(r) * 0.06f, 0.04f + Mathf.Cos(r) * 0.08f, 0.58f);
       }
       // Fires only when fully spun up: Rate 0.065 s gives about 15 shots per second.
       if (!held || spin < 1f || Time.time < next) return;

@@ -17,7 +17,7 @@ namespace Arsenal
         /// </summary>
         internal HookShot Flying;
         private SpringJoint joint;
-        private WeaponFramework.Rope rope;
+        private Rope rope;
         private Vector3 anchor;
         private float hangUntil;
         /// <summary>
@@ -37,10 +37,9 @@ namespace Arsenal
                 Flying.Die();
             }
             Holding = true;
-            var dir = Aim;
             // At 75 units per second with a life of about 0.347 seconds, the claw reaches roughly
             // 26 units before it expires.
-            var hook = Projectile.Fire<HookShot>(Owner, Muzzle, dir * 75f,
+            var hook = Projectile.Fire<HookShot>(Owner, Muzzle, Aim * GrapplingHook.Speed,
                 GrapplingHook.Claw(), null, 0.12f, 0.15f);
             hook.Life = 0.34666666f;
             hook.Radius = 0.12f;
@@ -50,7 +49,7 @@ namespace Arsenal
             hook.Gun = this;
             // The rope runs from the muzzle to the flying claw; on impact it is handed on to
             // Attach or Reeled, which then cut it.
-            hook.Rope = WeaponFramework.Rope.Between(MuzzleTransform, hook.transform, Vector3.zero,
+            hook.Rope = Rope.Between(MuzzleTransform, hook.transform, Vector3.zero,
                 new Color(0.12f, 0.12f, 0.12f), 0.04f);
             Flying = hook;
             Sounds.Play(Owner, Snd.GrappleFire, 1f);
@@ -62,7 +61,7 @@ namespace Arsenal
             // Reels in at 13 units per second but never shorter than 0.8, so the torso is not
             // pulled into the anchor point.
             if (joint != null)
-                joint.maxDistance = Mathf.Max(0.8f, joint.maxDistance - 13f * Time.deltaTime);
+                joint.maxDistance = Mathf.Max(0.8f, joint.maxDistance - GrapplingHook.ReelSpeed * Time.deltaTime);
         }
 
         public override void OnAttackReleased(float heldFor)
@@ -89,7 +88,7 @@ namespace Arsenal
         /// <summary>
         /// Called by the claw on a wall hit; takes over the rope and owns its cut from here on.
         /// </summary>
-        internal void Attach(Vector3 at, WeaponFramework.Rope r)
+        internal void Attach(Vector3 at, Rope r)
         {
             // Cleared first so that a later shot or alt press does not try to kill a claw that is
             // already spent.
@@ -113,7 +112,7 @@ namespace Arsenal
                 var pull = at - torso.position;
                 // Depth is zeroed so the pull stays in the play plane.
                 pull.x = 0f;
-                Moves.Push(Owner, pull.normalized * 15f + Vector3.up * 3f);
+                Moves.Push(Owner, pull.normalized * GrapplingHook.Tug + Vector3.up * 3f);
                 // The rope stays briefly for the visual; with no joint made, Detach only cuts the
                 // rope.
                 Invoke(nameof(Detach), 0.12f);
@@ -156,7 +155,7 @@ namespace Arsenal
     internal sealed class HookShot : Projectile
     {
         public GrapplingHookBehaviour Gun;
-        public WeaponFramework.Rope Rope;
+        public Rope Rope;
 
         protected override void OnHitPlayer(PlayerHit h)
         {

@@ -55,14 +55,14 @@ namespace Arsenal
         /// <summary>
         /// CountsAttackAsShot is turned off, so ammo is only spent in Launch and Fling.
         /// </summary>
-        private new void Awake() { CountsAttackAsShot = false; }
+        private void Awake() { CountsAttackAsShot = false; }
 
         public override bool OnAttack()
         {
             // Order matters: a held prop or player is thrown before any new target is searched
             // for.
             if (held != null) { Launch(); return true; }
-            if (this.grabbed != null) { Fling(); return true; }
+            if (grabbed != null) { Fling(); return true; }
             var target = Find();
             // Props come before players; a player grab is tried only when no prop is in range.
             if (target == null && Grab()) return true;
@@ -70,7 +70,7 @@ namespace Arsenal
             if (target == null)
             {
                 // Push field — a blast that shoves anyone caught in the cone.
-                foreach (var c in WeaponFramework.Players.Alive)
+                foreach (var c in Players.Alive)
                 {
                     if (c == Owner) continue;
                     var d = c.Center() - Muzzle;
@@ -104,7 +104,7 @@ namespace Arsenal
             if (MatchmakingHandler.IsNetworkMatch) return false;
             Controller best = null;
             float bestDist = GravityGun.Reach;
-            foreach (var c in WeaponFramework.Players.Alive)
+            foreach (var c in Players.Alive)
             {
                 if (c == Owner) continue;
                 var to = c.Center() - Muzzle;
@@ -117,15 +117,15 @@ namespace Arsenal
                 best = c;
             }
             if (best == null) return false;
-            this.grabbed = best;
-            this.grabLeft = GrabTime;
+            grabbed = best;
+            grabLeft = GrabTime;
             Sounds.Play(Owner, Snd.Hum, 0.8f);
             return true;
         }
 
         private void Fling()
         {
-            var who = this.grabbed;
+            var who = grabbed;
             LetGo();
             if (who == null || who.IsDead()) return;
             Moves.Push(who, Aim * FlingSpeed);
@@ -139,7 +139,7 @@ namespace Arsenal
 
         private void LetGo()
         {
-            this.grabbed = null;
+            grabbed = null;
         }
 
         /// <summary>Struggle to break the hold: smashing attack presses shave the count.</summary>
@@ -147,25 +147,25 @@ namespace Arsenal
         {
             // Any button press by the grabbed player counts, and each one removes 0.15 from the 1
             // second hold.
-            if (this.grabbed == null) return;
-            var dev = this.grabbed.PlayerActions != null ? this.grabbed.PlayerActions.Device : null;
+            if (grabbed == null) return;
+            var dev = grabbed.PlayerActions != null ? grabbed.PlayerActions.Device : null;
             if (dev != null && dev.AnyButton.WasPressed)
-                this.grabLeft -= MashCut;
+                grabLeft -= MashCut;
         }
 
         private void HoldPlayer()
         {
             // The hold ends if the gun is dropped or the victim dies.
-            if (!IsHeld || this.grabbed.IsDead()) { LetGo(); return; }
-            this.grabLeft -= Time.fixedDeltaTime;
-            if (this.grabLeft <= 0f) { LetGo(); return; }
+            if (!IsHeld || grabbed.IsDead()) { LetGo(); return; }
+            grabLeft -= Time.fixedDeltaTime;
+            if (grabLeft <= 0f) { LetGo(); return; }
             var target = Muzzle + Aim * 1.6f;
-            var body = this.grabbed.Center();
+            var body = grabbed.Center();
             var want = (target - body) * 12f;
             want.x = 0f;
             // Body parts are steered while weapon rigidbodies are left alone, so the victim's gun
             // is not dragged along.
-            foreach (var rb in this.grabbed.GetComponentsInChildren<Rigidbody>())
+            foreach (var rb in grabbed.GetComponentsInChildren<Rigidbody>())
                 if (!rb.isKinematic && rb.GetComponent<Weapon>() == null)
                     rb.velocity = Vector3.Lerp(rb.velocity, want, 0.5f);
             if (Time.time >= sparkAt)
@@ -203,7 +203,7 @@ namespace Arsenal
 
         private void FixedUpdate()
         {
-            if (this.grabbed != null) HoldPlayer();
+            if (grabbed != null) HoldPlayer();
             if (held == null) return;
             if (!IsHeld) { Release(); return; }
             var target = Muzzle + Aim * 1.4f;
