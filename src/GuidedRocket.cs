@@ -54,7 +54,7 @@ namespace Arsenal
     }
 
     /// <summary>Fires the rocket and keeps track of whether it is still being steered.</summary>
-    internal sealed class GuidedRocketBehaviour : WeaponFramework.WeaponBehaviour
+    internal sealed class GuidedRocketBehaviour : WeaponBehaviour
     {
         /// <summary>The rocket in the air.</summary>
         internal RocketShot Flying;

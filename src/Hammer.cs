@@ -1,9 +1,8 @@
-using System;
 using UnityEngine;
 using WeaponFramework;
 
 // ----------------------------------------------------------------------
-//  3. HAMMER — a shockwave on the ground hit.
+//  HAMMER — a shockwave on the ground hit.
 // ----------------------------------------------------------------------
 namespace Arsenal {
   /// <summary>
@@ -82,9 +81,9 @@ namespace Arsenal {
       at.x = 0f;
       foreach (PlayerHit h in Hits.InRadius(Owner, at, Hammer.WaveRadius, false)) {
         // Falloff is divided by radius + 1, so even a victim at the edge keeps some strength: at 4
-        // of 5 units away feet = 0.2, giving 14 * 0.6 = 8.4 damage and 12 * 0.68 = 8.16 lift.
-        float feet = 1f - Mathf.Clamp01(Vector3.Distance(Players.Center(h.Victim), at) / (Hammer.WaveRadius + 1f));
-        Hits.Damage(Owner, h, Hammer.WaveDamage * (0.5f + 0.5f * feet), Vector3.up, 0f, false);
+        // of 5 units away falloff = 0.2, giving 14 * 0.6 = 8.4 damage and 12 * 0.68 = 8.16 lift.
+        float falloff = 1f - Mathf.Clamp01(Vector3.Distance(Players.Center(h.Victim), at) / (Hammer.WaveRadius + 1f));
+        Hits.Damage(Owner, h, Hammer.WaveDamage * (0.5f + 0.5f * falloff), Vector3.up, 0f, false);
         Vector3 away = Players.Center(h.Victim) - at;
         away.x = 0f;
         // Only the sideways (z) part of the offset is kept, so lift comes solely from the up term
@@ -92,7 +91,7 @@ namespace Arsenal {
         away.y = 0f;
         // A victim exactly at the centre has a zero offset, whose normalized value is zero, so
         // they go straight up.
-        Moves.Push(h.Victim, Vector3.up * Hammer.WaveLift * (0.6f + 0.4f * feet) + away.normalized * 6f);
+        Moves.Push(h.Victim, Vector3.up * Hammer.WaveLift * (0.6f + 0.4f * falloff) + away.normalized * 6f);
         Status.Stun(h.Victim, 0.5f);
       }
       Blast.Ring(at, Hammer.WaveRadius, new Color(1f, 0.9f, 0.7f), 0.35f);

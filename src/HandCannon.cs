@@ -2,8 +2,8 @@ using UnityEngine;
 using WeaponFramework;
 
 // ----------------------------------------------------------------------
-//  5. HAND CANNON — a monster recoil that lets you rocket-jump: shoot the
-//     floor, fly up.
+//  HAND CANNON — a monster recoil that lets you rocket-jump: shoot the
+//  floor, fly up.
 // ----------------------------------------------------------------------
 namespace Arsenal {
   internal static class HandCannon {

@@ -3,8 +3,8 @@ using UnityEngine;
 using WeaponFramework;
 
 // ----------------------------------------------------------------------
-//  15. HARPOON GUN — fires a spear tied to you by a rope. A direct hit pulls the
-//      target back to you.
+//  HARPOON GUN — fires a spear tied to you by a rope. A direct hit pulls the
+//  target back to you.
 // ----------------------------------------------------------------------
 namespace Arsenal {
   internal static class Harpoon {

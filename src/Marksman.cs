@@ -84,7 +84,7 @@ namespace Arsenal
             // The bullet is the game's own revolver shot, with our own damage.
             var pellet = GameShots.Fire(VanillaWeapon.Revolver, Owner, Muzzle, dir);
             // Damage scales linearly from 45 at the hip to 110 locked on; 0.5 aim gives 77.5.
-            float dmg = Mathf.Lerp(Marksman.HipDamage, 110f, a);
+            float dmg = Mathf.Lerp(Marksman.HipDamage, Marksman.AimedDamage, a);
             // Pellet damage is overwritten on every collision component, inactive ones included.
             if (pellet != null) foreach (var pc in pellet.GetComponentsInChildren<ProjectileCollision>(true)) pc.damage = dmg;
             Sounds.Play(Owner, VanillaWeapon.Revolver, SoundKind.Shoot, perfect ? 1f : 0.8f);
@@ -123,7 +123,7 @@ namespace Arsenal
             // Slowdown is taken from the weapon's own multiplier each time, so turning it off
             // restores it exactly.
             float basic = Weapon != null ? Weapon.movementMultiplier : 1f;
-            Fighting.movementMultiplier = on ? basic * 0.4f : basic;
+            Fighting.movementMultiplier = on ? basic * Marksman.AimMove : basic;
         }
 
         private void Draw()

@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using HarmonyLib;
 using UnityEngine;
@@ -214,7 +213,7 @@ namespace Arsenal
                             var c = source[sy * src.width + sx];
                             // Fully clear pixels stay clear, so the glint never spills outside the
                             // item's outline.
-                            if (c.a <= 0.01f) { pixels[y * 64 + x] = new Color(0, 0, 0, 0); continue; }
+                            if (c.a <= 0.01f) { pixels[y * 64 + x] = Color.clear; continue; }
                             // The layers travel opposite ways: one sweeps
                             // forward through the cycle and the other back.
                             var u = (x / 64f * across.x - y / 64f * across.y) * 0.5f + offset;
@@ -273,22 +272,22 @@ namespace Arsenal
             // The holder lives across scene loads, so the cached prefab stays valid for later
             // matches.
             UnityEngine.Object.DontDestroyOnLoad(holder);
-            var e = UnityEngine.Object.Instantiate(projectile, holder.transform, false);
-            e.name = projectile.name;
+            var copy = UnityEngine.Object.Instantiate(projectile, holder.transform, false);
+            copy.name = projectile.name;
             // The model is hidden before Flat is added, so the new flat picture is not hidden with
             // it.
-            HideModel(e.transform);
-            Flat(e.transform, Arrow, ArrowSize, ArrowAngle, ArrowTip, new Vector3(0f, 0f, 0.16f), true);
+            HideModel(copy.transform);
+            Flat(copy.transform, Arrow, ArrowSize, ArrowAngle, ArrowTip, new Vector3(0f, 0f, 0.16f), true);
             // The pack's bow_hit sounds replace the shipped hit sounds.
-            var pc = e.GetComponent<ProjectileCollision>();
+            var pc = copy.GetComponent<ProjectileCollision>();
             var hits = Sounds("bow_hit");
             if (pc != null && hits != null) pc.clips = hits;
             // Where the arrow sticks, set to fit the sprite.
-            var so = e.GetComponent<StickyObject>();
+            var so = copy.GetComponent<StickyObject>();
             if (so != null) so.offset = -0.15f;
-            arrowPrefab = e;
+            arrowPrefab = copy;
             arrowFrom = projectile;
-            return e;
+            return copy;
         }
 
         // pack sounds NAME, then NAME_2 .. NAME_9, up to the first one missing
@@ -496,7 +495,7 @@ namespace Arsenal
             var stage = shown < 0.04f ? 0 : shown < 0.45f ? 1 : shown < 0.85f ? 2 : 3;
             var list = frames[Mathf.Min(stage, frames.Length - 1)];
             // Glinted frames cycle once every 2.6 seconds.
-            Flat.Show(list.Length == 1 ? list[0] : list[(int)(Time.time / 2.6f * list.Length) % list.Length]);
+            Flat.Show(list.Length == 1 ? list[0] : list[(int)(Time.time / Mc.GlintPeriod * list.Length) % list.Length]);
             // drawing keeps the sound to once per pull; it resets only when back at rest.
             if (stage > 0 && !drawing) { drawing = true; if (DrawSound != null)
                 { var ctl = transform.root.GetComponent<Controller>();

@@ -1,10 +1,6 @@
 using System;
-using BepInEx;
-using BepInEx.Logging;
 using HarmonyLib;
 using UnityEngine;
-using UnityEngine.SceneManagement;
-using WeaponFramework;
 
 namespace Arsenal
 {

@@ -35,11 +35,11 @@ namespace Arsenal
         }
     }
 
-    internal sealed class MortarBehaviour : WeaponFramework.WeaponBehaviour
+    internal sealed class MortarBehaviour : WeaponBehaviour
     {
         public override bool OnAttack()
         {
-            var aim = this.Aim;
+            var aim = Aim;
             // Keeps the facing side; aiming straight up or down counts as forward.
             float side = aim.z >= 0f ? 1f : -1f;
             // Aim elevation from 0 to 70 degrees maps to t from 0 to 1; a downward aim gives 0 and
@@ -51,12 +51,12 @@ namespace Arsenal
             float speed = Mathf.Lerp(13f, 23f, t);
             var vel = new Vector3(0f, Mathf.Sin(degrees * Mathf.Deg2Rad), Mathf.Cos(degrees * Mathf.Deg2Rad) * side) * speed;
 
-            var stand = new WeaponModel()
+            var shell = new WeaponModel()
                 .Box(Vector3.zero, new Vector3(0.12f, 0.14f, 0.32f))
                 .Box(new Vector3(0f, 0f, 0.20f), new Vector3(0.1f, 0.1f, 0.1f)).Paint("Explosive")
                 .Box(new Vector3(0f, 0f, -0.2f), new Vector3(0.14f, 0.16f, 0.06f)).Paint("gray");
 
-            var b = Projectile.Fire<Bomb>(this.Owner, this.Muzzle, vel, stand,
+            var b = Projectile.Fire<Bomb>(Owner, Muzzle, vel, shell,
                 new Color(1f, 1f, 1f, 0.35f), 0.08f, 0.25f);
             b.Gravity = 1.2f;
             b.Radius = 0.16f;
@@ -71,10 +71,10 @@ namespace Arsenal
                 Blast.Game(x.transform.position, x.Owner, 1.15f, 6f, 0.6f);
             };
 
-            Sounds.Play(this.Owner, Snd.FlakShot);
-            Fx.Flash(this.Muzzle, new Color(1f, 0.8f, 0.5f));
+            Sounds.Play(Owner, Snd.FlakShot);
+            Fx.Flash(Muzzle, new Color(1f, 0.8f, 0.5f));
             // Kicks the owner back against the shell's flight, not against the raw aim.
-            Moves.Push(this.Owner, -vel.normalized * 3f);                          // recoil
+            Moves.Push(Owner, -vel.normalized * 3f);                               // recoil
             return true;
         }
     }

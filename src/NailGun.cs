@@ -13,8 +13,8 @@ namespace Arsenal
         {
             Color gold = new Color(1.0f, 0.75f, 0.1f);
             var body = new WeaponModel { Grip = new Vector3(0, -0.06f, -0.12f), Muzzle = new Vector3(0, 0.05f, 0.56f) };
-            // The grip box alone carries the gun's melee damage; the other boxes pass 0 or -20.
-            body.Box(new Vector3(0, -0.121f, -0.157f), new Vector3(0.08f, 0.24f, 0.09f), Damage, null, true);   // grip
+            // The grip box leans at 10 degrees; the other boxes pass 0 or -20.
+            body.Box(new Vector3(0, -0.121f, -0.157f), new Vector3(0.08f, 0.24f, 0.09f), 10f, null, true);   // grip
             body.Box(new Vector3(0, 0.04f, 0.1f), new Vector3(0.12f, 0.17f, 0.52f), 0f, gold, true);
             body.Box(new Vector3(0, 0.05f, 0.45f), new Vector3(0.08f, 0.08f, 0.2f), 0f, null, true);          // nose
             body.Box(new Vector3(0, -0.11f, 0.15f), new Vector3(0.06f, 0.07f, 0.55f), -20f, null, true).Paint("gray");
@@ -22,14 +22,14 @@ namespace Arsenal
 
             // Built on the ZSpear as its base weapon; a 0.085 second cooldown is about 11.8 shots
             // a second, so the 40 nails last roughly 3.4 seconds of held fire.
-            var w = new WeaponDefinition("arsenal.nailgun", "NAIL GUN", VanillaWeapon.ZSpear)
+            var def = new WeaponDefinition("arsenal.nailgun", "NAIL GUN", VanillaWeapon.ZSpear)
             {
                 Category = "heavy", Description = "Full auto.",
                 Rarity = 8, Ammo = 40, Cooldown = 0.085f, Model = body,
                 Behaviour = typeof(NailGunBehaviour)
             };
-            w.Stats.Add("DAMAGE", "10");
-            return w;
+            def.Stats.Add("DAMAGE", "10");
+            return def;
         }
     }
 
@@ -44,7 +44,7 @@ namespace Arsenal
             // Speed 85 along the spread direction; the nail's own damage, push and life are set on
             // the shot right after firing.
             var s = Projectile.Fire<NailShot>(Owner, Muzzle, dir * NailGun.Speed, mdl, null, 0.12f, 0.15f);
-            s.Damage = 10f; s.Push = 1.5f; s.Radius = 0.06f;
+            s.Damage = NailGun.Damage; s.Push = 1.5f; s.Radius = 0.06f;
             s.Gravity = 0.05f; s.Life = 1.0f;
             Sounds.Play(Owner, Snd.NailShot, 0.8f);
             // Recoil pushes the shooter's torso opposite the shot, at 0.6 per nail.

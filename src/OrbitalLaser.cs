@@ -1,6 +1,5 @@
 using UnityEngine;
 using WeaponFramework;
-using Object = UnityEngine.Object;
 
 namespace Arsenal
 {
@@ -34,7 +33,7 @@ namespace Arsenal
             m.Disc(new Vector3(0f, 0.18f, -0.02f), 0.20f, 0.05f, shadow: true).Paint("gray");
             m.Box(new Vector3(0f, 0.25f, -0.02f), new Vector3(0.02f, 0.14f, 0.02f), shadow: false);
             m.Glow(new Vector3(0f, 0.05f, 0.32f), new Vector3(0.08f, 0.06f, 0.06f), Beam, 3f, shadow: false);
-            var r = new WeaponDefinition("arsenal.orbitallaser", "ORBITAL LASER", VanillaWeapon.Gun)
+            var def = new WeaponDefinition("arsenal.orbitallaser", "ORBITAL LASER", VanillaWeapon.Gun)
             {
                 Category = "godlike",
                 Description = "Mark a spot; a beam from the sky burns it.",
@@ -45,8 +44,8 @@ namespace Arsenal
                 Behaviour = typeof(OrbitalLaserBehaviour)
             };
             // The stat text repeats Dps by hand and goes stale if Dps changes.
-            r.Stats.Add("DAMAGE", "210 / S BEAM");
-            return r;
+            def.Stats.Add("DAMAGE", "210 / S BEAM");
+            return def;
         }
     }
 }
