@@ -1,4 +1,3 @@
-using BepInEx.Configuration;
 using UnityEngine;
 using WeaponFramework;
 

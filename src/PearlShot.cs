@@ -1,4 +1,3 @@
-using BepInEx.Logging;
 using UnityEngine;
 using WeaponFramework;
 
@@ -17,9 +16,9 @@ namespace Arsenal
             Die();
         }
 
-        public static void Warp(Controller o, Vector3 at, Vector3 normal)
+        public static void Warp(Controller player, Vector3 at, Vector3 normal)
         {
-            if (o == null || Players.IsDead(o)) return;
+            if (player == null || Players.IsDead(player)) return;
             // The x part of the normal is dropped, keeping the arrival point on the same x as the
             // landing point.
             normal.x = 0f;
@@ -27,18 +26,18 @@ namespace Arsenal
             normal.Normalize();
             // The offset depends on the surface: 1.25 above floors, 1.4 below ceilings and 0.6
             // from walls, so the player isn't placed inside the geometry.
-            Vector3 d = at + ((normal.y > 0.5f) ? 1.25f : (normal.y < -0.5f) ? 1.4f : 0.6f) * normal;
-            Vector3 from = Players.Center(o);
+            Vector3 arrival = at + ((normal.y > 0.5f) ? 1.25f : (normal.y < -0.5f) ? 1.4f : 0.6f) * normal;
+            Vector3 from = Players.Center(player);
             Burst(from);
             WarpParticles.Burst(from, 8);
-            // The move is given as a displacement from the player's center, so d itself becomes
-            // the new center.
-            Moves.Teleport(o, d - from, true);
-            if (WarpPearl.BenchLog) Plugin.Log.LogInfo("Warp Pearl: warp from " + from + " to " + d);
-            Burst(d);
-            WarpParticles.Burst(d, 16);
-            AudioClip[] aw = Mc.Sounds("warp_pearl_teleport");
-            Sounds.Play(o, (aw != null) ? aw[Random.Range(0, aw.Length)] : Snd.Warp, 1f);
+            // The move is given as a displacement from the player's center, so arrival itself
+            // becomes the new center.
+            Moves.Teleport(player, arrival - from, true);
+            if (WarpPearl.BenchLog) Plugin.Log.LogInfo("Warp Pearl: warp from " + from + " to " + arrival);
+            Burst(arrival);
+            WarpParticles.Burst(arrival, 16);
+            AudioClip[] clips = Mc.Sounds("warp_pearl_teleport");
+            Sounds.Play(player, (clips != null) ? clips[Random.Range(0, clips.Length)] : Snd.Warp, 1f);
         }
         private static void Burst(Vector3 at)
         {

@@ -1,5 +1,4 @@
 using System;
-using System.Linq;
 using BepInEx;
 using BepInEx.Logging;
 using HarmonyLib;
@@ -114,7 +113,7 @@ namespace Arsenal
             {
                 var bow = WeaponRegistry.Get("arsenal.enchantedbow");
                 var sword = WeaponRegistry.Get("arsenal.tiersword");
-                var pg = WeaponRegistry.Get("arsenal.portalgun");
+                var portalGun = WeaponRegistry.Get("arsenal.portalgun");
 
                 // Set ARSENAL_BENCH=1 and read Arsenal-index.txt next to BepInEx.
                 if (Environment.GetEnvironmentVariable("ARSENAL_BENCH") == "1")
@@ -123,21 +122,21 @@ namespace Arsenal
                     // With ARSENAL_BENCH=1 each line of the file is an index and an id, for
                     // example "12 arsenal.portalgun".
                     foreach (var w in WeaponRegistry.All) sb.Append(w.Index).Append(' ').Append(w.Id).AppendLine();
-                    System.IO.File.WriteAllText(System.IO.Path.Combine(BepInEx.Paths.BepInExRootPath, "Arsenal-index.txt"), sb.ToString());
+                    System.IO.File.WriteAllText(System.IO.Path.Combine(Paths.BepInExRootPath, "Arsenal-index.txt"), sb.ToString());
                 }
 
                 // A missing weapon shows as -1 for the bow and is left out entirely for the other
                 // two.
                 Log.LogInfo("Enchanted Bow is weapon #" + (bow != null ? bow.Index : -1)
                     + (sword != null ? ", Tier Sword #" + sword.Index : "")
-                    + (pg != null ? ", Portal Gun #" + pg.Index : "") + ".");
+                    + (portalGun != null ? ", Portal Gun #" + portalGun.Index : "") + ".");
             };
 
             Log.LogInfo("Arsenal " + Version + " loaded.");
         }
 
         // A mod's other weapons are worth more than its broken one.
-        private static void Add(System.Func<WeaponDefinition> define)
+        private static void Add(Func<WeaponDefinition> define)
         {
             // Rare wraps the definition before it is registered, so the glint hook is already part
             // of the definition the registry keeps.

@@ -22,22 +22,22 @@ namespace Arsenal
         /// </summary>
         public static void Add(Portal p, float half, Color c)
         {
-            var a = p.gameObject.AddComponent<PortalAmbience>();
+            var ambience = p.gameObject.AddComponent<PortalAmbience>();
             Color bright = Color.Lerp(c, Color.white, 0.3f);
             // At most 14 motes at 7 a second with a 1.04 to 1.3 second life keeps about 9 alive,
             // so the cap is rarely reached.
-            a.motes = Make(p.transform, "Motes", new Vector3(-0.4f, 0.95f, 0), new Vector3(0.05f, 0.6f, half * 1.8f),
+            ambience.motes = Make(p.transform, "Motes", new Vector3(-0.4f, 0.95f, 0), new Vector3(0.05f, 0.6f, half * 1.8f),
                 1.3f, new Vector2(0.07f, 0.15f), bright, 14, MoteRate);
-            var vm = a.motes.velocityOverLifetime;
+            var vm = ambience.motes.velocityOverLifetime;
             vm.enabled = true;
             vm.space = ParticleSystemSimulationSpace.Local;
             vm.x = new ParticleSystem.MinMaxCurve(0);
             vm.y = new ParticleSystem.MinMaxCurve(-0.85f, -0.55f);
             vm.z = new ParticleSystem.MinMaxCurve(-0.12f, 0.12f);
 
-            a.sparks = Make(p.transform, "Sparks", new Vector3(-0.4f, 0.06f, 0), new Vector3(0.02f, 0.04f, half * 1.9f),
+            ambience.sparks = Make(p.transform, "Sparks", new Vector3(-0.4f, 0.06f, 0), new Vector3(0.02f, 0.04f, half * 1.9f),
                 0.45f, new Vector2(0.04f, 0.08f), Color.Lerp(c, Color.white, 0.55f), 10, SparkRate);
-            var vs = a.sparks.velocityOverLifetime;
+            var vs = ambience.sparks.velocityOverLifetime;
             vs.enabled = true;
             vs.space = ParticleSystemSimulationSpace.Local;
             vs.x = new ParticleSystem.MinMaxCurve(0);
@@ -160,8 +160,7 @@ namespace Arsenal
                 }
                 // Full volume within 1 unit, none beyond 5; at 3 units it is 0.22 × 0.5 = 0.11.
                 // With 8 portals open each hum is halved.
-                float l = 0.22f * Mathf.Clamp01(1f - (near - 1f) / 4f) * Mathf.Clamp01(4f / Mathf.Max(1, Portals.Open.Count));
-                humTarget = l;
+                humTarget = 0.22f * Mathf.Clamp01(1f - (near - 1f) / 4f) * Mathf.Clamp01(4f / Mathf.Max(1, Portals.Open.Count));
             }
             // Up to 6 open portals emit at full rate; with 12 each emits at half.
             float rate = Mathf.Clamp01(6f / Mathf.Max(1, Portals.Open.Count));

@@ -80,7 +80,7 @@ namespace Arsenal
         private Blur Make(Controller c)
         {
             var f = new Blur();
-            Color COL = Players.ColorOf(c);
+            Color colour = Players.ColorOf(c);
             // Named from the player ID plus one, so player 0 gives "P1".
             var holder = new GameObject("Arsenal portal fall P" + (c.playerID + 1));
             holder.transform.SetParent(transform, false);
@@ -132,7 +132,7 @@ namespace Arsenal
             m.startLifetime = new ParticleSystem.MinMaxCurve(0.12f, 0.2f);
             m.startSpeed = new ParticleSystem.MinMaxCurve(0);
             m.startSize = new ParticleSystem.MinMaxCurve(0.05f, 0.09f);
-            m.startColor = Color.Lerp(COL, Color.white, 0.6f);
+            m.startColor = Color.Lerp(colour, Color.white, 0.6f);
             m.maxParticles = 60;
             m.simulationSpace = ParticleSystemSimulationSpace.Local;
             var e = ps.emission;
@@ -174,12 +174,11 @@ namespace Arsenal
             float k = f.Level;
             // The roar is silent while time is stopped; at full roar and top speed its volume is
             // 0.55.
-            float v = Time.timeScale < 0.05f ? 0f
+            f.Roar.volume = Time.timeScale < 0.05f ? 0f
                 : 0.55f * f.Roar01 * (0.35f + 0.65f * f.SpeedK);
-            f.Roar.volume = v;
             f.Roar.pitch = 0.75f + 0.55f * f.SpeedK;
 
-            Color COL = Players.ColorOf(c);
+            Color colour = Players.ColorOf(c);
             // The copy step goes from 0.15 to 0.42 as the level rises, so at full level the fourth
             // copy sits 1.68 behind.
             float off = Mathf.Lerp(0.15f, 0.42f, k);
@@ -203,7 +202,7 @@ namespace Arsenal
                             : src.transform.TransformPoint(src.GetPosition(j));
                         lr.SetPosition(j, at + shift);
                     }
-                    Color cc = COL;
+                    Color cc = colour;
                     // Copies 0 to 3 get 100%, 75%, 50% and 25% of the 0.5 × k alpha.
                     cc.a = 0.5f * k * (1f - i / (float)Copies);   // trailing copies read as the blur falling away
                     lr.startColor = lr.endColor = cc;

@@ -1,6 +1,4 @@
 using System.Collections.Generic;
-using BepInEx;
-using HarmonyLib;
 using UnityEngine;
 using WeaponFramework;
 

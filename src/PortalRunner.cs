@@ -27,7 +27,7 @@ namespace Arsenal
         private float crateCheck;
         private readonly Dictionary<UnityEngine.Object, float> cooldown =
             new Dictionary<UnityEngine.Object, float>();
-        private UnityEngine.Rigidbody[] loose = new UnityEngine.Rigidbody[0];
+        private Rigidbody[] loose = new Rigidbody[0];
 
         // Collision pairs this mod has switched off. They come back the moment
         // the body is past the plane or the portal is gone.
@@ -37,10 +37,10 @@ namespace Arsenal
 
         // Colliders and radii per body, cached and cleared every ten seconds.
         private float cacheClear;
-        private readonly Dictionary<UnityEngine.Rigidbody, UnityEngine.Collider[]> colliders
-            = new Dictionary<UnityEngine.Rigidbody, UnityEngine.Collider[]>();
-        private readonly Dictionary<UnityEngine.Rigidbody, float> radii
-            = new Dictionary<UnityEngine.Rigidbody, float>();
+        private readonly Dictionary<Rigidbody, Collider[]> colliders
+            = new Dictionary<Rigidbody, Collider[]>();
+        private readonly Dictionary<Rigidbody, float> radii
+            = new Dictionary<Rigidbody, float>();
 
         // Players whose centre is inside a mouth this tick.
         public static readonly HashSet<Controller> InPortal = new HashSet<Controller>();
@@ -68,14 +68,14 @@ namespace Arsenal
 
         // Players only: bodies switched to continuous collision detection,
         // with the mode they had before.
-        private readonly Dictionary<UnityEngine.Rigidbody, CollisionDetectionMode> ccd
-            = new Dictionary<UnityEngine.Rigidbody, CollisionDetectionMode>();
-        private readonly List<UnityEngine.Rigidbody> ccdDrop = new List<UnityEngine.Rigidbody>();
+        private readonly Dictionary<Rigidbody, CollisionDetectionMode> ccd
+            = new Dictionary<Rigidbody, CollisionDetectionMode>();
+        private readonly List<Rigidbody> ccdDrop = new List<Rigidbody>();
 
         private readonly Dictionary<WeaponPickUp, float> lift
             = new Dictionary<WeaponPickUp, float>();
 
-        private readonly UnityEngine.Rigidbody[] oneBody = new UnityEngine.Rigidbody[1];
+        private readonly Rigidbody[] oneBody = new Rigidbody[1];
 
         private static readonly List<GameObject> testCrates = new List<GameObject>();
         private static GameObject crateTemplate;
@@ -186,8 +186,8 @@ namespace Arsenal
 
         private struct Pair
         {
-            public UnityEngine.Collider A;
-            public UnityEngine.Collider B;
+            public Collider A;
+            public Collider B;
         }
 
         private sealed class Track
@@ -430,19 +430,19 @@ namespace Arsenal
             foreach (long k in drop)
             {
                 Pair p = ignored[k];
-                if (p.A != null && p.B != null) UnityEngine.Physics.IgnoreCollision(p.A, p.B, false);
+                if (p.A != null && p.B != null) Physics.IgnoreCollision(p.A, p.B, false);
                 ignored.Remove(k);
             }
         }
         
         private static bool CentreInMouth(Controller c)
         {
-            Vector3 rel0 = WeaponFramework.Players.Center(c);
-            rel0.x = 0f;
+            Vector3 centre = WeaponFramework.Players.Center(c);
+            centre.x = 0f;
             foreach (Portal p in Portals.Open)
             {
                 if (p == null || p.Partner == null) continue;
-                Vector3 rel = rel0 - p.Centre;
+                Vector3 rel = centre - p.Centre;
                 float t = Vector3.Dot(rel, p.Tangent), d = Vector3.Dot(rel, p.Normal);
                 if (Mathf.Abs(t) < p.Half && d < 0.9f && d > -1.4f) return true;
             }
@@ -530,7 +530,7 @@ namespace Arsenal
                     long pk = ((long)ours.GetInstanceID() << 32) ^ (uint)theirs.GetInstanceID();
                     if (!ignored.ContainsKey(pk))
                     {
-                        UnityEngine.Physics.IgnoreCollision(ours, theirs, true);
+                        Physics.IgnoreCollision(ours, theirs, true);
                         ignored[pk] = new Pair { A = ours, B = theirs };
                     }
                     keep.Add(pk);
@@ -539,12 +539,12 @@ namespace Arsenal
             return inMouth;
         }
 
-        private UnityEngine.Collider[] Colliders(Rigidbody rb)
+        private Collider[] Colliders(Rigidbody rb)
         {
-            UnityEngine.Collider[] held;
+            Collider[] held;
             if (colliders.TryGetValue(rb, out held)) return held;
-            List<UnityEngine.Collider> list = new List<UnityEngine.Collider>();
-            foreach (UnityEngine.Collider c in rb.GetComponentsInChildren<UnityEngine.Collider>(true))
+            List<Collider> list = new List<Collider>();
+            foreach (Collider c in rb.GetComponentsInChildren<Collider>(true))
                 if (!c.isTrigger && c.attachedRigidbody == rb) list.Add(c);
             held = list.ToArray();
             colliders[rb] = held;
@@ -581,7 +581,7 @@ namespace Arsenal
                 if (d >= 0f && !Portals.Fits(p, size)) continue;
                 // Only a body crossing the plane this tick goes through, and only
                 // where the exit has room for it.
-                if (d + into * UnityEngine.Time.fixedDeltaTime >= 0f) continue;
+                if (d + into * Time.fixedDeltaTime >= 0f) continue;
                 if (!Portals.ExitOpen(p, size, along, mass, self, movers))
                 {
                     if (PortalBullets.Bench && Time.time >= blockLogAt)
@@ -617,8 +617,7 @@ namespace Arsenal
         {
             // The wait is the time to travel 1.5 at the exit speed, held between 0.03 and 0.15 s;
             // at speed 30 that is 0.05 s.
-            float slow = 1.5f / Mathf.Max(vOut.magnitude, 0.01f);
-            return Mathf.Clamp(slow, 0.03f, 0.15f);
+            return Mathf.Clamp(1.5f / Mathf.Max(vOut.magnitude, 0.01f), 0.03f, 0.15f);
         }
 
         // Set by a floor-to-ceiling loop that drops the sideways motion, so
@@ -679,9 +678,8 @@ namespace Arsenal
             Vector3 vOut = ExitVelocity(rb, entry, exit, v,
                 out clamp, out quiet);
             Portals.ShoveAside(exit, movers, v.magnitude);
-            Rigidbody l = rb;
-            oneBody[0] = l;
-            CarryAll(oneBody, l, entry, exit, vOut, clamp);
+            oneBody[0] = rb;
+            CarryAll(oneBody, rb, entry, exit, vOut, clamp);
             rootsIn.Add(Key(rb, exit));
             cooldown[rb] = Time.time + ReentryDelay(vOut);
             PortalApi.ObjectPassed(rb.gameObject);
@@ -765,7 +763,7 @@ namespace Arsenal
                 // faster; a gap over LoopGap starts a new loop run instead.
                 float gap = now - t.LastLoop;
                 if (gap > LoopGap) t.LoopStart = now;
-                else speed = Mathf.Min(speed, t.Speed + 4f * gap);
+                else speed = Mathf.Min(speed, t.Speed + LoopRamp * gap);
                 speed = Mathf.Min(LoopCap, speed);
                 t.Speed = speed;
                 t.LastLoop = now;
@@ -846,9 +844,9 @@ namespace Arsenal
                 Track t;
                 // Only players who passed within the last three seconds are braked or switched.
                 if (!tracks.TryGetValue(c, out t) || Time.time - t.LastPass > 3f) continue;
-                Rigidbody ch = WeaponFramework.Players.Hip(c);
-                if (ch == null) continue;
-                Vector3 v = ch.velocity;
+                Rigidbody hip = WeaponFramework.Players.Hip(c);
+                if (hip == null) continue;
+                Vector3 v = hip.velocity;
                 v.x = 0f;
                 float sp = v.magnitude;
                 // Every half goes, not just the hip.
@@ -868,7 +866,7 @@ namespace Arsenal
                 bool inMouth = false;
                 foreach (Portal op in Portals.Open) if (op != null && rootsIn.Contains(Key(c, op))) inMouth = true;
                 if (inMouth) continue;
-                Vector3 pos = ch.worldCenterOfMass;
+                Vector3 pos = hip.worldCenterOfMass;
                 pos.x = 0f;
                 RaycastHit hit;
                 if (! Portals.SurfaceRay(pos, v / sp, out hit, sp * Time.fixedDeltaTime * 3f + 1.8f))

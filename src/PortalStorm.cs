@@ -188,21 +188,21 @@ namespace Arsenal
                         if (hit.collider.GetComponentInChildren<Renderer>() == null) continue;
                         List<Collider> physical = new List<Collider>();
                         Vector3 centre, normal, tangent;
-                        float half0;
+                        float spotHalf;
                         Rigidbody host = hit.collider.attachedRigidbody;
                         if (host != null && !Platform(host)) continue; // a thrown object, not a surface
                         bool fits = host != null
-                            ? Portals.TryFitHost(hit, out centre, out normal, out tangent, out half0, physical)
-                            : Portals.TryFit(hit, out centre, out normal, out tangent, out half0, physical);
+                            ? Portals.TryFitHost(hit, out centre, out normal, out tangent, out spotHalf, physical)
+                            : Portals.TryFit(hit, out centre, out normal, out tangent, out spotHalf, physical);
                         if (!fits) continue;
                         if (centre.y < minY || centre.y > maxY || centre.z < minZ || centre.z > maxZ) continue;
                         bool clash = false;
                         foreach (Spot s in spots)
-                            if (Vector3.Distance(s.Centre, centre) < Apart + s.Half + half0 - 2f) { clash = true; break; }
+                            if (Vector3.Distance(s.Centre, centre) < Apart + s.Half + spotHalf - 2f) { clash = true; break; }
                         // Spots within SpawnClear of a living player are left out, so no portal
                         // opens right at a player.
                         if (clash || Near(players, centre, SpawnClear)) continue;
-                        spots.Add(new Spot { Centre = centre, Normal = normal, Tangent = tangent, Half = half0, Surfaces = physical, Host = host });
+                        spots.Add(new Spot { Centre = centre, Normal = normal, Tangent = tangent, Half = spotHalf, Surfaces = physical, Host = host });
                     }
                 }
             if (PortalBullets.Bench) Plugin.Log.LogInfo("PORTAL STORM scan: " + spots.Count + " spots in "
