@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using HarmonyLib;
 using UnityEngine;
-using UnityEngine.Events;
-using UnityEngine.SceneManagement;
 using WeaponFramework;
 
 namespace Arsenal

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using BepInEx.Logging;
 using UnityEngine;
 using UnityEngine.Rendering;
 using WeaponFramework;
@@ -117,7 +116,7 @@ namespace Arsenal
             if (r.transform.root.GetComponent<Controller>() != null) return true;
             return r.GetComponent<WeaponPickUp>() != null
                 || r.GetComponent<Weapon>() != null
-                || r.GetComponent<WeaponFramework.Projectile>() != null
+                || r.GetComponent<Projectile>() != null
                 || r.GetComponent<RayCastForward>() != null;
         }
 
@@ -162,16 +161,13 @@ namespace Arsenal
         public static void Fizzle(Vector3 at, bool orange, Controller by = null)
         {
             if (by != null)
-                WeaponFramework.Sounds.Play(by, PortalSounds.Pick("portal_invalid", null), 0.7f);
+                Sounds.Play(by, PortalSounds.Pick("portal_invalid", null), 0.7f);
             if (Environment.GetEnvironmentVariable("ARSENAL_BENCH") == "1")
-            {
-                ManualLogSource log = Plugin.Log;
-                log.LogInfo("Portal shot fizzled at " + at.ToString());
-            }
+                Plugin.Log.LogInfo("Portal shot fizzled at " + at.ToString());
             // The flash is drawn in the play plane at x = 0.
             at.x = 0f;
-            WeaponFramework.Fx.Flash(at, orange ? PortalGun.Orange : PortalGun.Blue, 0.5f, 0.12f);
-            WeaponFramework.Fx.Flash(at, new Color(0.6f, 0.6f, 0.6f), 0.4f, 0.2f);
+            Fx.Flash(at, orange ? PortalGun.Orange : PortalGun.Blue, 0.5f, 0.12f);
+            Fx.Flash(at, new Color(0.6f, 0.6f, 0.6f), 0.4f, 0.2f);
         }
 
         public static Portal Create(string name, Vector3 centre, Vector3 n, Vector3 t, float half, List<Collider> surfaces, Rigidbody host, Color c)
@@ -183,7 +179,7 @@ namespace Arsenal
 
             Transform look = new GameObject("Look").transform;
             look.SetParent(go.transform, false);
-            WeaponFramework.WeaponModels.Build(look, new WeaponFramework.WeaponModel()
+            WeaponModels.Build(look, new WeaponModel()
                 .Glow(Vector3.zero, new Vector3(0.35f, 0.16f, half * 2f), c, 2.2f, 0f, false)
                 .Glow(new Vector3(-0.01f, 0f, 0f), new Vector3(0.36f, 0.05f, half * 2f * 0.85f), Color.Lerp(c, Color.white, 0.6f), 2.6f, 0f, false));
             Halo(go.transform, c, half);
@@ -567,8 +563,8 @@ namespace Arsenal
 
         public static void Whoosh(Portal from, Portal to)
         {
-            WeaponFramework.Fx.Flash(from.Centre, from.Colour, 0.8f, 0.12f);
-            WeaponFramework.Fx.Flash(to.Centre, to.Colour, 1f, 0.15f);
+            Fx.Flash(from.Centre, from.Colour, 0.8f, 0.12f);
+            Fx.Flash(to.Centre, to.Colour, 1f, 0.15f);
         }
     }
 }

@@ -94,8 +94,8 @@ namespace Arsenal
                 seen.Add((string)args[2]);
                 // only the part of the name before any '<' tag is compared
                 var name = (string)args[2] ?? "";
-                var bar = name.IndexOf('<');
-                if (bar >= 0) name = name.Substring(0, bar);
+                var tag = name.IndexOf('<');
+                if (tag >= 0) name = name.Substring(0, tag);
                 if (string.Equals(name.Trim(), weapon, System.StringComparison.OrdinalIgnoreCase))
                 {
                     select.Invoke(cur, new object[] { r.GetType().GetField("Go").GetValue(r) });

@@ -9,16 +9,16 @@ namespace Arsenal
         {
             for (int i = 0; i < count; i++)
             {
-                float a = UnityEngine.Random.Range(0f, Mathf.PI * 2f);
+                float a = Random.Range(0f, Mathf.PI * 2f);
                 // The direction lies in the y-z plane, the plane the game is played in.
                 var dir = new Vector3(0f, Mathf.Sin(a), Mathf.Cos(a));
                 if (bias.HasValue) dir = (dir + bias.Value).normalized;
-                float d = reach * UnityEngine.Random.Range(0.55f, 1f);
+                float d = reach * Random.Range(0.55f, 1f);
                 // Each streak starts 15% of the way out, leaving a gap at the centre.
                 Vector3 s = at + dir * d * 0.15f;
-                Color c = Color.Lerp(color, Color.white, UnityEngine.Random.Range(0f, 0.45f));
-                Fx.Line("WF Spark", s, at + dir * d, c, UnityEngine.Random.Range(0.03f, 0.06f),
-                    life * UnityEngine.Random.Range(0.7f, 1.2f), 2.6f, true);
+                Color c = Color.Lerp(color, Color.white, Random.Range(0f, 0.45f));
+                Fx.Line("WF Spark", s, at + dir * d, c, Random.Range(0.03f, 0.06f),
+                    life * Random.Range(0.7f, 1.2f), 2.6f, true);
             }
         }
 

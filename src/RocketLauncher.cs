@@ -1,7 +1,5 @@
-using HarmonyLib;
 using UnityEngine;
 using WeaponFramework;
-using Object = UnityEngine.Object;
 
 namespace Arsenal
 {

@@ -83,32 +83,32 @@ internal static class McShield
 
 	private sealed class Builder
 	{
-		private readonly System.Collections.Generic.List<Vector3> v = new();
+		private readonly System.Collections.Generic.List<Vector3> verts = new();
 		private readonly System.Collections.Generic.List<Vector2> uv = new();
 		private readonly System.Collections.Generic.List<int> tri = new();
 
-		public void Box(Vector3 min, Vector3 size, int u, int vv)
+		public void Box(Vector3 min, Vector3 size, int u, int v)
 		{
 			float x = size.x, y = size.y, z = size.z;
 			Vector3 c = min + size * 0.5f;
 			// Faces follow a box-net layout: the front sits at (u+z, v+z), the back one full width
 			// further right.
-			Face(c + new Vector3(0, 0, z / 2), Vector3.left, Vector3.up, x, y, u + z, vv + z);
-			Face(c - new Vector3(0, 0, z / 2), Vector3.right, Vector3.up, x, y, u + 2 * z + x, vv + z);
-			Face(c + new Vector3(x / 2, 0, 0), Vector3.forward, Vector3.up, z, y, u, vv + z);
-			Face(c - new Vector3(x / 2, 0, 0), Vector3.back, Vector3.up, z, y, u + z + x, vv + z);
-			Face(c + new Vector3(0, y / 2, 0), Vector3.left, Vector3.back, x, z, u + z, vv);
-			Face(c - new Vector3(0, y / 2, 0), Vector3.left, Vector3.forward, x, z, u + z + x, vv);
+			Face(c + new Vector3(0, 0, z / 2), Vector3.left, Vector3.up, x, y, u + z, v + z);
+			Face(c - new Vector3(0, 0, z / 2), Vector3.right, Vector3.up, x, y, u + 2 * z + x, v + z);
+			Face(c + new Vector3(x / 2, 0, 0), Vector3.forward, Vector3.up, z, y, u, v + z);
+			Face(c - new Vector3(x / 2, 0, 0), Vector3.back, Vector3.up, z, y, u + z + x, v + z);
+			Face(c + new Vector3(0, y / 2, 0), Vector3.left, Vector3.back, x, z, u + z, v);
+			Face(c - new Vector3(0, y / 2, 0), Vector3.left, Vector3.forward, x, z, u + z + x, v);
 		}
 
 		private void Face(Vector3 c, Vector3 right, Vector3 up, float fw, float fh, float tu, float tv)
 		{
-			int i = v.Count;
+			int i = verts.Count;
 			Vector3 r = right * fw / 2, u = up * fh / 2;
-			v.Add((c - r - u) * Px);
-			v.Add((c + r - u) * Px);
-			v.Add((c + r + u) * Px);
-			v.Add((c - r + u) * Px);
+			verts.Add((c - r - u) * Px);
+			verts.Add((c + r - u) * Px);
+			verts.Add((c + r + u) * Px);
+			verts.Add((c - r + u) * Px);
 
 			const float S = 64;
 			// V is flipped because the skin is laid out from the top, while Unity's V runs
@@ -130,7 +130,7 @@ internal static class McShield
 		public Mesh Done(string name)
 		{
 			var m = new Mesh { name = name };
-			m.SetVertices(v);
+			m.SetVertices(verts);
 			m.SetUVs(0, uv);
 			m.SetTriangles(tri, 0);
 			m.RecalculateNormals();
@@ -171,11 +171,10 @@ internal sealed class McShieldLook : MonoBehaviour
 		if (Vector3.Dot(up, transform.up) < 0)
 			up = -up;
 
-		const float Saw = 0.9599311f;   // 55 degrees.
-		float t = Saw;
+		const float Lean = 0.9599311f;   // 55 degrees.
 		// The slab leans 55 degrees from the aim towards -x, which keeps its pixel face turned
 		// partly to the camera.
-		Slab.rotation = Quaternion.LookRotation(side * Mathf.Cos(t) + Vector3.left * Mathf.Sin(t), up);
+		Slab.rotation = Quaternion.LookRotation(side * Mathf.Cos(Lean) + Vector3.left * Mathf.Sin(Lean), up);
 
 		Slab.position = transform.position;
 
@@ -285,7 +284,7 @@ internal static class McShieldSkin
 			AudioClip[] ours = McShield.Blocks;
 			// The sound goes through the holder when there is one; a shield on the ground uses the
 			// projectile's own AudioSource.
-			AudioClip c = ours[UnityEngine.Random.Range(0, ours.Length)];
+			AudioClip c = ours[Random.Range(0, ours.Length)];
 			Controller h = look.transform.root.GetComponent<Controller>();
 			if (h != null)
 				WeaponFramework.Sounds.Play(h, c, 1f);

@@ -100,7 +100,7 @@ namespace Arsenal
                 if (d > range) continue;
                 // Players within 0.6 of the muzzle are hit whatever the angle, so someone standing
                 // on top of the shouter is not missed.
-                if (d > 0.6f && Vector3.Angle(dir, toIt) > 35f) continue;
+                if (d > 0.6f && Vector3.Angle(dir, toIt) > Shout.Cone) continue;
                 if (!Moves.LineOfSight(from, Players.Center(v))) continue;
 
                 // Falloff is gentle: at the edge of range the push is 65% of the push at point
@@ -109,7 +109,7 @@ namespace Arsenal
                 // Mostly along the aim, partly straight away from the shouter, and lifted, so
                 // targets leave the ground.
                 Vector3 away = (dir * 0.8f + toIt.normalized * 0.2f + Vector3.up * 0.35f).normalized;
-                Moves.Push(v, away * 34f * power * falls);
+                Moves.Push(v, away * Shout.Force * power * falls);
                 Status.Stun(v, 0.35f + 0.75f * power);
                 Status.Extinguish(v);
                 Fx.Flash(Players.Center(v), Shout.Air, 1.1f, 0.2f);
@@ -138,7 +138,7 @@ namespace Arsenal
                 if (p.Dead || p.Stuck || p.Owner == Owner) continue;
                 Vector3 toIt = p.transform.position - from;
                 toIt.x = 0f;
-                if (toIt.magnitude >= range || Vector3.Angle(dir, toIt) >= 35f) continue;
+                if (toIt.magnitude >= range || Vector3.Angle(dir, toIt) >= Shout.Cone) continue;
                 // Redirect takes the shouter as the projectile's new owner.
                 p.Redirect(Owner, dir);
             }
@@ -154,7 +154,7 @@ namespace Arsenal
             for (int i = 0; i < 6 + stage * 4; i++)
             {
                 // Streaks spread up to 31.5 degrees, a little inside the 35-degree cone.
-                Vector3 d = Quaternion.AngleAxis(Random.Range(-35f, 35f) * 0.9f, Vector3.right) * dir;
+                Vector3 d = Quaternion.AngleAxis(Random.Range(-Shout.Cone, Shout.Cone) * 0.9f, Vector3.right) * dir;
                 float near = Random.Range(0.3f, range * 0.4f);
                 Fx.Line("Arsenal Shout Wind",
                     from + d * near, from + d * Mathf.Min(range, near + Random.Range(2f, range * 0.6f)),
@@ -231,10 +231,10 @@ namespace Arsenal
         {
             const int parts = 7;
             // The arc spans the same plus and minus 35 degrees as the hit cone, in 7 segments.
-            Vector3 prev = from + Quaternion.AngleAxis(-35f, Vector3.right) * dir * r;
+            Vector3 prev = from + Quaternion.AngleAxis(-Shout.Cone, Vector3.right) * dir * r;
             for (int i = 1; i <= parts; i++)
             {
-                float a = Mathf.Lerp(-35f, 35f, i / (float)parts);
+                float a = Mathf.Lerp(-Shout.Cone, Shout.Cone, i / (float)parts);
                 Vector3 next = from + Quaternion.AngleAxis(a, Vector3.right) * dir * r;
                 Fx.Line("Arsenal Shout Arc", prev, next, c, width, 0.12f, glow, sparks: false);
                 prev = next;
