@@ -52,11 +52,11 @@ namespace Arsenal {
                 .Clip("rail fire");
             // Zap is a low tone with nine short noise bursts spaced 0.032 s apart and random
             // loudness, so each game session gets a slightly different crackle.
-            var zp = new Synth(0.32f).Tone(0, 0.30f, 0.6f, 95, 80, 0.002f, 0.12f, 1);
+            var zap = new Synth(0.32f).Tone(0, 0.30f, 0.6f, 95, 80, 0.002f, 0.12f, 1);
             // The bursts start at 0, 0.032 and so on up to 0.256 s, which all fit inside the 0.32
             // s clip.
-            for (int i = 0; i < 9; i++) zp.Noise(i * 0.032f, 0.03f, Random.Range(0.6f, 1f), 0.001f, 0.01f, 9000, 7000, 2500);
-            Zap = zp.Clip("zap");
+            for (int i = 0; i < 9; i++) zap.Noise(i * 0.032f, 0.03f, Random.Range(0.6f, 1f), 0.001f, 0.01f, 9000, 7000, 2500);
+            Zap = zap.Clip("zap");
             Toss = new Synth(0.2f).Noise(0, 0.15f, 0.7f, 0.02f, 0.05f, 2200, 800, 300)
                 .Clip("toss", 0.5f);
             MineArm = new Synth(0.25f).Tone(0, 0.06f, 1f, 1500, 1500, 0.002f, 0.04f, 1).Tone(0.11f, 0.08f, 1f, 2100, 2100, 0.002f, 0.05f, 1)
@@ -103,10 +103,10 @@ namespace Arsenal {
             // Sixteen ticks about 0.03 s apart, each shifted by up to 10 ms at random, so the
             // rhythm does not sound mechanical; the last one starts near 0.46 s, inside the 0.5 s
             // clip.
-            var cr = new Synth(0.5f);
+            var crackle = new Synth(0.5f);
             for (int i = 0; i < 16; i++)
-                cr.Noise(i * 0.03f + Random.Range(0f, 0.010f), 0.015f, Random.Range(0.4f, 1f), 0.0005f, 0.005f, 9000, 8000, 3000);
-            Crackle = cr.Clip("crackle", 0.5f);
+                crackle.Noise(i * 0.03f + Random.Range(0f, 0.010f), 0.015f, Random.Range(0.4f, 1f), 0.0005f, 0.005f, 9000, 8000, 3000);
+            Crackle = crackle.Clip("crackle", 0.5f);
             Blow = new Synth(0.30f).Noise(0, 0.25f, 0.6f, 0.04f, 0.08f, 1500, 2500, 400).Tone(0f, 0.20f, 0.25f, 600, 900, 0.02f, 0.08f)
                 .Clip("blow", 0.5f);
             Pop = new Synth(0.15f).Noise(0, 0.03f, 1f, 0.0005f, 0.008f, 7000, 3000, 1500).Tone(0, 0.08f, 0.6f, 900, 300, 0.001f, 0.02f)
@@ -117,11 +117,11 @@ namespace Arsenal {
                 .Noise(0.14f, 0.02f, 1f, 0.0005f, 0.006f, 5000, 2500, 1200).Ring(0.14f, 0.15f, 0.6f, 980, 0.04f)
                 .Clip("lever", 0.6f);
             // Six rings at random pitches between 1700 and 2600 Hz, spaced about 0.045 s apart.
-            var rt = new Synth(0.30f);
+            var rattle = new Synth(0.30f);
             for (int i = 0; i < 6; i++)
-                rt.Ring(i * 0.045f + Random.Range(0f, 0.010f), 0.08f,
+                rattle.Ring(i * 0.045f + Random.Range(0f, 0.010f), 0.08f,
                     Random.Range(0.4f, 0.8f), Random.Range(1700f, 2600f), 0.02f);
-            Rattle = rt.Clip("rattle", 0.4f);
+            Rattle = rattle.Clip("rattle", 0.4f);
             WaterLoop = new Synth(0.6f).Noise(0f, 0.6f, 1f, 0f, 0f, 3500, 3500, 500).Noise(0, 0.6f, 0.4f, 0, 0, 900, 900, 120)
                 .Clip("water loop", 0.5f, true);
             Splash = new Synth(0.35f).Noise(0, 0.3f, 1f, 0.005f, 0.08f, 4000, 1200, 300)

@@ -14,7 +14,7 @@ namespace Arsenal
         /// With ARSENAL_NOPRIVATE=1 files are read from Arsenal-none, so the player's own files are
         /// ignored.
         /// </summary>
-        private static string Root => System.IO.Path.Combine(BepInEx.Paths.ConfigPath,
+        private static string Root => Path.Combine(BepInEx.Paths.ConfigPath,
             Environment.GetEnvironmentVariable("ARSENAL_NOPRIVATE") == "1" ? "Arsenal-none" : "Arsenal");
 
         // Pixel art would blur to soft pixels linearly.
@@ -25,11 +25,11 @@ namespace Arsenal
             t = null;
             try
             {
-                string path = System.IO.Path.Combine(System.IO.Path.Combine(Root, "Sprites"), name + ".png");
-                if (System.IO.File.Exists(path))
+                string path = Path.Combine(Path.Combine(Root, "Sprites"), name + ".png");
+                if (File.Exists(path))
                 {
                     t = new Texture2D(2, 2, TextureFormat.RGBA32, true);
-                    if (!t.LoadImage(System.IO.File.ReadAllBytes(path))) { UnityEngine.Object.Destroy(t); t = null; }
+                    if (!t.LoadImage(File.ReadAllBytes(path))) { UnityEngine.Object.Destroy(t); t = null; }
                     else
                     {
                         // Images up to 64 by 64 are treated as pixel art: point filtering and no
@@ -66,8 +66,8 @@ namespace Arsenal
             c = null;
             try
             {
-                string path = System.IO.Path.Combine(System.IO.Path.Combine(Root, "Sounds"), name + ".wav");
-                if (System.IO.File.Exists(path)) c = Recorded.FromBytes(System.IO.File.ReadAllBytes(path), name);
+                string path = Path.Combine(Path.Combine(Root, "Sounds"), name + ".wav");
+                if (File.Exists(path)) c = Recorded.FromBytes(File.ReadAllBytes(path), name);
             }
             catch (Exception e) { Plugin.Log.LogWarning("Couldn't load the sound " + name + ": " + e.Message); c = null; }
             clips[name] = c;
@@ -84,9 +84,9 @@ namespace Arsenal
                 names = new System.Collections.Generic.Dictionary<string, string>();
                 try
                 {
-                    string path = System.IO.Path.Combine(Root, "names.txt");
-                    if (System.IO.File.Exists(path))
-                        foreach (string raw in System.IO.File.ReadAllLines(path))
+                    string path = Path.Combine(Root, "names.txt");
+                    if (File.Exists(path))
+                        foreach (string raw in File.ReadAllLines(path))
                         {
                             string line = raw.Trim();
                             int i = line.IndexOf('=');

@@ -67,7 +67,7 @@ namespace Arsenal
 
             // Aim tilted slightly upward so the gravity-bound bomb arcs.
             Vector3 dir = (Aim + Vector3.up * 0.12f).normalized;
-            StickyShot bomb = Projectile.Fire<StickyShot>(Owner, Muzzle, dir * 21f, StickyBomb.Bomb(), null, 0.12f, 0.15f);
+            StickyShot bomb = Projectile.Fire<StickyShot>(Owner, Muzzle, dir * StickyBomb.Speed, StickyBomb.Bomb(), null, 0.12f, 0.15f);
             bomb.Gravity = 1f;              // it carries a lettuce; it arcs
             bomb.Radius = 0.15f;
             bomb.Damage = 4f;
@@ -111,7 +111,7 @@ namespace Arsenal
         public StickyBombBehaviour Launcher;
 
         private bool stuck;
-        private float fuse = 6f;
+        private float fuse = StickyBomb.Fuse;
         private float beepAt;
         private Transform anchor;
         private Vector3 local;

@@ -1,6 +1,5 @@
 using UnityEngine;
 using WeaponFramework;
-using Object = UnityEngine.Object;
 
 namespace Arsenal
 {
@@ -50,8 +49,7 @@ namespace Arsenal
     {
         public override bool OnAttack()
         {
-            Vector3 aim = Aim;
-            KnifeShot k = Projectile.Fire<KnifeShot>(Owner, Muzzle, aim * ThrowingKnives.Speed,
+            KnifeShot k = Projectile.Fire<KnifeShot>(Owner, Muzzle, Aim * ThrowingKnives.Speed,
                 ThrowingKnives.Knife(), radius: 0.12f, gravity: 0.15f);
             k.Damage = ThrowingKnives.Damage;
             k.Push = 5f;

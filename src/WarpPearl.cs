@@ -30,17 +30,17 @@ namespace Arsenal
 
         // The mesh, with each part named, plus a tiny glow part per glowing part
         // whose material Glowify hands over to it.
-        static WeaponModel Pearl(WeaponModel m, Vector3 c, float size)
+        static WeaponModel Pearl(WeaponModel m, Vector3 centre, float size)
         {
             // Tiny placeholders exist only to carry the glow material for their twin, found by
             // name.
-            m.Glow(c, Vector3.one * 0.01f, Rim, 1.4f).Named(RimPart + MatSuffix);
-            m.Glow(c, Vector3.one * 0.01f, Core, 2.6f).Named(CorePart + MatSuffix);
-            m.Ball(c, 0.22f * size, Shell).Named(ShellPart);
+            m.Glow(centre, Vector3.one * 0.01f, Rim, 1.4f).Named(RimPart + MatSuffix);
+            m.Glow(centre, Vector3.one * 0.01f, Core, 2.6f).Named(CorePart + MatSuffix);
+            m.Ball(centre, 0.22f * size, Shell).Named(ShellPart);
             // Created without the default glow flag; Glowify later moves the twin's material onto
             // it.
-            m.Ball(c + new Vector3(0.05f, 0f, 0f) * size, 0.25f * size, Rim, false).Named(RimPart);
-            m.Ball(c + new Vector3(-0.085f, 0.03f, -0.03f) * size, 0.075f * size, Core, false).Named(CorePart);
+            m.Ball(centre + new Vector3(0.05f, 0f, 0f) * size, 0.25f * size, Rim, false).Named(RimPart);
+            m.Ball(centre + new Vector3(-0.085f, 0.03f, -0.03f) * size, 0.075f * size, Core, false).Named(CorePart);
             return m;
         }
 
@@ -68,13 +68,13 @@ namespace Arsenal
             var pivot = new GameObject("pearl face").transform;
             pivot.SetParent(shell.parent, false);
             pivot.localPosition = shell.localPosition;
-            foreach (var t2 in new[] { rim, core })
+            foreach (var part in new[] { rim, core })
             {
-                var offset = t2.localPosition - shell.localPosition;
-                t2.SetParent(pivot, false);
-                t2.localPosition = offset;
+                var offset = part.localPosition - shell.localPosition;
+                part.SetParent(pivot, false);
+                part.localPosition = offset;
                 // Rotation is reset because the pivot holds world orientation from now on.
-                t2.localRotation = Quaternion.identity;
+                part.localRotation = Quaternion.identity;
             }
 
             // Called once immediately so the first rendered frame is already aligned.
@@ -189,10 +189,9 @@ namespace Arsenal
 
         void Throw()
         {
-            // Same values as the WarpPearl Speed and Lift constants, written out inline.
-            var velocity = Aim * 21f + Vector3.up * 4f;
+            var velocity = Aim * WarpPearl.Speed + Vector3.up * WarpPearl.Lift;
             var shot = Projectile.Fire<PearlShot>(Owner, Muzzle, velocity, WarpPearl.Look(), WarpPearl.Warp, 0.07f, 0.3f);
-            shot.Gravity = 1f;
+            shot.Gravity = WarpPearl.Gravity;
             shot.Life = 5f;
             shot.Damage = 0f;
             shot.Blockable = false;

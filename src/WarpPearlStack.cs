@@ -54,10 +54,10 @@ namespace Arsenal
             if (Holder == null || MatchmakingHandler.IsNetworkMatch) return;
             Rigidbody rb = GetComponent<Rigidbody>();
             float age = Time.time - born;
-            bool stuck = age > 0.5f && rb != null && rb.velocity.magnitude < 1.5f && Grounded();
+            bool settled = age > 0.5f && rb != null && rb.velocity.magnitude < 1.5f && Grounded();
             // Warping happens on a contact, once the pearl has rested on ground after 0.5 s, or
             // after 6 s at the latest.
-            if (!touched && !stuck && age < 6f) return;
+            if (!touched && !settled && age < 6f) return;
 
             Controller holder = Holder;
             // Holder is cleared before warping so this stack warps once per drop, even while the

@@ -1,9 +1,8 @@
-using System;
 using UnityEngine;
 using WeaponFramework;
 
 // ----------------------------------------------------------------------
-//  10. WATER CANNON — a stream that shoves and puts fires out.
+//  WATER CANNON — a stream that shoves and puts fires out.
 // ----------------------------------------------------------------------
 namespace Arsenal {
   internal static class WaterCannon {
@@ -101,8 +100,8 @@ namespace Arsenal {
       if (Time.time < next) return;
       next = Time.time + WaterCannon.Rate;
       // Small random spread and speed jitter make the shots read as a stream.
-      Vector3 dir = (Aim + UnityEngine.Random.insideUnitSphere * 0.06f).normalized;
-      Drop d = Projectile.Fire<Drop>(Owner, Muzzle, dir * WaterCannon.Speed * UnityEngine.Random.Range(0.9f, 1.05f), null, WaterCannon.Water, 0.16f, 0.09f);
+      Vector3 dir = (Aim + Random.insideUnitSphere * 0.06f).normalized;
+      Drop d = Projectile.Fire<Drop>(Owner, Muzzle, dir * WaterCannon.Speed * Random.Range(0.9f, 1.05f), null, WaterCannon.Water, 0.16f, 0.09f);
       d.Gravity = 0.55f;
       d.Radius = 0.14f;
       d.Damage = 0f;
@@ -132,9 +131,9 @@ namespace Arsenal {
 
     private void Splash() {
       // Only about 35% of splashes flash and about 10% play a sound, keeping a dense stream cheap.
-      if (UnityEngine.Random.value < 0.35f) {
+      if (Random.value < 0.35f) {
         Fx.Flash(transform.position, WaterCannon.Water, 0.4f, 0.12f);
-        if (UnityEngine.Random.value < 0.3f) Sounds.Play(Owner, Snd.Splash, 0.25f);
+        if (Random.value < 0.3f) Sounds.Play(Owner, Snd.Splash, 0.25f);
       }
       Die();
     }
