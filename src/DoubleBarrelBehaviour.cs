@@ -26,7 +26,7 @@ namespace Arsenal
 
             var aim = Aim;
             Moves.Push(Owner, -aim * 10f);
-            Fx.Shake(aim * 1f);
+            Fx.Shake(aim);
             Fx.Flash(Muzzle, new Color(1f, 0.75f, 0.35f), 1.3f, 0.1f);
             // Spent last, after both shots and the kick, with the same count that was fired.
             UseAmmo(shells);

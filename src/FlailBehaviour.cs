@@ -15,7 +15,7 @@ namespace Arsenal
 
         public override void OnEquip()
         {
-            Transform stowed = transform.Find("Chain and ball");
+            Transform stowed = transform.Find(Flail.RestingBall);
             if (stowed != null) stowed.gameObject.SetActive(false);
 
             if (ball == null) Make();
@@ -32,7 +32,7 @@ namespace Arsenal
 
         public override void OnUnequip()
         {
-            Transform stowed = transform.Find("Chain and ball");
+            Transform stowed = transform.Find(Flail.RestingBall);
             if (stowed != null) stowed.gameObject.SetActive(true);
             if (ball != null) ball.gameObject.SetActive(false);
             if (chain != null) chain.enabled = false;

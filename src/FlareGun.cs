@@ -112,7 +112,7 @@ namespace Arsenal
             if (Time.time < sparkAt) return;
             sparkAt = Time.time + 0.06f;
             // Full size until the last second of its life, then shrinks linearly to nothing.
-            float k = Mathf.Clamp01((Life - Age) / 1f);   // flickers down at the end
+            float k = Mathf.Clamp01(Life - Age);   // flickers down at the end
             Vector3 p = transform.position + new Vector3(0, 0.1f, UnityEngine.Random.Range(-0.3f, 0.3f));
             Fx.Line("WF Fire", p, p + new Vector3(0, UnityEngine.Random.Range(0.3f, 0.8f) * k, UnityEngine.Random.Range(-0.15f, 0.15f)),
                 Color.Lerp(FlareGun.Flame, Color.yellow, UnityEngine.Random.value * 0.5f), 0.12f * k + 0.02f, 0.3f, 2.6f);

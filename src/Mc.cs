@@ -520,11 +520,11 @@ namespace Arsenal
         internal static bool Looks(int index)
         {
             if (index == Mc.BowIndex) return Mc.Bow != null;
-            if (index == 8) return McShield.Texture != null; // the shield, when its picture is there
+            if (index == McShield.Index) return McShield.Texture != null; // the shield, when its picture is there
             var wi = WeaponRegistry.GetByIndex(index); if (wi == null) return false;
             switch (wi.Id)
             {
-                case "arsenal.warppearl": return Private.Sprite("warp_pearl") != null;
+                case "arsenal.warppearl": return Private.Sprite(WarpPearl.Picture) != null;
                 case "arsenal.tiersword": return true; // always pixel
                 case "arsenal.enchantedbow": return Mc.Bow != null;
                 case "arsenal.apple": return Private.Sprite("apple") != null;

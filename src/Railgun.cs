@@ -71,8 +71,6 @@ namespace Arsenal
         public override void OnUnequip() { StopHum(); }
         private void StopHum() { if (hum != null) hum.Stop(); }
 
-        public RailgunBehaviour() { }
-
         public override bool OnAttack()
         {
             // Even a tap fires at 15% charge: 30 + 0.15 × 65 ≈ 39.75 damage.

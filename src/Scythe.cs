@@ -44,8 +44,6 @@ namespace Arsenal
 
     internal sealed class ScytheBehaviour : WeaponBehaviour
     {
-        public ScytheBehaviour() { }
-
         public override void OnDamageDealt(Controller victim, float damage, bool killed)
         {
             Vector3 toward = Players.Center(Owner) - Players.Center(victim);

@@ -88,7 +88,7 @@ namespace Arsenal
             // Lit first, so a model with no sprite still shines.
             Glowify(t);
 
-            var sprite = Private.Sprite("warp_pearl");
+            var sprite = Private.Sprite(WarpPearl.Picture);
             // With no sprite the lit mesh stays visible.
             if (sprite == null) return;
 
