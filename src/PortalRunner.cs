@@ -110,7 +110,7 @@ namespace Arsenal
         //   "z y" or "z y big": drops one at that spot (the big one from the
         //            largest crate on the map, for size tests).
         //
-        // The result comes back through the log file.
+        // The result comes back through the log file. The file is read
         // every half second rather than each frame.
         private void Update()
         {
@@ -206,7 +206,6 @@ namespace Arsenal
         {
             // Guns are inventory: they ride along in the hand every pass.
             float m = 0f;
-            // Weapons ride in the hand and are left out of the mass.
             foreach (Rigidbody b in WeaponFramework.Players.Bodies(c))
                 if (b.GetComponent<Weapon>() == null) m += b.mass;
             return m;
@@ -345,7 +344,6 @@ namespace Arsenal
                 if (Time.time >= scanAt)
                 {
                     scanAt = Time.time + 0.1f;
-                    // about ten times a second.
                     loose = Loose();
                 }
                 List<Controller> players = WeaponFramework.Players.Alive;
@@ -612,7 +610,6 @@ namespace Arsenal
 
         // How long to wait before a body can enter a portal again, from the
         // speed it came out at.
-
         private static float ReentryDelay(Vector3 vOut)
         {
             // The wait is the time to travel 1.5 at the exit speed, held between 0.03 and 0.15 s;
