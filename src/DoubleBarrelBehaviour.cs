@@ -16,8 +16,8 @@ namespace Arsenal
             // goes below zero.
             var shells = Mathf.Min(2, AmmoLeft);
 
-            Weapon.Shoot((Fighting.ProjectilePackageDelegate)null, false, default(Vector3), default(Vector3), ushort.MaxValue);
-            if (shells > 1) Weapon.Shoot((Fighting.ProjectilePackageDelegate)null, false, default(Vector3), default(Vector3), ushort.MaxValue);
+            Weapon.Shoot(null, false, default(Vector3), default(Vector3), ushort.MaxValue);
+            if (shells > 1) Weapon.Shoot(null, false, default(Vector3), default(Vector3), ushort.MaxValue);
 
             ResetCooldown();
             // Negative counter pushes the next shot further out than the normal cooldown, by a
